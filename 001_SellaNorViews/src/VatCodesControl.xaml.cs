@@ -1,0 +1,17 @@
+using ClosedXML.Excel;
+using SellaNor.Core;
+using Microsoft.Win32;
+using System.Windows;
+using System.Windows.Controls;
+using Column = SellaNor.Core.Column;
+using MessageBox = System.Windows.MessageBox;
+using Path = System.IO.Path;
+using File = System.IO.File;
+
+namespace SellaNor.Views
+{
+    /// <summary>
+    /// Records compare by value: equal only when Value and Text both match.
+    /// </summary>
+    public record VatTypeOption(int Value, string Text);
+}

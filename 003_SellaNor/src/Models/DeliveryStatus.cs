@@ -1,0 +1,13 @@
+namespace SellaNor.Models;
+
+/// <summary>
+/// Values are implicit, so inserting a status renumbers the ones after it.
+/// </summary>
+public enum DeliveryStatus
+{
+    Alindi,
+    Hazirlaniyor,
+    YolaCikti,
+    TeslimEdildi,
+    Iptal
+}
