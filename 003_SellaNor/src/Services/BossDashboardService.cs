@@ -66,7 +66,7 @@ WHERE (@b=0 OR cf.BranchId=@b) AND {day} BETWEEN @f AND @t AND pl.Amount>0 GROUP
             {
                 var kind = (PaymentKind)r.GetInt32(0);
                 decimal amt = r.GetDecimal(1);
-                if (kind == PaymentKind.Cash) d.Nakit += amt;
+                if (kind == PaymentKind.Nakit) d.Nakit += amt;
                 else if (kind.IsCardType()) d.Kart += amt;
                 else d.Diger += amt;
             }
@@ -80,7 +80,7 @@ WHERE (@b=0 OR cf.BranchId=@b) AND {day} BETWEEN @f AND @t AND pl.Amount>0 GROUP
         // child or treat lines. Rank appends joins before its "WHERE (@b=0".
         string cond = $"FROM dbo.OrderLines l JOIN dbo.Orders o ON o.Id=l.OrderId\n" +
                       $"WHERE (@b=0 OR o.BranchId=@b) AND o.Status=1 AND {closeDay} BETWEEN @f AND @t\n" +
-                      $"  AND l.IsDeleted=0 AND l.LineStatus<>{(int)OrderLineStatus.Cancelled} AND l.ParentLineId IS NULL AND l.IsTreat=0";
+                      $"  AND l.IsDeleted=0 AND l.LineStatus<>{(int)OrderLineStatus.Iptal} AND l.ParentLineId IS NULL AND l.IsTreat=0";
         using (var cmd = c.CreateCommand())
         {
             cmd.CommandText = "SELECT ISNULL(SUM(l.DiscountAmount),0) " + cond + ";";
@@ -90,7 +90,7 @@ WHERE (@b=0 OR cf.BranchId=@b) AND {day} BETWEEN @f AND @t AND pl.Amount>0 GROUP
         using (var cmd = c.CreateCommand())
         {
             cmd.CommandText = "SELECT COUNT(1) FROM dbo.OrderLines l JOIN dbo.Orders o ON o.Id=l.OrderId\n" +
-                              $"WHERE (@b=0 OR o.BranchId=@b) AND l.LineStatus={(int)OrderLineStatus.Cancelled} AND {("CAST(" + L("o.OpenedAt") + " AS DATE)")} BETWEEN @f AND @t AND l.ParentLineId IS NULL;";
+                              $"WHERE (@b=0 OR o.BranchId=@b) AND l.LineStatus={(int)OrderLineStatus.Iptal} AND {("CAST(" + L("o.OpenedAt") + " AS DATE)")} BETWEEN @f AND @t AND l.ParentLineId IS NULL;";
             P(cmd);
             d.CancelCount = (int)cmd.ExecuteScalar()!;
         }
@@ -180,7 +180,7 @@ SELECT TOP 10 z.Name, ISNULL(SUM({amount}),0) amt, COUNT(DISTINCT o.Id) qty
         d.Cancelled = Rank(c, P, $@"
 SELECT TOP 10 pr.Name, 0 amt, COUNT(1) qty
 FROM dbo.OrderLines l JOIN dbo.Orders o ON o.Id=l.OrderId LEFT JOIN dbo.Products pr ON pr.Id=l.ProductId
-WHERE (@b=0 OR o.BranchId=@b) AND l.LineStatus={(int)OrderLineStatus.Cancelled} AND l.ParentLineId IS NULL
+WHERE (@b=0 OR o.BranchId=@b) AND l.LineStatus={(int)OrderLineStatus.Iptal} AND l.ParentLineId IS NULL
   AND CAST({L("o.OpenedAt")} AS DATE) BETWEEN @f AND @t
 GROUP BY pr.Name", byAmount: false);
         d.Refunded = Rank(c, P, $@"

@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Data.SqlClient;
 using SellaNor.Data;
 using SellaNor.Helpers;
+using SellaNor.Licensing;
 using SellaNor.Models;
 
 namespace SellaNor.Services

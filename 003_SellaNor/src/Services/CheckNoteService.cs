@@ -26,7 +26,7 @@ namespace SellaNor.Services
                 var alinan = n.Direction == CheckDirection.Alinan;
                 // Cari: ALINAN → alacak (Credit)
                 //       VERİLEN → borç (Debt)
-                var docType = n.Kind == CheckNoteKind.Senet ? CariDocType.SenetHareket : CariDocType.CekHareket;
+                var docType = n.Kind == CheckNoteKind.Senet ? CariDocType.Senet : CariDocType.Cek;
                 // The returned entry id is stored on the note as CariHareketId. That is why the
                 // entry is posted before the insert.
                 var cariId = CariHareketService.PostTx(conn, tx, new CariHareket
@@ -97,7 +97,7 @@ VALUES (@b,@k,@d,@cust,@ser,@bank,@amt,@cur,@iss,@due,@st,@note,@cari,@by);";
                         CariHareketService.PostTx(conn, tx, new CariHareket
                         {
                             BranchId = n.BranchId, CustomerId = n.CustomerId, TxnDate = DateTime.Now,
-                            DocType = n.Kind == CheckNoteKind.Senet ? CariDocType.SenetHareket : CariDocType.CekHareket,
+                            DocType = n.Kind == CheckNoteKind.Senet ? CariDocType.Senet : CariDocType.Cek,
                             DocRefType = "CekSenet-İade", DocRefId = id,
                             DocNo = n.Serial, Description = "Karşılıksız " + n.KindText + (n.Serial == null ? "" : " · " + n.Serial),
                             CurrencyId = n.CurrencyId,
@@ -128,7 +128,7 @@ VALUES (@b,@k,@d,@cust,@ser,@bank,@amt,@cur,@iss,@due,@st,@note,@cari,@by);";
                 var n = ReadOne(conn, tx, id) ?? throw new InvalidOperationException("Kayıt bulunamadı.");
                 // Only a note in a status other than these four can be collected or paid. Any
                 // other status passes, so the note is still in the portfolio.
-                if (n.Status is CheckStatus.TahsilEdildi or CheckStatus.OdendiVerildi or CheckStatus.Ciride or CheckStatus.Karsiliksiz)
+                if (n.Status is CheckStatus.Tahsil or CheckStatus.Odendi or CheckStatus.Ciro or CheckStatus.Karsiliksiz)
                     throw new InvalidOperationException("Bu çek/senet zaten kapanmış (tahsil/ödendi/ciro/karşılıksız).");
 
                 int bankCur;
@@ -157,7 +157,7 @@ VALUES (@b,@k,@d,@cust,@ser,@bank,@amt,@cur,@iss,@due,@st,@note,@cari,@by);";
                     cmd.CommandText = "UPDATE dbo.CheckNotes SET Status=@s, UpdatedBy=@by, UpdatedAt=SYSUTCDATETIME() WHERE Id=@id;";
                     // The closing status follows the direction: TahsilEdildi for a received note,
                     // OdendiVerildi for an issued one.
-                    cmd.Parameters.AddWithValue("@s", alinan ? (int)CheckStatus.TahsilEdildi : (int)CheckStatus.OdendiVerildi);
+                    cmd.Parameters.AddWithValue("@s", alinan ? (int)CheckStatus.Tahsil : (int)CheckStatus.Odendi);
                     cmd.Parameters.AddWithValue("@by", (object?)userId ?? DBNull.Value);
                     cmd.Parameters.AddWithValue("@id", id);
                     cmd.ExecuteNonQuery();

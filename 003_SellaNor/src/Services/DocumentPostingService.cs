@@ -203,7 +203,7 @@ public class DocumentPostingService
                 if (already < sent) fullyDone = false;
             }
             // Partial receipts leave `KismenKapandi`, so later calls are still allowed.
-            SetStatus(conn, tx, documentId, fullyDone ? DocStatus.TamKapandi : DocStatus.KismenKapandi, userId);
+            SetStatus(conn, tx, documentId, fullyDone ? DocStatus.Kapandi : DocStatus.KismenKapandi, userId);
             tx.Commit();
         }
         catch { tx.Rollback(); throw; }

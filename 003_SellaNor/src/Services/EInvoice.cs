@@ -137,7 +137,7 @@ public class EInvoiceService
     public EInvoiceResult SendForOrder(Order order, int? userId)
     {
         var settings = GetSettings();
-        if (!settings.IsEnabled || settings.Provider == EInvoiceProvider.None)
+        if (!settings.IsEnabled || settings.Provider == EInvoiceProvider.Yok)
             return new EInvoiceResult { Success = false, Message = "e-Fatura modülü etkin değil. Ayarlardan açın." };
         var provider = EInvoiceProviderFactory.Get(settings.Provider);
         if (provider is null) return new EInvoiceResult { Success = false, Message = "Sağlayıcı bulunamadı." };

@@ -108,9 +108,9 @@ VALUES (@code,@br,@et,@per,@prj,@amt,@cur,@pk,@inst,@date,@desc,@by);";
                 x.Id = (int)cmd.ExecuteScalar()!;
             }
 
-            if (x.PayKind == ExpensePayKind.Cash)
+            if (x.PayKind == ExpensePayKind.Kasa)
                 CashMovementService.Post(conn, tx, x.BranchId, x.InstrumentId, x.CurrencyId,
-                    CashMovementType.Withdraw, x.Amount, null, null, desc, userId);
+                    CashMovementType.Cikis, x.Amount, null, null, desc, userId);
             else
                 BankMovementService.Post(conn, tx, x.BranchId, x.InstrumentId, x.CurrencyId,
                     BankMovementType.Cikis, x.Amount, null, null, desc, userId);

@@ -61,7 +61,7 @@ public class LicenseService
 
             var active = new LicenseStatus
             {
-                State = lic.IsExpired ? LicenseState.Expired : LicenseState.Active,
+                State = lic.IsExpired ? LicenseState.Expired : LicenseState.Licensed,
                 Package = lic.Package,
                 Features = lic.Features,
                 MaxBranches = lic.MaxBranches,

@@ -80,7 +80,7 @@ VALUES (@b,@pos,@cur,@t,@a,@cust,@cnt,@note,SYSUTCDATETIME(),@by,@kno);";
                 CariHareketService.PostTx(c, tx, new CariHareket
                 {
                     BranchId = branchId, CustomerId = cid, TxnDate = DateTime.Now,
-                    DocType = type == BankMovementType.Tahsilat ? CariDocType.Klasik : CariDocType.Fatura,
+                    DocType = type == BankMovementType.Tahsilat ? CariDocType.Tahsilat : CariDocType.Odeme,
                     DocRefType = "POS",
                     Description = "Kart " + type.ToTr() + " · " + name + (note == null ? "" : " · " + note),
                     CurrencyId = curId,

@@ -190,7 +190,7 @@ GROUP BY f.CreatedBy;";
         return rep;
     }
 
-    public List<Shift> ListShifts(int branchId, DateTime? from, DateTime? to)
+    public List<Shift> ListShifts(int branchId, DateTime? from = null, DateTime? to = null)
     {
         var list = new List<Shift>();
         using var c = Database.OpenCompany();

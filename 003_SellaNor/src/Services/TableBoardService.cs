@@ -74,7 +74,7 @@ WHERE o.ZoneId=@z AND o.Status=0 AND o.IsDeleted=0;";
             {
                 // Occupied is set before this loop so an open order always outranks a reservation
                 // on the same table.
-                if (rz.Status == ReservationStatus.Cancelled || rz.Status == ReservationStatus.Completed) continue;
+                if (rz.Status == ReservationStatus.Iptal || rz.Status == ReservationStatus.Tamamlandi) continue;
                 foreach (var tableId in rz.TableIds)
                 {
                     if (!byTable.TryGetValue(tableId, out var item)) continue;

@@ -16,7 +16,7 @@ public class AiHubService
     /// <summary>Seçili sağlayıcıyı oluşturur — Local/Claude/OpenAI/Custom.</summary>
     public static IAiProvider Build(AiSettings s) => s.Provider switch
     {
-        AiProviderType.Claude => new ClaudeAiProvider(s.ApiKey, s.Model, s.Temperature),
+        AiProviderType.Claude => new ClaudeAiProvider(s.ApiKey, s.Model, s.Temperature, s.BaseUrl),
         AiProviderType.OpenAI => new OpenAiCompatibleProvider(null, s.ApiKey, s.Model, AiProviderType.OpenAI, s.Temperature),
         AiProviderType.Custom => new OpenAiCompatibleProvider(s.BaseUrl, s.ApiKey, s.Model, AiProviderType.Custom, s.Temperature),
         _ => new LocalAiProvider()

@@ -1,0 +1,104 @@
+using System.Text.Json;
+using Microsoft.Data.SqlClient;
+
+namespace SellaNor.Helpers;
+
+/// <summary>appsettings.json'daki "Database" bölümü (001 MobileServer aynı alanları API'nin dosyasına yazar).</summary>
+public class DatabaseSettings
+{
+    public string Server { get; set; } = "localhost";
+    /// <summary>Boşsa Windows (tümleşik) kimlik doğrulaması kullanılır.</summary>
+    public string UserId { get; set; } = "";
+    public string Password { get; set; } = "";
+    public string DatabaseName { get; set; } = "SellaNor";
+    public bool Encrypt { get; set; }
+    public bool TrustServerCertificate { get; set; } = true;
+    public int ConnectTimeout { get; set; } = 15;
+}
+
+/// <summary>
+/// Programın yanındaki appsettings.json'dan (AppContext.BaseDirectory) ilk kullanımda okunan ayarlar:
+/// "Database" {Server, UserId, Password, DatabaseName, Encrypt, TrustServerCertificate, ConnectTimeout},
+/// "Kiosk" {"No"} ve "Licence" {"ApiUrl"} (boş = çevrimdışı).
+/// Testler ve betikler Settings / KioskNo / LicenceApiUrl'e doğrudan atayarak başka sunucuya yönlendirebilir.
+/// </summary>
+public static class AppConfig
+{
+    private static readonly object Gate = new();
+    private static bool _loaded;
+    private static DatabaseSettings _settings = new();
+    private static int _kioskNo = 1;
+    private static string? _licenceApiUrl;
+
+    public static string FilePath => Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+
+    public static DatabaseSettings Settings
+    {
+        get { EnsureLoaded(); return _settings; }
+        set { EnsureLoaded(); _settings = value ?? new DatabaseSettings(); }
+    }
+
+    public static int KioskNo
+    {
+        get { EnsureLoaded(); return _kioskNo; }
+        set { EnsureLoaded(); _kioskNo = value; }
+    }
+
+    public static string? LicenceApiUrl
+    {
+        get { EnsureLoaded(); return _licenceApiUrl; }
+        set { EnsureLoaded(); _licenceApiUrl = value; }
+    }
+
+    /// <summary>Merkez veritabanının adı (şirketler, kullanıcılar, para birimleri, lisanslar).</summary>
+    public static string DatabaseName => Settings.DatabaseName;
+
+    public static string ConnectionString => GetConnectionString(DatabaseName);
+
+    public static string MasterConnectionString => GetConnectionString("master");
+
+    public static string GetConnectionString(string databaseName)
+    {
+        var s = Settings;
+        var b = new SqlConnectionStringBuilder
+        {
+            DataSource = s.Server,
+            InitialCatalog = databaseName,
+            Encrypt = s.Encrypt,
+            TrustServerCertificate = s.TrustServerCertificate,
+            ConnectTimeout = s.ConnectTimeout > 0 ? s.ConnectTimeout : 15
+        };
+        if (string.IsNullOrWhiteSpace(s.UserId)) b.IntegratedSecurity = true;
+        else { b.UserID = s.UserId; b.Password = s.Password ?? ""; }
+        return b.ConnectionString;
+    }
+
+    private static void EnsureLoaded()
+    {
+        if (_loaded) return;
+        lock (Gate)
+        {
+            if (_loaded) return;
+            Load(FilePath);
+            _loaded = true;
+        }
+    }
+
+    /// <summary>Dosya yoksa ya da bir bölüm eksikse varsayılanlar kalır.</summary>
+    private static void Load(string path)
+    {
+        if (!File.Exists(path)) return;
+        using var doc = JsonDocument.Parse(File.ReadAllText(path),
+            new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+        var root = doc.RootElement;
+        if (root.TryGetProperty("Database", out var db) && db.ValueKind == JsonValueKind.Object)
+            _settings = db.Deserialize<DatabaseSettings>(new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+                        ?? new DatabaseSettings();
+        if (root.TryGetProperty("Kiosk", out var k) && k.ValueKind == JsonValueKind.Object
+            && k.TryGetProperty("No", out var no) && no.TryGetInt32(out var n))
+            _kioskNo = n;
+        if (root.TryGetProperty("Licence", out var l) && l.ValueKind == JsonValueKind.Object
+            && l.TryGetProperty("ApiUrl", out var u) && u.ValueKind == JsonValueKind.String)
+            _licenceApiUrl = string.IsNullOrWhiteSpace(u.GetString()) ? null : u.GetString()!.TrimEnd('/');
+    }
+}

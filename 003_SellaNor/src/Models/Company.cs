@@ -1,0 +1,25 @@
+namespace SellaNor.Models;
+
+public class Company
+{
+    public int Id { get; set; }
+    public string? Address { get; set; }
+    public int? CityId { get; set; }
+    public int? CountryId { get; set; }
+    public int? DistrictId { get; set; }
+    public string? CityName { get; set; }
+    public string Code { get; set; } = "";
+    public string? CountryName { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public int? CreatedBy { get; set; }
+    public string? CurrencyCode { get; set; }
+    public int? CurrencyId { get; set; }
+    public string? CurrencyName { get; set; }
+    public string DatabaseName { get; set; } = "";
+    public string? DistrictName { get; set; }
+    public bool IsActive { get; set; }
+    public string Name { get; set; } = "";
+    public string? Phone { get; set; }
+    public string? TaxNumber { get; set; }
+    public string? TaxOffice { get; set; }
+}

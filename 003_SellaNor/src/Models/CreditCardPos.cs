@@ -1,0 +1,22 @@
+namespace SellaNor.Models;
+
+/// <summary>Kredi kartı POS cihazı/hesabı.</summary>
+public class CreditCardPos
+{
+    public int Id { get; set; }
+    public int BranchId { get; set; }
+    public string? BranchName { get; set; }
+    public int BankId { get; set; }
+    public string? BankName { get; set; }
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    public int CurrencyId { get; set; }
+    public string? CurrencyCode { get; set; }
+    public FinanceScope Scope { get; set; }
+    public int? KioskId { get; set; }
+    public string? KioskName { get; set; }
+    public bool IsActive { get; set; }
+    public bool IsDeleted { get; set; }
+
+    public string ScopeText => Scope.ToTr();
+}

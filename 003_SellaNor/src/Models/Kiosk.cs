@@ -1,0 +1,14 @@
+namespace SellaNor.Models;
+
+public class Kiosk
+{
+    public int Id { get; set; }
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    public bool IsActive { get; set; }
+    public bool IsDeleted { get; set; }
+    public int BranchId { get; set; }
+    public string? BranchName { get; set; }
+    public int No { get; set; }
+    public string? ReceiptPrinterName { get; set; }
+}

@@ -1,0 +1,20 @@
+namespace SellaNor.Models;
+
+/// <summary>Yemek çeki tahsilat hesabı.</summary>
+public class MealVoucherAccount
+{
+    public int Id { get; set; }
+    public int BranchId { get; set; }
+    public string? BranchName { get; set; }
+    public int MealVoucherId { get; set; }
+    public string? MealVoucherName { get; set; }
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    public int CurrencyId { get; set; }
+    public string? CurrencyCode { get; set; }
+    public FinanceScope Scope { get; set; }
+    public int? KioskId { get; set; }
+    public string? KioskName { get; set; }
+    public bool IsActive { get; set; }
+    public bool IsDeleted { get; set; }
+}

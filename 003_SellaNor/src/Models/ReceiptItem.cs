@@ -1,0 +1,9 @@
+namespace SellaNor.Models;
+
+public class ReceiptItem
+{
+    public decimal Amount { get; set; }
+    public bool IsComponent { get; set; }
+    public string? Name { get; set; }
+    public decimal Qty { get; set; }
+}
