@@ -19,7 +19,8 @@ public class DatabaseSettings
 /// <summary>
 /// Programın yanındaki appsettings.json'dan (AppContext.BaseDirectory) ilk kullanımda okunan ayarlar:
 /// "Database" {Server, UserId, Password, DatabaseName, Encrypt, TrustServerCertificate, ConnectTimeout},
-/// "Kiosk" {"No"} ve "Licence" {"ApiUrl"} (boş = çevrimdışı).
+/// "Kiosk" {"No"} ve "Licence" {"ApiUrl"} (boş = çevrimdışı), "CurrencyRates" {"Url"} ve
+/// "Downloads" {"ApiUrl", "PwaUrl"} (boş = kodun varsayılan adresi).
 /// Testler ve betikler Settings / KioskNo / LicenceApiUrl'e doğrudan atayarak başka sunucuya yönlendirebilir.
 /// </summary>
 public static class AppConfig
@@ -29,6 +30,9 @@ public static class AppConfig
     private static DatabaseSettings _settings = new();
     private static int _kioskNo = 1;
     private static string? _licenceApiUrl;
+    private static string? _currencyRatesUrl;
+    private static string? _apiDownloadUrl;
+    private static string? _pwaDownloadUrl;
 
     public static string FilePath => Path.Combine(AppContext.BaseDirectory, "appsettings.json");
 
@@ -48,6 +52,27 @@ public static class AppConfig
     {
         get { EnsureLoaded(); return _licenceApiUrl; }
         set { EnsureLoaded(); _licenceApiUrl = value; }
+    }
+
+    /// <summary>TCMB kur dosyalarının kök adresi; null ise CurrencyRateService'in varsayılanı.</summary>
+    public static string? CurrencyRatesUrl
+    {
+        get { EnsureLoaded(); return _currencyRatesUrl; }
+        set { EnsureLoaded(); _currencyRatesUrl = value; }
+    }
+
+    /// <summary>Mobil API kurulum paketinin (API.rar) adresi; null ise MobileServer'ın varsayılanı.</summary>
+    public static string? ApiDownloadUrl
+    {
+        get { EnsureLoaded(); return _apiDownloadUrl; }
+        set { EnsureLoaded(); _apiDownloadUrl = value; }
+    }
+
+    /// <summary>PWA paketinin (PWA.rar) adresi; null ise MobileServer'ın varsayılanı.</summary>
+    public static string? PwaDownloadUrl
+    {
+        get { EnsureLoaded(); return _pwaDownloadUrl; }
+        set { EnsureLoaded(); _pwaDownloadUrl = value; }
     }
 
     /// <summary>Merkez veritabanının adı (şirketler, kullanıcılar, para birimleri, lisanslar).</summary>
@@ -100,5 +125,13 @@ public static class AppConfig
         if (root.TryGetProperty("Licence", out var l) && l.ValueKind == JsonValueKind.Object
             && l.TryGetProperty("ApiUrl", out var u) && u.ValueKind == JsonValueKind.String)
             _licenceApiUrl = string.IsNullOrWhiteSpace(u.GetString()) ? null : u.GetString()!.TrimEnd('/');
+        _currencyRatesUrl = ReadUrl(root, "CurrencyRates", "Url")?.TrimEnd('/');
+        _apiDownloadUrl = ReadUrl(root, "Downloads", "ApiUrl");
+        _pwaDownloadUrl = ReadUrl(root, "Downloads", "PwaUrl");
     }
+
+    private static string? ReadUrl(JsonElement root, string section, string key) =>
+        root.TryGetProperty(section, out var s) && s.ValueKind == JsonValueKind.Object
+        && s.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String
+        && !string.IsNullOrWhiteSpace(v.GetString()) ? v.GetString()!.Trim() : null;
 }

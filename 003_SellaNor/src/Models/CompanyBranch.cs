@@ -20,4 +20,5 @@ public class CompanyBranch
     public string? Phone { get; set; }
     public string? TaxNumber { get; set; }
     public string? TaxOffice { get; set; }
+    public string Display => $"{Code} · {Name}";
 }

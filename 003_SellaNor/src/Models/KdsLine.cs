@@ -27,4 +27,33 @@ public class KdsLine
     public string? TableCodes { get; set; }
     public string? WaiterName { get; set; }
     public string? ZoneName { get; set; }
+
+    /// <summary>Minutes since the line was sent to the kitchen at or past which an open line is late.</summary>
+    public const int CriticalMinutes = 20;
+
+    public int ElapsedMinutes => ElapsedFormat.Minutes(SentAt);
+    public string ElapsedText => ElapsedFormat.Text(SentAt);
+    /// <summary>Still waiting or being prepared, and sent CriticalMinutes or more ago.</summary>
+    public bool IsCritical => (LineStatus == OrderLineStatus.MutfagaGonderildi || LineStatus == OrderLineStatus.Hazirlaniyor)
+                              && ElapsedMinutes >= CriticalMinutes;
+    /// <summary>Ready and waiting at the pass to be served.</summary>
+    public bool IsCooling => LineStatus == OrderLineStatus.Hazir;
+    public bool HasAllergy => !string.IsNullOrWhiteSpace(AllergyNote);
+    public bool HasNote => !string.IsNullOrWhiteSpace(KitchenNote);
+    public bool IsOnline => OrderType == OrderType.Paket
+                            && Platform is DeliveryPlatform.Trendyol or DeliveryPlatform.Getir or DeliveryPlatform.YemekSepeti or DeliveryPlatform.Migros;
+    public bool IsKiosk => OrderType == OrderType.Kiosk;
+    public bool IsPackage => OrderType == OrderType.Paket;
+    public bool IsTakeaway => OrderType == OrderType.TakeAway;
+    public bool IsNonTable => OrderType != OrderType.MasaServis;
+    public string TypeLabel => IsOnline ? Platform.ToTr()
+        : OrderType switch
+        {
+            OrderType.Paket => "Paket",
+            OrderType.TakeAway => "Gel-Al",
+            OrderType.Kiosk => "Kiosk",
+            _ => "Masa"
+        };
+    public string QtyText => $"{Qty:0.##}x";
+    public string StatusText => LineStatus.ToTr();
 }

@@ -8,4 +8,6 @@ public class KitchenTicket
     public int ReyonId { get; set; }
     public string ReyonName { get; set; } = "";
     public string TableCodes { get; set; } = "";
+    public string? WaiterName { get; set; }
+    public bool HasPrinter => !string.IsNullOrWhiteSpace(PrinterName);
 }

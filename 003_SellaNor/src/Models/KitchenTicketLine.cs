@@ -7,4 +7,5 @@ public class KitchenTicketLine
     public string? Note { get; set; }
     public decimal Qty { get; set; }
     public int SeatNo { get; set; }
+    public string QtyText => $"{Qty:0.##}x";
 }

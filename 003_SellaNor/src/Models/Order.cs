@@ -30,4 +30,22 @@ public class Order
     public decimal Total { get; set; }
     public int ZoneId { get; set; }
     public string? ZoneName { get; set; }
+    public string StatusText => Status switch
+    {
+        OrderStatus.Acik => "Açık",
+        OrderStatus.Kapandi => "Kapandı",
+        OrderStatus.Iptal => "İptal",
+        _ => Status.ToString()
+    };
+    public string PlatformText => Platform.ToTr();
+    public string DeliveryStatusText => DeliveryStatus switch
+    {
+        DeliveryStatus.Alindi => "Alındı",
+        DeliveryStatus.Hazirlaniyor => "Hazırlanıyor",
+        DeliveryStatus.YolaCikti => "Yola Çıktı",
+        DeliveryStatus.TeslimEdildi => "Teslim Edildi",
+        DeliveryStatus.Iptal => "İptal",
+        _ => DeliveryStatus.ToString()
+    };
+    public string TotalText => $"₺{Total:N2}";
 }

@@ -19,6 +19,7 @@ public class OrderLine
     public int? ReyonId { get; set; }
     public string? ReyonName { get; set; }
     public int SeatNo { get; set; }
+    public DateTime CreatedAt { get; set; }
     public int? SettledClFicheId { get; set; }
     public decimal TaxRate { get; set; }
     public decimal UnitPrice { get; set; }
@@ -26,4 +27,8 @@ public class OrderLine
     public bool IsComponent => ParentLineId.HasValue;
     /// <summary>Qty × UnitPrice − DiscountAmount; treats and components count 0, as in the order totals.</summary>
     public decimal LineTotal => IsTreat || IsComponent ? 0m : Qty * UnitPrice - DiscountAmount;
+    /// <summary>Quantity that can still be refunded.</summary>
+    public decimal RefundableQty => Qty - RefundedQty;
+    /// <summary>Seat group label; seat 0 (or less) is the shared "Ortak" group.</summary>
+    public string SeatText => SeatNo > 0 ? $"{SeatNo}. Kişi" : "Ortak";
 }

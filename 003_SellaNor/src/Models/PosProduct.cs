@@ -30,4 +30,7 @@ public class PosProduct
             .FirstOrDefault();
         Price = best?.Price ?? 0m;
     }
+
+    public bool HasDescription => !string.IsNullOrWhiteSpace(Description);
+    public bool HasOptions => Options.Count > 0;
 }

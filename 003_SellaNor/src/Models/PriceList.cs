@@ -7,4 +7,5 @@ public class PriceList
     public string Name { get; set; } = "";
     public bool IsActive { get; set; }
     public bool IsDeleted { get; set; }
+    public string Display => $"{Code} · {Name}";
 }

@@ -9,4 +9,5 @@ public class ProductCategory
     public bool IsDeleted { get; set; }
     public bool HasImage { get; set; }
     public byte[]? Image { get; set; }
+    public string Display => $"{Code} · {Name}";
 }

@@ -16,4 +16,6 @@ public class ReceiptData
     public string OrderCode { get; set; } = "";
     public string? TableCodes { get; set; }
     public decimal Total { get; set; }
+    public string DateText => Date.ToString("dd.MM.yyyy HH:mm");
+    public string TotalText => $"₺{Total:N2}";
 }

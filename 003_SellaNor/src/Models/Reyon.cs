@@ -11,4 +11,5 @@ public class Reyon
     public StationType StationType { get; set; }
     public int ZoneId { get; set; }
     public string? ZoneName { get; set; }
+    public int? BranchId { get; set; }
 }

@@ -15,4 +15,12 @@ public class ServiceRequest
     public ServiceRequestType Type { get; set; }
     public int? ZoneId { get; set; }
     public string? ZoneName { get; set; }
+    public string TypeText => Type switch
+    {
+        ServiceRequestType.CagriGarson => "Garson Çağrısı",
+        ServiceRequestType.MasaTemizlik => "Masa Temizliği",
+        ServiceRequestType.Hesap => "Hesap İsteği",
+        _ => "Diğer"
+    };
+    public string ElapsedText => ElapsedFormat.Text(CreatedAt);
 }

@@ -13,4 +13,6 @@ public class Shift
     public int? OpenedBy { get; set; }
     public decimal OpeningFloat { get; set; }
     public ShiftStatus Status { get; set; }
+    public string OpenedAtText => OpenedAt.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
+    public string OpeningFloatText => $"₺{OpeningFloat:N2}";
 }

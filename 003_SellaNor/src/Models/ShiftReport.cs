@@ -10,4 +10,9 @@ public class ShiftReport
     public List<ReportPay> Payments { get; set; } = new();
     public int ShiftId { get; set; }
     public decimal Total { get; set; }
+    /// <summary>Cash expected in the drawer: the opening float plus the cash taken.</summary>
+    public decimal ExpectedCash => OpeningFloat + CashCollected;
+    public string TotalText => $"₺{Total:N2}";
+    public string CashCollectedText => $"₺{CashCollected:N2}";
+    public string ExpectedCashText => $"₺{ExpectedCash:N2}";
 }

@@ -12,4 +12,9 @@ public class UnpaidTable
     public decimal Total { get; set; }
     public string? WaiterName { get; set; }
     public string? ZoneName { get; set; }
+    public decimal Remaining => Total - Paid;
+    public bool IsPartial => Paid > 0 && Paid < Total;
+    public string StatusText => IsPartial ? "Kısmi ödendi" : HasBillRequest ? "Hesap istendi" : "Açık";
+    public string TotalText => $"₺{Total:N2}";
+    public string ElapsedText => ElapsedFormat.Text(OpenedAt);
 }

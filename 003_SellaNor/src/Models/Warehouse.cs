@@ -9,4 +9,5 @@ public class Warehouse
     public bool IsDeleted { get; set; }
     public int BranchId { get; set; }
     public string? BranchName { get; set; }
+    public string Display => $"{Code} · {Name}";
 }

@@ -10,4 +10,5 @@ public class Zone
     public int BranchId { get; set; }
     public string? BranchName { get; set; }
     public string? ReceiptPrinterName { get; set; }
+    public string Display => $"{Code} · {Name}";
 }

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Xml.Linq;
 using Microsoft.Data.SqlClient;
 using SellaNor.Data;
+using SellaNor.Helpers;
 using SellaNor.Models;
 
 namespace SellaNor.Services;
@@ -128,7 +129,7 @@ ORDER BY CurrencyCode;";
         {
             // Builds the per-day path as month folder then day file, e.g. 5 March 2024 gives
             // /202403/05032024.xml.
-            var url = $"{BaseUrl}/{date:yyyyMM}/{date:ddMMyyyy}.xml";
+            var url = $"{AppConfig.CurrencyRatesUrl ?? BaseUrl}/{date:yyyyMM}/{date:ddMMyyyy}.xml";
             // Blocks synchronously on the shared client; the 12-second timeout bounds how long
             // each missing day can hold up startup.
             using var resp = Http.GetAsync(url).GetAwaiter().GetResult();

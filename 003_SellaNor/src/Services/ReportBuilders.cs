@@ -217,6 +217,33 @@ public static class ReportBuilders
         return t;
     }
 
+    /// <summary>
+    /// Vadesi yaklaşan / geçmiş açık çek-senetler: vadesi bitiş tarihinden (yoksa bugünden) en çok
+    /// 30 gün sonrasına kadar olan, portföyden çıkmamış kayıtlar; vadesi geçmişler de dahil.
+    /// </summary>
+    public static ReportTable VadeUyari(ReportFilter f)
+    {
+        var until = (f.To ?? DateTime.Today).Date.AddDays(30);
+        var list = new CheckNoteService().GetAll()
+            .Where(x => !x.IsClosed && x.DueDate.Date <= until)
+            .OrderBy(x => x.DueDate).ToList();
+        var t = new ReportTable { Title = "Vadesi Yaklaşan Çek / Senet",
+            Subtitle = $"{until:dd.MM.yyyy} tarihine kadar vadesi gelen açık kayıtlar" };
+        t.Columns.Add(new ReportColumn("Tür", 70));
+        t.Columns.Add(new ReportColumn("Yön", 80));
+        t.Columns.Add(new ReportColumn("Cari", 220));
+        t.Columns.Add(new ReportColumn("Seri/No", 110));
+        t.Columns.Add(new ReportColumn("Vade", 100));
+        t.Columns.Add(new ReportColumn("Kalan Gün", 80, true, "N0"));
+        t.Columns.Add(new ReportColumn("Tutar", 120, true));
+        t.Columns.Add(new ReportColumn("Durum", 120));
+        foreach (var x in list)
+            t.Rows.Add(new object[] { x.KindText, x.DirectionText, x.CustomerName, x.Serial, x.DueText, x.DaysToDue, x.Amount, x.StatusText });
+        var overdue = list.Count(x => x.DaysToDue < 0);
+        t.Footer = new object[] { null!, null!, $"{list.Count} adet ({overdue} vadesi geçmiş)", null!, null!, null!, list.Sum(x => x.Amount), null! };
+        return t;
+    }
+
     /// <summary>Cari bakiye listesi (opsiyonel tarih aralığı).</summary>
     public static ReportTable CariBakiye(ReportFilter f)
     {

@@ -28,6 +28,22 @@ LEFT JOIN dbo.Zones z ON z.Id = r.ZoneId";
         return list;
     }
 
+    /// <summary>Yeni reyon için önerilen kod: "REYON" + en yüksek numaranın bir üstü (ör. REYON3 varsa REYON4).
+    /// Code sütunu silinmişler dahil tekil olduğundan silinmiş reyonlar da sayılır.</summary>
+    public string GenerateCode()
+    {
+        const string prefix = "REYON";
+        using var conn = Database.OpenCompany();
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = @"
+SELECT ISNULL(MAX(TRY_CONVERT(INT, SUBSTRING(Code, @start, 20))), 0) + 1
+FROM dbo.Reyons
+WHERE Code LIKE @like AND TRY_CONVERT(INT, SUBSTRING(Code, @start, 20)) IS NOT NULL;";
+        cmd.Parameters.AddWithValue("@start", prefix.Length + 1);
+        cmd.Parameters.AddWithValue("@like", prefix + "%");
+        return prefix + (int)cmd.ExecuteScalar()!;
+    }
+
     public Reyon Save(Reyon r, int? userId)
     {
         var code = CodeHelper.Normalize(r.Code);

@@ -1,0 +1,66 @@
+using Microsoft.Data.SqlClient;
+using SellaNor.Data;
+using SellaNor.Helpers;
+using SellaNor.Models;
+using SellaNor.Services;
+
+namespace SellaNor.Tests;
+
+/// <summary>The core's own database work through the SQL Server stand-in.</summary>
+public class DatabaseTests
+{
+    [Fact]
+    public void Initialize_runs_again_on_an_existing_database()
+    {
+        TestDb.EnsureMain();
+        DatabaseInitializer.Initialize();
+        Assert.True(Database.TestConnection().ok);
+        Assert.True(Schema.DatabaseExists(AppConfig.DatabaseName));
+        Assert.False(Schema.DatabaseExists("SellaNor_NOSUCHDB"));
+    }
+
+    [Fact]
+    public void Admin_logs_in_and_a_wrong_password_is_refused()
+    {
+        var o = TestDb.NewCompany("LOGIN");
+        Assert.Equal("admin", o.User!.Username);
+        Assert.NotNull(o.Branch);
+        Assert.True(Schema.DatabaseExists(o.Company!.DatabaseName));
+
+        var bad = new LoginService().Login(o.Company.Code, null, "ADMIN", "wrong");
+        Assert.Equal(LoginStatus.InvalidCredentials, bad.Status);
+        var unknown = new LoginService().Login("NOSUCHCO", null, "admin", TestDb.AdminPassword);
+        Assert.Equal(LoginStatus.CompanyNeedsSetup, unknown.Status);
+    }
+
+    [Fact]
+    public void A_rolled_back_transaction_leaves_nothing_behind()
+    {
+        TestDb.NewCompany("TX");
+        using (var c = Database.OpenCompany())
+        using (var tx = c.BeginTransaction())
+        {
+            using var cmd = c.CreateCommand();
+            cmd.Transaction = tx;
+            cmd.CommandText = "INSERT INTO dbo.Banks (Code, Name) VALUES (@c, @n);";
+            cmd.Parameters.AddWithValue("@c", "RB");
+            cmd.Parameters.AddWithValue("@n", "Geri alınan");
+            Assert.Equal(1, cmd.ExecuteNonQuery());
+            tx.Rollback();
+        }
+        Assert.DoesNotContain(new BankService().GetAll(true), b => b.Code == "RB");
+    }
+
+    [Fact]
+    public void A_company_query_joins_the_main_database()
+    {
+        TestDb.NewCompany("XDB");
+        var saved = new CashRegisterService().Save(new CashRegister
+        {
+            Code = "K1", Name = "Ana kasa", BranchId = Session.CurrentBranch!.Id,
+            CurrencyId = new CurrencyService().GetDefaultId()!.Value, IsActive = true
+        }, Session.CurrentUserId);
+        var row = Assert.Single(new CashRegisterService().GetAll(), r => r.Id == saved.Id);
+        Assert.False(string.IsNullOrEmpty(row.CurrencyCode));
+    }
+}
