@@ -1,0 +1,23 @@
+#!/usr/bin/env bash
+# Starts PostgreSQL (installed when missing), the SQL Server stand-in, the outside-service
+# stand-ins and the API on http://127.0.0.1:5000 (API_PORT to change it), with an
+# appsettings.json that points the API at the stand-ins. Ctrl+C stops them all.
+set -euo pipefail
+ROOT=$(cd "$(dirname "$0")/.." && pwd)
+CONFIG=Release
+cd "$ROOT"
+dotnet build SellaNor.sln -c "$CONFIG" -nologo -clp:ErrorsOnly
+source "$ROOT/tools/standin-env.sh"
+API_DIR="$WORK/api"
+cp -r "$ROOT/002_SellaNorApi/bin/$CONFIG/net10.0" "$API_DIR"
+cat >"$API_DIR/appsettings.json" <<JSON
+{
+  "Database": { "Server": "$SELLANOR_SQL_SERVER", "UserId": "sa", "Password": "stand-in",
+                "DatabaseName": "SellaNor", "Encrypt": false, "TrustServerCertificate": true },
+  "Kiosk": { "No": 1 },
+  "Licence": { "ApiUrl": "$SELLANOR_SERVICES_URL" },
+  "CurrencyRates": { "Url": "$SELLANOR_SERVICES_URL/kurlar" }
+}
+JSON
+cd "$API_DIR"
+dotnet SellaNor.Api.dll --urls "http://127.0.0.1:${API_PORT:-5000}"
