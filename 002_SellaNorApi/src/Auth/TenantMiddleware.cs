@@ -64,6 +64,7 @@ namespace SellaNor.Api.Auth
             };
             Session.CurrentCompany = new Company
             {
+                Id = int.TryParse(p.FindFirst("company_id")?.Value, out int cId) ? cId : 0,
                 Code = codeStr,
                 Name = codeStr,
                 DatabaseName = dbName
@@ -74,7 +75,7 @@ namespace SellaNor.Api.Auth
 
             // CurrentBranch is set only if the branch claim parses; otherwise it is left as it is.
             if (int.TryParse(p.FindFirst("branch")?.Value, out int bId))
-                Session.CurrentBranch = new CompanyBranch { Id = bId };
+                Session.CurrentBranch = new CompanyBranch { Id = bId, Name = p.FindFirst("branch_name")?.Value ?? "" };
 
             // Lisans durumu token'daki bilgiden kurulur — token giriş anındaki
             // durumu temsil eder.
@@ -84,7 +85,7 @@ namespace SellaNor.Api.Auth
             // value.
             Session.CurrentLicense = new LicenseStatus
             {
-                State = LicenseState.Valid,
+                State = LicenseState.Licensed,
                 Package = pkg,
                 Features = (Feature)features,
                 MaxBranches = PackageMatrix.MaxBranches(pkg),

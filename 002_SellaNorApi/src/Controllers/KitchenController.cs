@@ -27,7 +27,7 @@ public class KitchenController : PosControllerBase
     public async Task<IActionResult> Start(int lineId)
     {
         if (!OwnsLine(lineId)) return NotFound();
-        _orders.SetLineStatus(lineId, OrderLineStatus.Preparing, UserId);
+        _orders.SetLineStatus(lineId, OrderLineStatus.Hazirlaniyor, UserId);
         await _notifier.TableChanged(CompanyCode, BranchId(), new { lineId });
         return Ok();
     }
@@ -35,7 +35,7 @@ public class KitchenController : PosControllerBase
     public async Task<IActionResult> Ready(int lineId)
     {
         if (!OwnsLine(lineId)) return NotFound();
-        _orders.SetLineStatus(lineId, OrderLineStatus.Ready, UserId);
+        _orders.SetLineStatus(lineId, OrderLineStatus.Hazir, UserId);
         await _notifier.KitchenTicketReady(CompanyCode, BranchId(), new { lineId });
         return Ok();
     }
@@ -43,7 +43,7 @@ public class KitchenController : PosControllerBase
     public async Task<IActionResult> Delivered(int lineId)
     {
         if (!OwnsLine(lineId)) return NotFound();
-        _orders.SetLineStatus(lineId, OrderLineStatus.Delivered, UserId);
+        _orders.SetLineStatus(lineId, OrderLineStatus.Teslim, UserId);
         await _notifier.TableChanged(CompanyCode, BranchId(), new { lineId });
         return Ok();
     }

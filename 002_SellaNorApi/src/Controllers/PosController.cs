@@ -33,16 +33,16 @@ public class PosController : PosControllerBase
         // error.
         return (PaymentKind)kind switch
         {
-            PaymentKind.Cash => Ok(FilterAndProject(
+            PaymentKind.Nakit => Ok(FilterAndProject(
                 new CashRegisterService().GetAll().Where(x => x.IsActive && x.BranchId == branchId),
                 x => x.Id, x => x.Name, x => x.Scope, x => x.KioskId)),
             var k when k.IsCardType() => Ok(FilterAndProject(
                 new PosService().GetAll().Where(x => x.IsActive && x.BranchId == branchId),
                 x => x.Id, x => x.Name, x => x.Scope, x => x.KioskId)),
-            PaymentKind.MealVoucher => Ok(FilterAndProject(
+            PaymentKind.YemekCeki => Ok(FilterAndProject(
                 new MealVoucherAccountService().GetAll().Where(x => x.IsActive && x.BranchId == branchId),
                 x => x.Id, x => x.Name, x => x.Scope, x => x.KioskId)),
-            PaymentKind.Transfer => Ok(new BankAccountService().GetAll().Where(x => x.IsActive)
+            PaymentKind.HavaleEft => Ok(new BankAccountService().GetAll().Where(x => x.IsActive)
                 .Select(x => new InstrumentDto(x.Id, x.Name, "Banka")).ToList()),
             _ => Ok(new List<InstrumentDto>()),
         };
@@ -55,7 +55,7 @@ public class PosController : PosControllerBase
             // With a kiosk, only Kiosk-scoped rows bound to that kiosk match, and Branch-scoped
             // rows are excluded.
             bool Match(FinanceScope s, int? kidCol) =>
-                kioskId is not null ? s == FinanceScope.Kiosk && kidCol == kioskId : s == FinanceScope.Branch;
+                kioskId is not null ? s == FinanceScope.Kiosk && kidCol == kioskId : s == FinanceScope.Sube;
 
             // Önce filtreli liste — boşsa filtreyi gevşet.
             var list = all.ToList();
