@@ -9,12 +9,13 @@ cd "$ROOT"
 dotnet build SellaNor.sln -c "$CONFIG" -nologo -clp:ErrorsOnly
 source "$ROOT/tools/standin-env.sh"
 API_DIR="$WORK/api"
-cp -r "$ROOT/002_SellaNorApi/bin/$CONFIG/net10.0" "$API_DIR"
+cp -r "$(bin_dir 002_SellaNorApi SellaNor.Api)" "$API_DIR"
 cat >"$API_DIR/appsettings.json" <<JSON
 {
   "Database": { "Server": "$SELLANOR_SQL_SERVER", "UserId": "sa", "Password": "stand-in",
                 "DatabaseName": "SellaNor", "Encrypt": false, "TrustServerCertificate": true },
   "Kiosk": { "No": 1 },
+  "Jwt": { "Key": "$(head -c 48 /dev/urandom | base64 -w0)" },
   "Licence": { "ApiUrl": "$SELLANOR_SERVICES_URL" },
   "CurrencyRates": { "Url": "$SELLANOR_SERVICES_URL/kurlar" }
 }

@@ -2,7 +2,8 @@
 # throw-away cluster in a temporary folder, the SQL Server stand-in (stubs/SqlServerStandIn) and
 # the outside-service stand-ins (stubs/ServiceStandIns: licence server, AI chat, currency rates),
 # each on a free loopback port, and stops them all when the calling script exits.
-# Needs: ROOT (the checkout) and CONFIG (Debug or Release, with the stand-in already built).
+# Needs: ROOT (the checkout) and CONFIG (Debug or Release, with the stand-ins already built, in
+# SELLANOR_ARTIFACTS when that is set).
 # Sets: WORK, PGPORT, SQLPORT, SELLANOR_SQL_SERVER ("127.0.0.1,PORT") and SELLANOR_SERVICES_URL
 # ("http://127.0.0.1:PORT"), which the tests read.
 
@@ -32,6 +33,12 @@ stop_services() {
 }
 trap stop_services EXIT
 
+# bin_dir PROJECTDIR NAME: where the build put that project's output.
+bin_dir() {
+  if [ -n "${SELLANOR_ARTIFACTS:-}" ]; then echo "$SELLANOR_ARTIFACTS/bin/$2/${CONFIG,,}"
+  else echo "$ROOT/$1/bin/$CONFIG/net10.0"; fi
+}
+
 # wait_listening PID LOG: waits until the process prints its "listening on" line.
 wait_listening() {
   for _ in $(seq 1 150); do
@@ -43,11 +50,11 @@ wait_listening() {
 }
 
 SQLPORT=$(free_port)
-dotnet "$ROOT/stubs/SqlServerStandIn/bin/$CONFIG/net10.0/SqlServerStandIn.dll" --port "$SQLPORT" \
+dotnet "$(bin_dir stubs/SqlServerStandIn SqlServerStandIn)/SqlServerStandIn.dll" --port "$SQLPORT" \
   --pg "Host=127.0.0.1;Port=$PGPORT;Username=postgres;Database=postgres" >"$WORK/standin.log" 2>&1 &
 STANDIN_PID=$!
 SERVICES_URL="http://127.0.0.1:$(free_port)"
-dotnet "$ROOT/stubs/ServiceStandIns/bin/$CONFIG/net10.0/ServiceStandIns.dll" --urls "$SERVICES_URL" \
+dotnet "$(bin_dir stubs/ServiceStandIns ServiceStandIns)/ServiceStandIns.dll" --urls "$SERVICES_URL" \
   >"$WORK/services.log" 2>&1 &
 SERVICES_PID=$!
 wait_listening "$STANDIN_PID" "$WORK/standin.log"
