@@ -29,11 +29,11 @@ public partial class PosEditWindow : Window
         if (SellaNor.Helpers.Session.CurrentCompany != null)
         {
             int companyId = SellaNor.Helpers.Session.CurrentCompany!.Id;
-            BranchPicker.LoadDataAsync(() => _branchService.GetByCompany(companyId, false));
+            BranchPicker.Configure(() => _branchService.GetByCompany(companyId, false), null);
         }
         BranchPicker.SelectionChanged += (_, _) => LoadKiosks();
 
-        BankPicker.LoadDataAsync(() => _bankService.GetAll(false));
+        BankPicker.Configure(() => _bankService.GetAll(false), null);
 
         CurrencyCombo.ItemsSource = new DefinitionService().GetActive<Currency>().Select(c => new ComboItem(c.Id, c.Code)).ToList();
         if (!isNew)
@@ -48,7 +48,7 @@ public partial class PosEditWindow : Window
         }
         else
         {
-            ScopeCombo.SelectedValue = (int)FinanceScope.Office;
+            ScopeCombo.SelectedValue = (int)FinanceScope.Sube;
         }
 
         // Runs after the branch is preselected so an existing POS sees its own branch's kiosks;
@@ -110,7 +110,7 @@ public partial class PosEditWindow : Window
         _pos.BankId = bankId;
         _pos.CurrencyId = currencyId;
         // An empty scope selection falls back to Office, so a POS is never saved without a scope.
-        _pos.Scope = ScopeCombo.SelectedValue is int sc ? (FinanceScope)sc : FinanceScope.Office;
+        _pos.Scope = ScopeCombo.SelectedValue is int sc ? (FinanceScope)sc : FinanceScope.Sube;
         if (_pos.Scope == FinanceScope.Kiosk)
         {
             // Kiosk scope requires a kiosk, and any other scope clears KioskId, so an office POS

@@ -30,7 +30,7 @@ public partial class ReyonEditWindow : Window
         TitleText.Text = _reyon.Id == 0 ? "Yeni Reyon" : "Reyon Düzenle";
         CodeBox.Text = _reyon.Code;
         NameBox.Text = _reyon.Name;
-        ZonePicker.Configure(() => _zoneService.GetAll(false), addNew: AddZone);
+        ZonePicker.Configure(() => _zoneService.GetAll(false), adder: AddZone);
         ZonePicker.SelectedValue = _reyon.ZoneId;
         StationCombo.ItemsSource = Enum.GetValues<StationType>().Select(s => s.ToLabel()).ToList();
         // The combo lists every StationType value in enum order, so the index and the enum value

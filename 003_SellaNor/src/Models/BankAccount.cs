@@ -1,9 +1,8 @@
 namespace SellaNor.Models;
 
 /// <summary>Banka hesabı; döviz zorunlu.</summary>
-public class BankAccount
+public class BankAccount : AuditableEntity
 {
-    public int Id { get; set; }
     public int BankId { get; set; }
     public string? BankName { get; set; }
     public string Code { get; set; } = "";
@@ -11,7 +10,6 @@ public class BankAccount
     public int CurrencyId { get; set; }
     public string? CurrencyCode { get; set; }
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
 
     public string Display => $"{Code} · {Name}";
 }

@@ -1,9 +1,8 @@
 namespace SellaNor.Models;
 
 /// <summary>Kasa; kapsamı şube ya da kiosk olabilir.</summary>
-public class CashRegister
+public class CashRegister : AuditableEntity
 {
-    public int Id { get; set; }
     public int BranchId { get; set; }
     public string? BranchName { get; set; }
     public string Code { get; set; } = "";
@@ -14,7 +13,6 @@ public class CashRegister
     public int? KioskId { get; set; }
     public string? KioskName { get; set; }
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
 
     public string ScopeText => Scope.ToTr();
 }

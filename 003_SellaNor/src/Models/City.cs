@@ -1,10 +1,8 @@
 namespace SellaNor.Models;
 
-public class City
+public class City : AuditableEntity
 {
-    public int Id { get; set; }
     public int CountryId { get; set; }
-    public bool IsDeleted { get; set; }
     public string Name { get; set; } = "";
     public string? PlateCode { get; set; }
 }

@@ -1,13 +1,11 @@
 namespace SellaNor.Models;
 
-public class CodeSeries
+public class CodeSeries : AuditableEntity
 {
-    public int Id { get; set; }
     public int? BranchId { get; set; }
     public string? BranchName { get; set; }
     public CodeSeriesType EntityType { get; set; }
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
     public int NextNumber { get; set; }
     public int Padding { get; set; }
     public string? Prefix { get; set; }

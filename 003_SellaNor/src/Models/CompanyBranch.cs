@@ -1,12 +1,10 @@
 namespace SellaNor.Models;
 
-public class CompanyBranch
+public class CompanyBranch : AuditableEntity
 {
-    public int Id { get; set; }
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
     public string? Address { get; set; }
     public int? CityId { get; set; }
     public int? CountryId { get; set; }

@@ -1,9 +1,7 @@
 namespace SellaNor.Models;
 
-public class Country
+public class Country : AuditableEntity
 {
-    public int Id { get; set; }
     public string? Code { get; set; }
-    public bool IsDeleted { get; set; }
     public string Name { get; set; } = "";
 }

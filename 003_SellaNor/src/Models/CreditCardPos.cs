@@ -1,9 +1,8 @@
 namespace SellaNor.Models;
 
 /// <summary>Kredi kartı POS cihazı/hesabı.</summary>
-public class CreditCardPos
+public class CreditCardPos : AuditableEntity
 {
-    public int Id { get; set; }
     public int BranchId { get; set; }
     public string? BranchName { get; set; }
     public int BankId { get; set; }
@@ -16,7 +15,6 @@ public class CreditCardPos
     public int? KioskId { get; set; }
     public string? KioskName { get; set; }
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
 
     public string ScopeText => Scope.ToTr();
 }

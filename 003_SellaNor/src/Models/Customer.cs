@@ -1,9 +1,8 @@
 namespace SellaNor.Models;
 
 /// <summary>Cari (müşteri/tedarikçi) kartı.</summary>
-public class Customer
+public class Customer : AuditableEntity
 {
-    public int Id { get; set; }
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public CustomerType CustomerType { get; set; }
@@ -20,5 +19,4 @@ public class Customer
     public string? Phone { get; set; }
     public EInvoiceType EInvoiceType { get; set; }
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
 }

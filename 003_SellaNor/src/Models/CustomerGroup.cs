@@ -1,13 +1,11 @@
 namespace SellaNor.Models;
 
 /// <summary>Cari grubu.</summary>
-public class CustomerGroup
+public class CustomerGroup : AuditableEntity
 {
-    public int Id { get; set; }
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
 
     public string Display => $"{Code} · {Name}";
 }

@@ -1,9 +1,7 @@
 namespace SellaNor.Models;
 
-public class District
+public class District : AuditableEntity
 {
-    public int Id { get; set; }
     public int CityId { get; set; }
-    public bool IsDeleted { get; set; }
     public string Name { get; set; } = "";
 }

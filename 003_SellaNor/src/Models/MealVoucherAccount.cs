@@ -1,9 +1,8 @@
 namespace SellaNor.Models;
 
 /// <summary>Yemek çeki tahsilat hesabı.</summary>
-public class MealVoucherAccount
+public class MealVoucherAccount : AuditableEntity
 {
-    public int Id { get; set; }
     public int BranchId { get; set; }
     public string? BranchName { get; set; }
     public int MealVoucherId { get; set; }
@@ -16,5 +15,4 @@ public class MealVoucherAccount
     public int? KioskId { get; set; }
     public string? KioskName { get; set; }
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
 }

@@ -1,9 +1,8 @@
 namespace SellaNor.Models;
 
 /// <summary>Personel kartı.</summary>
-public class Personnel
+public class Personnel : AuditableEntity
 {
-    public int Id { get; set; }
     public string Code { get; set; } = "";
     public string FullName { get; set; } = "";
     public string? Title { get; set; }
@@ -15,7 +14,6 @@ public class Personnel
     public DateTime? HireDate { get; set; }
     public decimal Salary { get; set; }
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
 
     /// <summary>EntityPicker lists items by their Name.</summary>
     public string Name => FullName;

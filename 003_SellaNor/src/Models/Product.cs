@@ -1,12 +1,10 @@
 namespace SellaNor.Models;
 
-public class Product
+public class Product : AuditableEntity
 {
-    public int Id { get; set; }
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
     public List<int> CategoryIds { get; set; } = new();
     public string? CategoryNames { get; set; }
     public string? Description { get; set; }

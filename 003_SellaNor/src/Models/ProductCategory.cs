@@ -1,12 +1,10 @@
 namespace SellaNor.Models;
 
-public class ProductCategory
+public class ProductCategory : AuditableEntity
 {
-    public int Id { get; set; }
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
     public bool HasImage { get; set; }
     public byte[]? Image { get; set; }
     public string Display => $"{Code} · {Name}";

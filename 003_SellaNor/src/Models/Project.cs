@@ -1,10 +1,8 @@
 namespace SellaNor.Models;
 
-public class Project
+public class Project : AuditableEntity
 {
-    public int Id { get; set; }
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
 }

@@ -1,12 +1,10 @@
 namespace SellaNor.Models;
 
-public class Reyon
+public class Reyon : AuditableEntity
 {
-    public int Id { get; set; }
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
     public string? PrinterName { get; set; }
     public StationType StationType { get; set; }
     public int ZoneId { get; set; }

@@ -1,13 +1,11 @@
 namespace SellaNor.Models;
 
-public class User
+public class User : AuditableEntity
 {
-    public int Id { get; set; }
     public string? AccessSummary { get; set; }
     public DateTime CreatedAt { get; set; }
     public string FullName { get; set; } = "";
     public bool IsActive { get; set; }
-    public bool IsDeleted { get; set; }
     public DateTime? LastLoginAt { get; set; }
     public bool MustChangePassword { get; set; }
     public string PasswordHash { get; set; } = "";
