@@ -47,7 +47,7 @@ public class LicenceTests
         Assert.Equal(PackageMatrix.Features(LicensePackage.Trial), s.Features);
         Assert.True(s.Has(Feature.AiHub));
         Assert.Equal(1, s.MaxBranches);
-        Assert.Equal(3, s.MaxUsers);
+        Assert.Equal(10, s.MaxUsers);
         Assert.Equal(1, s.MaxKiosks);
 
         // One hour short of seven days is the last day; past seven days the trial is over.
@@ -77,13 +77,21 @@ public class LicenceTests
         Assert.Contains("en fazla 1 şube", ex.Message);
         Assert.Single(new BranchService().GetByCompany(o.Company.Id));
 
-        // The seeded role users already fill the trial's three active users.
+        // Active users are counted across the main database: add until the trial's cap refuses one.
         var garson = new RoleService().GetAll(false).First(r => r.Name == "Garson");
-        var username = "garson" + o.Company.Code.ToLowerInvariant();
-        ex = Assert.Throws<InvalidOperationException>(() =>
-            new UserService().Create(username, "Yeni Garson", new[] { garson.Id }, true, "1234", Session.CurrentUserId));
-        Assert.Contains("en fazla 3 aktif kullanıcı", ex.Message);
-        Assert.False(new UserService().UsernameExists(username));
+        var users = new UserService();
+        var added = new List<User>();
+        InvalidOperationException? refused = null;
+        for (var i = 0; i < 20 && refused == null; i++)
+        {
+            var username = $"garson{i}{o.Company.Code}".ToLowerInvariant();
+            try { added.Add(users.Create(username, "Yeni Garson", new[] { garson.Id }, true, "1234", Session.CurrentUserId)); }
+            catch (InvalidOperationException e) { refused = e; Assert.False(users.UsernameExists(username)); }
+        }
+        Assert.NotNull(refused);
+        Assert.Contains("en fazla 10 aktif kullanıcı", refused!.Message);
+        // Passive users don't count, so the others' tests get their room back.
+        foreach (var u in added) users.Update(u.Id, u.FullName, new[] { garson.Id }, false, Session.CurrentUserId);
     }
 
     [Fact]

@@ -31,10 +31,11 @@ public static class PackageMatrix
 
     public static int MaxUsers(LicensePackage p) => p switch
     {
-        LicensePackage.Lite => 3,
-        LicensePackage.Standart => 10,
+        // The first start seeds seven users (admin and one per role), so every cap leaves room above them.
+        LicensePackage.Lite => 10,
+        LicensePackage.Standart => 25,
         LicensePackage.Enterprise => int.MaxValue,
-        LicensePackage.Trial => 3,
+        LicensePackage.Trial => 10,
         _ => 0
     };
 

@@ -65,9 +65,9 @@ public class DocumentPostingService
             if (doc.DocType.RunsCari())
             {
                 if (doc.CustomerId == null) throw new InvalidOperationException("Fatura için cari zorunlu.");
-                // Sales invoices and sales return invoices post `GrandTotal` as debt; every other
-                // type posts it as credit.
-                bool debtSide = doc.DocType is DocType.SatisFatura or DocType.SatisIadeFatura;
+                // Sales invoices and purchase return invoices post `GrandTotal` as debt; purchase
+                // invoices and sales return invoices post it as credit.
+                bool debtSide = doc.DocType is DocType.SatisFatura or DocType.AlisIadeFatura;
                 // The default arm maps every remaining cari type to `AlisIadeFaturasi`.
                 var cariType = doc.DocType switch
                 {

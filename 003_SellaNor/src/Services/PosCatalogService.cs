@@ -87,6 +87,21 @@ ORDER BY StartDateTime DESC, Id DESC;";
 
         using (var cmd = conn.CreateCommand())
         {
+            // Sales VAT rate: the product's sales tax group rate in force today; the latest start wins.
+            cmd.CommandText = @"
+SELECT p.Id, r.Rate FROM dbo.Products p
+JOIN dbo.TaxGroupRates r ON r.TaxGroupId=p.SalesTaxGroupId AND r.IsDeleted=0
+WHERE r.StartDate<=@d AND (r.EndDate IS NULL OR r.EndDate>=@d)
+ORDER BY r.StartDate DESC, r.Id DESC;";
+            cmd.Parameters.AddWithValue("@d", req.Date);
+            var seen = new HashSet<int>();
+            using var r = cmd.ExecuteReader();
+            while (r.Read())
+                if (seen.Add(r.GetInt32(0)) && dict.TryGetValue(r.GetInt32(0), out var p)) p.TaxRate = r.GetDecimal(1);
+        }
+
+        using (var cmd = conn.CreateCommand())
+        {
             // The ordering gives options grouped by GroupName, then by SortOrder, then by
             // insertion order.
             cmd.CommandText = "SELECT ProductId, GroupName, Name, PriceDelta, IsDefault, SortOrder FROM dbo.ProductOptions WHERE IsDeleted=0 ORDER BY GroupName, SortOrder, Id;";

@@ -108,7 +108,7 @@ OUTPUT INSERTED.Id VALUES (@z,@p,@c,@r,@by);";
         {
             // A product with no category links yields an empty list, and resolution falls through
             // to the catch-all rules.
-            cmd.CommandText = "SELECT CategoryId FROM dbo.ProductCategoryLinks WHERE ProductId=@p;";
+            cmd.CommandText = "SELECT CategoryId FROM dbo.ProductCategoryLinks WHERE ProductId=@p AND IsDeleted=0;";
             cmd.Parameters.AddWithValue("@p", productId);
             using var r = cmd.ExecuteReader();
             while (r.Read()) categoryIds.Add(r.GetInt32(0));
