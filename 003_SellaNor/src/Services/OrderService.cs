@@ -1052,9 +1052,9 @@ OUTPUT INSERTED.Id VALUES (@o,@p,@r,@seat,@parent,@q,@u,@t,0,@note,@by);";
     {
         using var conn = Database.OpenCompany();
         using var cmd = conn.CreateCommand();
-        // Counts a reprint only for lines in statuses 1 to 3; pending and other lines are left as
-        // they are.
-        cmd.CommandText = "UPDATE dbo.OrderLines SET PrintCount=PrintCount+1, LastPrintedAt=SYSUTCDATETIME() WHERE OrderId=@o AND IsDeleted=0 AND LineStatus IN (1,2,3);";
+        // Counts a reprint only for sent lines (statuses 1, 2, 3 and 5); pending and cancelled
+        // lines are left as they are.
+        cmd.CommandText = "UPDATE dbo.OrderLines SET PrintCount=PrintCount+1, LastPrintedAt=SYSUTCDATETIME() WHERE OrderId=@o AND IsDeleted=0 AND LineStatus IN (1,2,3,5);";
         cmd.Parameters.AddWithValue("@o", orderId);
         cmd.ExecuteNonQuery();
     }

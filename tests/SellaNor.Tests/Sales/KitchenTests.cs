@@ -46,6 +46,9 @@ public class KitchenTests
 
         orders.SetLineStatus(kofte.Id, OrderLineStatus.Hazirlaniyor, s.UserId);
         Assert.Equal(OrderLineStatus.Hazirlaniyor, kds.GetTickets(s.BranchId, s.Kitchen.Id).Single().LineStatus);
+        // Reprint (AdisyonWindow.Reprint_Click) counts every line already sent, the one in preparation too.
+        orders.Reprint(o.Id, s.UserId);
+        Assert.All(orders.GetLines(o.Id), l => Assert.Equal(2, l.PrintCount));
         orders.SetLineStatus(kofte.Id, OrderLineStatus.Hazir, s.UserId);
         // A late "preparing" never moves a ready line back.
         orders.SetLineStatus(kofte.Id, OrderLineStatus.Hazirlaniyor, s.UserId);
@@ -54,8 +57,10 @@ public class KitchenTests
         Assert.Empty(kds.GetTickets(s.BranchId, s.Kitchen.Id));
         Assert.Equal(OrderLineStatus.Teslim, Assert.Single(kds.GetTickets(s.BranchId, s.Kitchen.Id, includeDone: true)).LineStatus);
 
-        // Reprint counts only lines already sent.
+        // A cancelled line is not reprinted.
+        orders.CancelLine(kola.Id, s.UserId, true, "İade");
         orders.Reprint(o.Id, s.UserId);
         Assert.Equal(2, orders.GetLines(o.Id).Single(l => l.Id == kola.Id).PrintCount);
+        Assert.Equal(3, orders.GetLines(o.Id).Single(l => l.Id == kofte.Id).PrintCount);
     }
 }
