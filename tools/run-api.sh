@@ -6,7 +6,9 @@ set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 CONFIG=Release
 cd "$ROOT"
-dotnet build SellaNor.sln -c "$CONFIG" -nologo -clp:ErrorsOnly
+ART=()
+[ -n "${SELLANOR_ARTIFACTS:-}" ] && ART=(--artifacts-path "$SELLANOR_ARTIFACTS")
+dotnet build SellaNor.sln -c "$CONFIG" -nologo -clp:ErrorsOnly "${ART[@]}"
 source "$ROOT/tools/standin-env.sh"
 API_DIR="$WORK/api"
 cp -r "$(bin_dir 002_SellaNorApi SellaNor.Api)" "$API_DIR"
@@ -20,5 +22,7 @@ cat >"$API_DIR/appsettings.json" <<JSON
   "CurrencyRates": { "Url": "$SELLANOR_SERVICES_URL/kurlar" }
 }
 JSON
+# The README's example company (EXAMPLE_COMPANY= to skip it).
+if [ -n "${EXAMPLE_COMPANY-DEMO}" ]; then dotnet run "$ROOT/tools/example-company.cs" "${EXAMPLE_COMPANY:-DEMO}"; fi
 cd "$API_DIR"
 dotnet SellaNor.Api.dll --urls "http://127.0.0.1:${API_PORT:-5000}"

@@ -103,7 +103,7 @@ public partial class AdisyonWindow : Window
             // The flag is flipped locally before the save. If the save throws, the local value
             // stays flipped and the buttons are not repainted.
             _order.IsVip = !_order.IsVip;
-            _orders.SetOrderFlags(_order.Id, isVip: _order.IsVip, userId: Session.CurrentUserId);
+            _orders.SetOrderFlags(_order.Id, _order.IsVip, null, Session.CurrentUserId);
             UpdateFlagVisuals();
         }
         catch (Exception ex) { Dialog.Error(ex.Message, "VIP"); }
@@ -114,7 +114,7 @@ public partial class AdisyonWindow : Window
         try
         {
             _order.Priority = !_order.Priority;
-            _orders.SetOrderFlags(_order.Id, priority: _order.Priority, userId: Session.CurrentUserId);
+            _orders.SetOrderFlags(_order.Id, null, _order.Priority, Session.CurrentUserId);
             UpdateFlagVisuals();
         }
         catch (Exception ex) { Dialog.Error(ex.Message, "Öncelik"); }
@@ -440,7 +440,7 @@ public partial class AdisyonWindow : Window
         _lines.Clear();
         // Cancelled lines are hidden everywhere on this screen, including the seat maximum and the
         // customer display.
-        var all = _orders.GetLines(_order.Id).Where(l => l.LineStatus != OrderLineStatus.Cancelled).ToList();
+        var all = _orders.GetLines(_order.Id).Where(l => l.LineStatus != OrderLineStatus.Iptal).ToList();
         foreach (var l in all) _lines.Add(l);
         // Refetched so totals, flags and CoverCount reflect server-side changes. The old object is
         // kept if the order is gone.
@@ -474,7 +474,7 @@ public partial class AdisyonWindow : Window
         _customerDisplay.Closed += (_, _) => _customerDisplay = null;
         _customerDisplay.Show();
         // Filled straight away from the service, since no ReloadLines runs here.
-        _customerDisplay.Update(_orders.GetLines(_order.Id).Where(l => l.LineStatus != OrderLineStatus.Cancelled).ToList(), _order.Total);
+        _customerDisplay.Update(_orders.GetLines(_order.Id).Where(l => l.LineStatus != OrderLineStatus.Iptal).ToList(), _order.Total);
     }
 
     private OrderLine? Selected => LinesList.SelectedItem as OrderLine;
@@ -539,7 +539,7 @@ public partial class AdisyonWindow : Window
         if (p.IsSalesStopped) { Dialog.Info($"{p.Name} satışa kapalı.", "Barkod"); return; }
         // Unlike a tap, a barcode skips the options picker and adds at the plain catalog price.
         // This handler has no try/catch.
-        _orders.AddLine(_order.Id, _zoneId, p.Id, 1, p.Price, p.TaxRate, seatNo: _currentSeat, userId: Session.CurrentUserId);
+        _orders.AddLine(_order.Id, _zoneId, p.Id, 1, p.Price, p.TaxRate, null, _currentSeat, userId: Session.CurrentUserId);
         ReloadLines();
     }
 
@@ -586,8 +586,8 @@ public partial class AdisyonWindow : Window
     private void CancelLine_Click(object sender, RoutedEventArgs e)
     {
         var line = Selected; if (line is null) { NeedSelect(); return; }
-        bool isPreparedStage = line.LineStatus is OrderLineStatus.Sent or OrderLineStatus.Preparing
-                                                or OrderLineStatus.Ready or OrderLineStatus.Served;
+        bool isPreparedStage = line.LineStatus is OrderLineStatus.MutfagaGonderildi or OrderLineStatus.Hazirlaniyor
+                                                or OrderLineStatus.Hazir or OrderLineStatus.Teslim;
         // Unsent lines default to stock return. The dialog text says stock is not affected for
         // them.
         bool stockReturn = true;
@@ -650,7 +650,7 @@ public partial class AdisyonWindow : Window
     {
         // Hiç ödenmemiş (non-treat) satır kalmadıysa ödeme açılmasın (tamamı ikramsa bile ödenecek bir şey yok).
         bool anyOpen = _orders.GetLines(_order.Id).Any(l =>
-            l.LineStatus != OrderLineStatus.Cancelled
+            l.LineStatus != OrderLineStatus.Iptal
             && !l.SettledClFicheId.HasValue
             && !l.IsTreat);
         if (!anyOpen)
@@ -668,7 +668,7 @@ public partial class AdisyonWindow : Window
         {
             // Adisyon kapandıysa pencere de kapanır.
             _order = _orders.GetById(_order.Id) ?? _order;
-            if (_order.Status == OrderStatus.Closed)
+            if (_order.Status == OrderStatus.Kapandi)
             {
                 DialogResult = true;
                 Close();
@@ -693,7 +693,7 @@ public partial class AdisyonWindow : Window
         // Child lines (ParentLineId set) are left out of the id list. Settled lines stay on the
         // source order.
         var lineIds = _orders.GetLines(_order.Id)
-            .Where(l => l.LineStatus != OrderLineStatus.Cancelled && l.ParentLineId == null
+            .Where(l => l.LineStatus != OrderLineStatus.Iptal && l.ParentLineId == null
                         && l.SettledClFicheId == null && l.SeatNo == seat)
             .Select(l => l.Id)
             .ToList();

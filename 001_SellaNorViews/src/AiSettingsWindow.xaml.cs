@@ -23,9 +23,9 @@ public partial class AiSettingsWindow : Window
         }
         ProviderCombo.ItemsSource = new[]
         {
-            new ComboItem((int)AiProviderType.None, AiProviderType.None.ToTr()),
+            new ComboItem((int)AiProviderType.Local, AiProviderType.Local.ToTr()),
             new ComboItem((int)AiProviderType.OpenAI, AiProviderType.OpenAI.ToTr()),
-            new ComboItem((int)AiProviderType.Gemini, AiProviderType.Gemini.ToTr()),
+            new ComboItem((int)AiProviderType.Claude, AiProviderType.Claude.ToTr()),
             new ComboItem((int)AiProviderType.Custom, AiProviderType.Custom.ToTr()),
         };
         PresetCombo.ItemsSource = AiPreset.All;
@@ -54,7 +54,7 @@ public partial class AiSettingsWindow : Window
     {
         if (!IsLoaded && ProviderCombo.SelectedValue == null) return;
         var p = Selected;
-        bool remote = p is AiProviderType.OpenAI or AiProviderType.Gemini or AiProviderType.Custom;
+        bool remote = p is AiProviderType.OpenAI or AiProviderType.Claude or AiProviderType.Custom;
         bool custom = p == AiProviderType.Custom;
         KeyPanel.Visibility = remote ? Visibility.Visible : Visibility.Collapsed;
         // Hidden fields keep their text, and Save still stores it.

@@ -23,7 +23,7 @@ public partial class BankAccountEditWindow : Window
 
         // The picker loads only active banks; the current BankId is passed as the initial
         // selection, and AddBank lets a bank be created here when the list is empty.
-        BankPicker.Configure(() => _bankService.GetAll(includeInactive: false), AddBank, existing?.BankId);
+        BankPicker.Configure(() => _bankService.GetAll(includeDeleted: false), AddBank, existing?.BankId);
         CurrencyCombo.ItemsSource = new Services.CurrencyService().GetAll().Select(c => new ComboItem(c.Id, c.Code)).ToList();
         // New accounts start on the default currency; existing ones keep their stored currency.
         CurrencyCombo.SelectedValue = existing?.CurrencyId ?? new Services.CurrencyService().GetDefaultId();

@@ -113,17 +113,17 @@ public partial class CampaignEditWindow : Window
         // and Save always work with some type.
         var t = (CampaignType)(TypeCombo.SelectedValue as int? ?? 0);
 
-        CatPanel.Visibility = t == CampaignType.KategoriIndirim ? Visibility.Visible : Visibility.Collapsed;
-        ProdPanel.Visibility = (t == CampaignType.UrunIndirim || t == CampaignType.XAlYOde) ? Visibility.Visible : Visibility.Collapsed;
-        MinPanel.Visibility = (t == CampaignType.SepeteIndirim || t == CampaignType.SepetAdininIndir) ? Visibility.Visible : Visibility.Collapsed;
+        CatPanel.Visibility = t == CampaignType.KategoriYuzde ? Visibility.Visible : Visibility.Collapsed;
+        ProdPanel.Visibility = (t == CampaignType.UrunYuzde || t == CampaignType.XAlYOde) ? Visibility.Visible : Visibility.Collapsed;
+        MinPanel.Visibility = (t == CampaignType.MinTutarYuzde || t == CampaignType.MinTutarTutar) ? Visibility.Visible : Visibility.Collapsed;
         XYPanel.Visibility = t == CampaignType.XAlYOde ? Visibility.Visible : Visibility.Collapsed;
-        HediyePanel.Visibility = t == CampaignType.HediyeUrun ? Visibility.Visible : Visibility.Collapsed;
+        HediyePanel.Visibility = t == CampaignType.Hediye ? Visibility.Visible : Visibility.Collapsed;
 
         // “%30 İNDİRİM” alanı: yüzde olan türlerde; tutar olanlarda onun yerine tutar girilir
-        bool money = t == CampaignType.TutarIndirim || t == CampaignType.SepetAdininIndir;
+        bool money = t == CampaignType.TumSiparisTutar || t == CampaignType.MinTutarTutar;
         // These types take no percentage or amount; Save skips the value check for them and stores
         // 0.
-        bool noValue = t == CampaignType.XAlYOde || t == CampaignType.HediyeUrun;
+        bool noValue = t == CampaignType.XAlYOde || t == CampaignType.Hediye;
         ValueLabel.Text = money ? "İNDİRİM TUTARI (₺)" : "İNDİRİM (%)";
         ValueBox.IsEnabled = !noValue;
 
@@ -153,8 +153,8 @@ public partial class CampaignEditWindow : Window
         // Both '.' and ',' are accepted as the decimal mark under tr-TR, so "12.5" and "12,5" both
         // give 12.5.
         TryDec(ValueBox.Text, out var val);
-        decimal min = 0; if (t == CampaignType.SepeteIndirim || t == CampaignType.SepetAdininIndir) TryDec(MinBox.Text, out min);
-        else if (t == CampaignType.HediyeUrun) TryDec(GiftMinBox.Text, out min);
+        decimal min = 0; if (t == CampaignType.MinTutarYuzde || t == CampaignType.MinTutarTutar) TryDec(MinBox.Text, out min);
+        else if (t == CampaignType.Hediye) TryDec(GiftMinBox.Text, out min);
         TryDec(BuyBox.Text, out var buy); TryDec(PayBox.Text, out var pay);
         DateHelper.TryParseDateTime(StartBox.Text, out var ss); DateHelper.TryParseDateTime(EndBox.Text, out var ee);
         int days = (D1.IsChecked == true ? 1 : 0) | (D2.IsChecked == true ? 2 : 0) | (D3.IsChecked == true ? 4 : 0)
@@ -235,12 +235,12 @@ public partial class CampaignEditWindow : Window
 
         decimal value = 0;
         // A negative value is rejected, and text that cannot be parsed is rejected too.
-        if (type != CampaignType.XAlYOde && type != CampaignType.HediyeUrun && (!TryDec(ValueBox.Text, out value) || value < 0)) { Err("Geçerli değer giriniz."); return; }
+        if (type != CampaignType.XAlYOde && type != CampaignType.Hediye && (!TryDec(ValueBox.Text, out value) || value < 0)) { Err("Geçerli değer giriniz."); return; }
         // A minimum that cannot be parsed is silently stored as 0.
-        decimal min = 0; if (type == CampaignType.SepeteIndirim || type == CampaignType.SepetAdininIndir) TryDec(MinBox.Text, out min);
+        decimal min = 0; if (type == CampaignType.MinTutarYuzde || type == CampaignType.MinTutarTutar) TryDec(MinBox.Text, out min);
 
-        if (type == CampaignType.KategoriIndirim && CatPicker.SelectedValue == null) { Err("Hedef kategori seçiniz."); return; }
-        if ((type == CampaignType.UrunIndirim || type == CampaignType.XAlYOde) && ProdPicker.SelectedValue == null) { Err("Hedef ürün seçiniz."); return; }
+        if (type == CampaignType.KategoriYuzde && CatPicker.SelectedValue == null) { Err("Hedef kategori seçiniz."); return; }
+        if ((type == CampaignType.UrunYuzde || type == CampaignType.XAlYOde) && ProdPicker.SelectedValue == null) { Err("Hedef ürün seçiniz."); return; }
 
         decimal buy = 0, pay = 0;
         if (type == CampaignType.XAlYOde)
@@ -252,7 +252,7 @@ public partial class CampaignEditWindow : Window
         }
 
         // Hediye ürün: ikramlar + asgari tutar doğrula
-        if (type == CampaignType.HediyeUrun)
+        if (type == CampaignType.Hediye)
         {
             // For gift campaigns, the minimum comes from the gift panel's box instead of MinBox.
             TryDec(GiftMinBox.Text, out min);
@@ -274,8 +274,8 @@ public partial class CampaignEditWindow : Window
         _c.PayQty = pay;
         // Targets are cleared for types that do not use them, so a pick made under another type is
         // not saved.
-        _c.TargetCategoryId = type == CampaignType.KategoriIndirim ? (int?)CatPicker.SelectedValue : null;
-        _c.TargetProductId = (type == CampaignType.UrunIndirim || type == CampaignType.XAlYOde) ? (int?)ProdPicker.SelectedValue : null;
+        _c.TargetCategoryId = type == CampaignType.KategoriYuzde ? (int?)CatPicker.SelectedValue : null;
+        _c.TargetProductId = (type == CampaignType.UrunYuzde || type == CampaignType.XAlYOde) ? (int?)ProdPicker.SelectedValue : null;
         _c.StartDateTime = start; _c.EndDateTime = end;
         _c.DaysOfWeek = days; _c.DailyStartMin = ParseMin(DailyStartBox.Text); _c.DailyEndMin = ParseMin(DailyEndBox.Text);
         _c.AllBranches = all; _c.BranchIds = branches;
@@ -283,8 +283,8 @@ public partial class CampaignEditWindow : Window
         _c.IsMandatory = MandatoryCheck.IsChecked == true;
         // Conditions and gifts are kept only for gift campaigns; every other type saves empty
         // lists.
-        _c.Conditions = type == CampaignType.HediyeUrun ? _conds.ToList() : new();
-        _c.Gifts = type == CampaignType.HediyeUrun ? _gifts.ToList() : new();
+        _c.Conditions = type == CampaignType.Hediye ? _conds.ToList() : new();
+        _c.Gifts = type == CampaignType.Hediye ? _gifts.ToList() : new();
 
         // The window closes only when Save succeeds. On an exception the message is shown and the
         // form stays open for correction.

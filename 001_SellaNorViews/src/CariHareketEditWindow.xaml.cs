@@ -25,10 +25,10 @@ public partial class CariHareketEditWindow : Window
 
         TypeCombo.ItemsSource = new List<ComboItem>
         {
-            new((int)CariDocType.Devir, CariDocType.Devir.ToTr()),
+            new((int)CariDocType.Acilis, CariDocType.Acilis.ToTr()),
             new((int)CariDocType.Tahsilat, CariDocType.Tahsilat.ToTr()),
             new((int)CariDocType.Odeme, CariDocType.Odeme.ToTr()),
-            new((int)CariDocType.Iade, CariDocType.Iade.ToTr())
+            new((int)CariDocType.SatisIadeFaturasi, CariDocType.SatisIadeFaturasi.ToTr())
         };
         // Index 1 is Tahsilat in the list above, so changing the list order changes the default
         // type.

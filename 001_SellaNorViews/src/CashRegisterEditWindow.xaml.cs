@@ -15,6 +15,37 @@ public partial class CashRegisterEditWindow : Window
     private readonly BranchService _branchService;
     private readonly CashRegister _kasa;
 
+    public CashRegisterEditWindow(CashRegister? existing = null)
+    {
+        InitializeComponent();
+        _service = new CashRegisterService();
+        _branchService = new BranchService();
+        _kasa = existing ?? new CashRegister { IsActive = true };
+
+        var company = Session.CurrentCompany;
+        BranchPicker.Configure(() => company == null ? null : _branchService.GetByCompany(company.Id), AddBranch,
+            existing?.BranchId ?? Session.CurrentBranch?.Id);
+        BranchPicker.SelectionChanged += (_, _) => LoadKiosks();
+
+        CurrencyCombo.ItemsSource = new CurrencyService().GetAll().Select(c => new ComboItem(c.Id, c.Code)).ToList();
+        CurrencyCombo.SelectedValue = existing?.CurrencyId ?? new CurrencyService().GetDefaultId();
+
+        ScopeCombo.ItemsSource = new List<ComboItem>
+        {
+            new((int)FinanceScope.Sube, "Şube"),
+            new((int)FinanceScope.Kiosk, "KIOSK")
+        };
+        // Raises Scope_Changed, which loads the kiosks for a kiosk-scoped register.
+        ScopeCombo.SelectedValue = (int)_kasa.Scope;
+
+        CodeBox.Text = _kasa.Code;
+        NameBox.Text = _kasa.Name;
+        ActiveCheck.IsChecked = _kasa.IsActive;
+        if (_kasa.KioskId is int kid) KioskCombo.SelectedValue = kid;
+
+        Loaded += (_, _) => CodeBox.Focus();
+    }
+
     private void LoadKiosks()
     {
         // Kiosks are listed only for the selected branch; with no branch, the list is cleared.
@@ -55,7 +86,7 @@ public partial class CashRegisterEditWindow : Window
         _kasa.BranchId = branchId;
         _kasa.CurrencyId = cur;
         // With no scope selected, Central is used.
-        _kasa.Scope = ScopeCombo.SelectedValue is int s ? (FinanceScope)s : FinanceScope.Central;
+        _kasa.Scope = ScopeCombo.SelectedValue is int s ? (FinanceScope)s : FinanceScope.Sube;
         if (_kasa.Scope == FinanceScope.Kiosk)
         {
             // Kiosk scope requires a kiosk; any other scope clears KioskId so no stale link

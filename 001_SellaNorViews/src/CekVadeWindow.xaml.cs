@@ -41,10 +41,10 @@ namespace SellaNor.Views
             };
             StatusCombo.ItemsSource = new[]
             {
-                new ComboItem(-1, "Tümü"), new ComboItem((int)CheckStatus.InPortfolio, "Portföyde"),
-                new ComboItem((int)CheckStatus.InCollection, "Tahsilde"), new ComboItem((int)CheckStatus.Collected, "Tahsil Edildi"),
-                new ComboItem((int)CheckStatus.Endorsed, "Ciro Edildi"), new ComboItem((int)CheckStatus.Bounced, "Karşılıksız"),
-                new ComboItem((int)CheckStatus.Paid, "Ödendi")
+                new ComboItem(-1, "Tümü"), new ComboItem((int)CheckStatus.Portfoyde, "Portföyde"),
+                new ComboItem((int)CheckStatus.Tahsilde, "Tahsilde"), new ComboItem((int)CheckStatus.Tahsil, "Tahsil Edildi"),
+                new ComboItem((int)CheckStatus.Ciro, "Ciro Edildi"), new ComboItem((int)CheckStatus.Karsiliksiz, "Karşılıksız"),
+                new ComboItem((int)CheckStatus.Odendi, "Ödendi")
             };
             KindCombo.SelectedIndex = 0;
             DirCombo.SelectedIndex = 0;
@@ -119,7 +119,7 @@ namespace SellaNor.Views
             if (accounts.Count == 0) { Dialog.Warn("Önce bir banka hesabı tanımlayın.", "Uyarı"); return; }
             // Received items are collected into the bank, given ones are paid from it; only the
             // wording depends on this.
-            bool inward = n.Direction == CheckDirection.Received;
+            bool inward = n.Direction == CheckDirection.Alinan;
             var pick = new ComboChoiceWindow(
                 $"{n.KindText} Bankaya {(inward ? "Tahsil" : "Ödeme")}",
                 n.AmountText + " ₺ · " + n.CustomerName + "\nHedef banka hesabı:", accounts) { Owner = this };
@@ -135,14 +135,14 @@ namespace SellaNor.Views
             catch (Exception ex) { Dialog.Error(ex.Message, "Hata"); }
         }
 
-        private void ToCollection_Click(object sender, RoutedEventArgs e) => SetStatus(CheckStatus.InCollection, "tahsile verildi");
-        private void Endorse_Click(object sender, RoutedEventArgs e) => SetStatus(CheckStatus.Endorsed, "ciro edildi");
+        private void ToCollection_Click(object sender, RoutedEventArgs e) => SetStatus(CheckStatus.Tahsilde, "tahsile verildi");
+        private void Endorse_Click(object sender, RoutedEventArgs e) => SetStatus(CheckStatus.Ciro, "ciro edildi");
         private void Bounce_Click(object sender, RoutedEventArgs e)
         {
             // The prompt appears only when a row is selected; with no selection SetStatus shows
             // its own hint.
             if (Selected is CheckNote n && !Dialog.Confirm($"{n.KindText} KARŞILIKSIZ olarak işaretlensin mi? Cari hareketi ters çevrilir.", "Karşılıksız")) return;
-            SetStatus(CheckStatus.Bounced, "karşılıksız işaretlendi");
+            SetStatus(CheckStatus.Karsiliksiz, "karşılıksız işaretlendi");
         }
 
         private void SetStatus(CheckStatus st, string msg)
@@ -150,7 +150,7 @@ namespace SellaNor.Views
             if (Selected is not CheckNote n) { Dialog.Info("Bir çek/senet seçin.", "Bilgi"); return; }
             // Bounced is the one status still allowed on a closed record, e.g. a cheque already
             // collected that later bounces.
-            if (n.IsClosed && st != CheckStatus.Bounced) { Dialog.Warn("Bu kayıt zaten kapanmış.", "Uyarı"); return; }
+            if (n.IsClosed && st != CheckStatus.Karsiliksiz) { Dialog.Warn("Bu kayıt zaten kapanmış.", "Uyarı"); return; }
             try
             {
                 _svc.ChangeStatus(n.Id, st, Session.CurrentUserId);

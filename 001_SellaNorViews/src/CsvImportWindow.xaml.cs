@@ -57,7 +57,7 @@ public partial class CsvImportWindow
         DefaultPurchaseTaxId = Val(SalesTaxCombo),
         DefaultReturnTaxId = Val(SalesTaxCombo),
         DefaultCurrencyId = Val(CurrencyCombo),
-        TargetBranchId = Val(ScopeCombo),
+        TargetBranchId = Val(ScopeCombo) ?? 0,
         UpdateExisting = UpdateExistingCheck.IsChecked == true
     };
     /// <summary>

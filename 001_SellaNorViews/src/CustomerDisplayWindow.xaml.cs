@@ -72,7 +72,7 @@ public partial class CustomerDisplayWindow
     {
         // Child lines and voided lines are hidden. ToList captures a snapshot, so later changes to
         // the source do not appear until the next Update.
-        LinesHost.ItemsSource = lines.Where(l => !l.ParentLineId.HasValue && l.LineStatus != OrderLineStatus.Voided).ToList();
+        LinesHost.ItemsSource = lines.Where(l => !l.ParentLineId.HasValue && l.LineStatus != OrderLineStatus.Iptal).ToList();
         TotalText.Text = $"₺{total:N2}";
     }
 }

@@ -72,7 +72,7 @@ public partial class CustomerEditWindow : Window
     private int? AddGroup()
     {
         var win = new QuickAddWindow("Yeni Müşteri Grubu", "Kod", "Grup Adı",
-            (code, name) => _groupService.Create(code, name, Session.CurrentUserId), allowAutoCode: true) { Owner = this };
+            (code, name) => _groupService.Create(code, name, Session.CurrentUserId)) { Owner = this };
         return win.ShowDialog() == true ? win.CreatedId : null;
     }
 
@@ -145,8 +145,8 @@ public partial class CustomerEditWindow : Window
         _customer.Address = AddressBox.Text;
         // An indeterminate check box is treated as active.
         _customer.IsActive = ActiveCheck.IsChecked ?? true;
-        _customer.EInvoiceType = EInvoiceCombo.SelectedValue is int ei ? (EInvoiceType)ei : EInvoiceType.None;
-        _customer.CustomerType = CustomerTypeCombo.SelectedValue is int ct ? (CustomerType)ct : CustomerType.Standard;
+        _customer.EInvoiceType = EInvoiceCombo.SelectedValue is int ei ? (EInvoiceType)ei : EInvoiceType.Yok;
+        _customer.CustomerType = CustomerTypeCombo.SelectedValue is int ct ? (CustomerType)ct : CustomerType.Musteri;
         _customer.PriceListId = PriceListCombo.SelectedValue is int pl && pl > 0 ? pl : null;
         _customer.CountryId = Location.CountryId;
         _customer.CityId = Location.CityId;

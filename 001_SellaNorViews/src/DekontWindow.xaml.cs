@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using SellaNor.Helpers;
 using SellaNor.Services;
-using SellaNor.ViewModels;
 using WpfWindow = System.Windows.Window;
 using WpfPoint = System.Windows.Point;
 using WpfColor = System.Windows.Media.Color;
@@ -110,7 +109,7 @@ namespace SellaNor.Views
                     // Only a positive id posts to the customer account. Otherwise it is a plain
                     // register movement.
                     if (custId != null && custId.GetValueOrDefault() > 0)
-                        new CashMovementService().AddCari(accountId, isIn: IsIn, amount: amt, customerId: custId.Value, note: note, userId: Session.CurrentUserId);
+                        new CashMovementService().AddCari(accountId, tahsilat: IsIn, amount: amt, customerId: custId.Value, note: note, userId: Session.CurrentUserId);
                     else
                         new CashMovementService().AddManual(accountId, IsIn ? CashMovementType.Giris : SellaNor.Models.CashMovementType.Cikis, amt, note, Session.CurrentUserId);
                 }
@@ -119,14 +118,14 @@ namespace SellaNor.Views
                     // Cari'ye tahsilat (müşteri): TahsilatCari. Cari'ye ödeme (tedarikçi): OdemeCari.
                     // Cari YOK: sade Giris / Cikis.
                     var type = custId != null && custId.GetValueOrDefault() > 0
-                        ? (IsIn ? BankMovementType.TahsilatCari : BankMovementType.OdemeCari)
+                        ? (IsIn ? BankMovementType.Tahsilat : BankMovementType.Odeme)
                         : (IsIn ? BankMovementType.Giris : BankMovementType.Cikis);
                     new BankMovementService().AddManual(accountId, type, amt, custId, note, Session.CurrentUserId);
                 }
                 else
                 {
                     // POS / kredi kartı — cari zorunlu olduğundan cari hareket tipiyle.
-                    var type = IsIn ? BankMovementType.TahsilatCari : BankMovementType.OdemeCari;
+                    var type = IsIn ? BankMovementType.Tahsilat : BankMovementType.Odeme;
                     // The card check above guarantees custId is non-zero here.
                     new PosMovementService().AddManual(accountId, type, amt, custId, note, Session.CurrentUserId);
                 }

@@ -1,7 +1,6 @@
 using System;
 using SellaNor.Helpers;
 using SellaNor.Services;
-using SellaNor.ViewModels;
 using WpfWindow = System.Windows.Window;
 using WpfPoint = System.Windows.Point;
 using WpfColor = System.Windows.Media.Color;

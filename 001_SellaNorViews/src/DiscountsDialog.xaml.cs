@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using SellaNor.ViewModels;
 using WpfWindow = System.Windows.Window;
 using WpfPoint = System.Windows.Point;
 using WpfColor = System.Windows.Media.Color;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using SellaNor.Helpers;
 using SellaNor.Services;
-using SellaNor.ViewModels;
 using WpfWindow = System.Windows.Window;
 using WpfPoint = System.Windows.Point;
 using WpfColor = System.Windows.Media.Color;
@@ -35,7 +34,7 @@ namespace SellaNor.Views
             var converted = _docs.GetConvertedSourceIds(target); // bu hedefe zaten dönüştürülmüş kaynaklar
             // Sadece: belirtilen kaynak tipi + aktif + henüz bu hedefe dönüştürülmemiş.
             var list = _docs.GetList(source)
-                .Where(d => d.Status == DocStatus.Active && !converted.Contains(d.Id))
+                .Where(d => d.Status == DocStatus.Onaylandi && !converted.Contains(d.Id))
                 .ToList();
             Grid.ItemsSource = list;
         }

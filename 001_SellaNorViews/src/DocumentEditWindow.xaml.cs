@@ -175,11 +175,11 @@ namespace SellaNor.Views
             bool cust = _type.NeedsCustomer();
             CustomerPanel.Visibility = AddressPanel.Visibility = cust ? Visibility.Visible : Visibility.Collapsed;
 
-            bool transfer = _type == DocType.TransferWaybill;
+            bool transfer = _type == DocType.DepoTransfer;
             TargetBranchPanel.Visibility = TargetWarehousePanel.Visibility = transfer ? Visibility.Visible : Visibility.Collapsed;
             if (transfer) ReloadTargetWarehouses();
 
-            ExpensePanel.Visibility = _type == DocType.Expense ? Visibility.Visible : Visibility.Collapsed;
+            ExpensePanel.Visibility = _type == DocType.Gider ? Visibility.Visible : Visibility.Collapsed;
         }
 
         // ===== Mevcut evrağı yükle (düzenleme) =====
@@ -222,8 +222,8 @@ namespace SellaNor.Views
             foreach (var l in _docs.GetLines(id)) _lines.Add(l);
         }
 
-        private static bool IsPurchase(DocType t) => t is DocType.PurchaseWaybill or DocType.PurchaseInvoice
-            or DocType.PurchaseOrder or DocType.Receipt;
+        private static bool IsPurchase(DocType t) => t is DocType.AlisIrsaliye or DocType.AlisFatura
+            or DocType.AlisSiparis or DocType.AlisIadeFatura;
 
         /// <summary>
         /// Returns the rate of the tax group that is in force on the document date, and 0 for the
@@ -397,9 +397,9 @@ namespace SellaNor.Views
                 customerId = CustomerPicker.SelectedValue as int?;
                 if (customerId == null) { Dialog.Warn("Cari zorunlu.", "Uyarı"); return null; }
             }
-            if (_type == DocType.TransferWaybill && TargetWarehouseCombo.SelectedValue is not int)
+            if (_type == DocType.DepoTransfer && TargetWarehouseCombo.SelectedValue is not int)
             { Dialog.Warn("Hedef depo zorunlu.", "Uyarı"); return null; }
-            if (_type == DocType.Expense && (ExpenseCombo.SelectedValue as int? ?? 0) == 0)
+            if (_type == DocType.Gider && (ExpenseCombo.SelectedValue as int? ?? 0) == 0)
             { Dialog.Warn("Gider tipi zorunlu.", "Uyarı"); return null; }
             int? projectId = ProjectCombo.SelectedValue as int?;
 
@@ -424,9 +424,9 @@ namespace SellaNor.Views
             // hidden controls still hold a selection.
             m.CustomerId = _type.NeedsCustomer() ? CustomerPicker.SelectedValue as int? : null;
             m.AddressId = AddressCombo.SelectedValue is int aid && aid > 0 ? aid : null;
-            m.TargetBranchId = _type == DocType.TransferWaybill ? TargetBranchCombo.SelectedValue as int? : null;
-            m.TargetWarehouseId = _type == DocType.TransferWaybill ? TargetWarehouseCombo.SelectedValue as int? : null;
-            m.ExpenseTypeId = _type == DocType.Expense && ExpenseCombo.SelectedValue is int grpId && grpId > 0 ? grpId : null;
+            m.TargetBranchId = _type == DocType.DepoTransfer ? TargetBranchCombo.SelectedValue as int? : null;
+            m.TargetWarehouseId = _type == DocType.DepoTransfer ? TargetWarehouseCombo.SelectedValue as int? : null;
+            m.ExpenseTypeId = _type == DocType.Gider && ExpenseCombo.SelectedValue is int grpId && grpId > 0 ? grpId : null;
 
             try
             {
@@ -459,9 +459,9 @@ namespace SellaNor.Views
             try
             {
                 var posting = new DocumentPostingService();
-                if (saved.DocType == DocType.TransferWaybill)
+                if (saved.DocType == DocType.DepoTransfer)
                     posting.PostTransfer(saved.Id, Session.CurrentUserId);
-                else if (saved.DocType == DocType.InventoryCount)
+                else if (saved.DocType == DocType.Sayim)
                     posting.PostCount(saved.Id, Session.CurrentUserId);
                 else
                     posting.Post(saved.Id, Session.CurrentUserId);

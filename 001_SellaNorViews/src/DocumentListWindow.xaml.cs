@@ -34,7 +34,7 @@ namespace SellaNor.Views
                 ConvertButton.Visibility = Visibility.Visible;
                 ConvertButton.Content = "⇪ " + source.Value.ToTr() + "'den";
             }
-            if (type == DocType.Transfer)
+            if (type == DocType.DepoTransfer)
                 ReceiveButton.Visibility = Visibility.Visible;
 
             // Loading waits for the Loaded event so the grid is filled only after the window and
@@ -64,7 +64,7 @@ namespace SellaNor.Views
             if (doc == null) { Dialog.Info("Bir evrak seçin."); return; }
             // Non-draft documents still open, but only for viewing; the user is told first that a
             // change needs a cancel.
-            if (doc.Status != DocStatus.Draft)
+            if (doc.Status != DocStatus.Taslak)
                 Dialog.Info("Onaylı/iptal evrak düzenlenemez. İncelemek için açılıyor; değişiklik için önce iptal edin.");
             var win = new DocumentEditWindow(_type, doc.Id) { Owner = this };
             if (win.ShowDialog() == true) Load();
@@ -76,8 +76,8 @@ namespace SellaNor.Views
         /// </summary>
         private string PostEffect => _type switch
         {
-            DocType.Transfer => "kaynak depodan çıkış yapılacak",
-            DocType.Count => "sayım kesinleşip stok farkları işlenecek",
+            DocType.DepoTransfer => "kaynak depodan çıkış yapılacak",
+            DocType.Sayim => "sayım kesinleşip stok farkları işlenecek",
             _ when _type.RunsCari() => "cari + stok hareketleri oluşturulacak",
             _ when _type.RunsStock() => "stok hareketleri oluşturulacak",
             _ => "onaylanacak (defter çalışmaz)"
@@ -89,14 +89,14 @@ namespace SellaNor.Views
             if (doc == null) { Dialog.Info("İşlenecek evrağı seçin."); return; }
             // Count documents are "finalised" rather than "posted", so the confirm prompt and
             // button use that verb.
-            var verb = _type == DocType.Count ? "Kesinleştir" : "İşle";
+            var verb = _type == DocType.Sayim ? "Kesinleştir" : "İşle";
             if (!Dialog.Confirm($"{doc.FisNo} {verb.ToLower()}? ({PostEffect})", verb)) return;
             try
             {
                 // Transfer and Count each have their own posting path; every other type goes
                 // through the general Post.
-                if (_type == DocType.Transfer) _posting.PostTransfer(doc.Id, Session.CurrentUserId);
-                else if (_type == DocType.Count) _posting.PostCount(doc.Id, Session.CurrentUserId);
+                if (_type == DocType.DepoTransfer) _posting.PostTransfer(doc.Id, Session.CurrentUserId);
+                else if (_type == DocType.Sayim) _posting.PostCount(doc.Id, Session.CurrentUserId);
                 else _posting.Post(doc.Id, Session.CurrentUserId);
                 Dialog.Success("Evrak işlendi.");
                 // The list is reloaded only on success, so a failed post leaves the grid unchanged

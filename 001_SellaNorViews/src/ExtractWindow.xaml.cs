@@ -63,13 +63,13 @@ public partial class ExtractWindow : Window
         // account for the branch-scoped types.
         List<ComboItem> list = CurrentType switch
         {
-            AccType.Cash => new CashRegisterService().GetAll(includePassive: false).Where(x => x.IsActive && x.BranchId == branchId)
+            AccType.Cash => new CashRegisterService().GetAll(includeDeleted: false).Where(x => x.IsActive && x.BranchId == branchId)
                 .Select(x => new ComboItem(x.Id, $"{x.Name} ({x.ScopeText})")).ToList(),
-            AccType.Pos => new PosService().GetAll(includePassive: false).Where(x => x.IsActive && x.BranchId == branchId)
+            AccType.Pos => new PosService().GetAll(includeDeleted: false).Where(x => x.IsActive && x.BranchId == branchId)
                 .Select(x => new ComboItem(x.Id, $"{x.Name} ({x.ScopeText})")).ToList(),
-            AccType.Bank => new BankAccountService().GetAll(includePassive: false).Where(x => x.IsActive)
+            AccType.Bank => new BankAccountService().GetAll(includeDeleted: false).Where(x => x.IsActive)
                 .Select(x => new ComboItem(x.Id, x.Display)).ToList(),
-            AccType.Voucher => new MealVoucherAccountService().GetAll(includePassive: false).Where(x => x.IsActive && x.BranchId == branchId)
+            AccType.Voucher => new MealVoucherAccountService().GetAll(includeDeleted: false).Where(x => x.IsActive && x.BranchId == branchId)
                 .Select(x => new ComboItem(x.Id, x.Name)).ToList(),
             _ => new List<ComboItem>()
         };

@@ -67,10 +67,10 @@ namespace SellaNor.Views
             var pk = (ExpensePayKind)(PayKindCombo.SelectedValue as int? ?? 0);
             // Cash registers are limited to the current branch, while bank accounts are offered
             // from every branch.
-            InstrumentCombo.ItemsSource = pk == ExpensePayKind.Cash
+            InstrumentCombo.ItemsSource = pk == ExpensePayKind.Kasa
                 ? new CashRegisterService().GetAll().Where(k => k.IsActive && k.BranchId == br)
                     .Select(k => new ComboItem(k.Id, k.Name)).ToList()
-                : (object)new BankAccountService().GetAll().Where(a => a.IsActive)
+                : new BankAccountService().GetAll().Where(a => a.IsActive)
                     .Select(a => new ComboItem(a.Id, a.Name)).ToList();
             if (InstrumentCombo.Items.Count > 0) InstrumentCombo.SelectedIndex = 0;
         }

@@ -119,7 +119,7 @@ namespace SellaNor.Views
             // through its whole expiry date; for example, a pick of the 10th gives 10th 23:59:59.
             DateTime? expires = ExpiresBox.SelectedDate?.Date.AddDays(1).AddSeconds(-1);
             bool cash = (MethodCombo.SelectedValue as int?) == 0;
-            var method = cash ? PaymentKind.Cash : PaymentKind.Card;
+            var method = cash ? PaymentKind.Nakit : PaymentKind.KrediKarti;
             // Only the instrument matching the chosen method is sent, and a null here means the
             // branch has no active till or terminal, because LoadInstruments preselects the first
             // one.
@@ -154,7 +154,7 @@ namespace SellaNor.Views
             { Dialog.Info("İptal edilecek çeki listeden seçin.", "Hediye Çeki"); return; }
             // The status is read from the row as it was last loaded, so the service still has to
             // reject a card that changed since then.
-            if (g.Status != SellaNor.Models.GiftCardStatus.Active)
+            if (g.Status != SellaNor.Models.GiftCardStatus.Aktif)
             { Dialog.Warn("Bu çek zaten " + g.StatusText.ToLowerInvariant() + ".", "Hediye Çeki"); return; }
             if (!Dialog.Confirm($"'{g.Code}' kodlu hediye çeki iptal edilecek (kalan bakiye {g.BalanceText} silinir). Devam edilsin mi?", "Hediye Çeki İptal"))
                 return;

@@ -42,7 +42,7 @@ namespace SellaNor.Views
             // Only top-level lines already settled on a fiche, not in prepared status and not
             // given as a treat are offered for refund.
             LinesGrid.ItemsSource = _orders.GetLines(SelOrder.Id)
-                .Where(l => l.ParentLineId == null && l.SettledClFicheId != null && l.LineStatus != OrderLineStatus.prepared && !l.IsTreat)
+                .Where(l => l.ParentLineId == null && l.SettledClFicheId != null && l.LineStatus != OrderLineStatus.Hazir && !l.IsTreat)
                 .ToList();
         }
 

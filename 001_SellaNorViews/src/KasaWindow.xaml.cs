@@ -45,8 +45,8 @@ namespace SellaNor.Views
             MovementsGrid.ItemsSource = _cash.GetMovements(Selected.CashRegisterId, 100);
         }
 
-        private void In_Click(object sender, RoutedEventArgs e) => Manual(CashMovementType.giris, "Para Girişi");
-        private void Out_Click(object sender, RoutedEventArgs e) => Manual(CashMovementType.cikis, "Para Çıkışı");
+        private void In_Click(object sender, RoutedEventArgs e) => Manual(CashMovementType.Giris, "Para Girişi");
+        private void Out_Click(object sender, RoutedEventArgs e) => Manual(CashMovementType.Cikis, "Para Çıkışı");
 
         private void Collect_Click(object sender, RoutedEventArgs e) => Cari(true, "Tahsilat");
         private void Pay_Click(object sender, RoutedEventArgs e) => Cari(false, "Ödeme");

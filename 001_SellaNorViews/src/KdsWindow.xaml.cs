@@ -108,7 +108,7 @@ namespace SellaNor.Views
             // click.
             var nextStatus = ln.LineStatus switch
             {
-                OrderLineStatus.Sent => OrderLineStatus.Hazirlaniyor,
+                OrderLineStatus.MutfagaGonderildi => OrderLineStatus.Hazirlaniyor,
                 OrderLineStatus.Hazirlaniyor => OrderLineStatus.Hazir,
                 _ => (OrderLineStatus?)null
             };

@@ -116,7 +116,7 @@ public partial class KdsWindowV2 : Window
             // takeaway, VIP) are applied after the fetch, so those filters still query every
             // station.
             int filterReyon = _filterReyonId > 0 ? _filterReyonId : 0;
-            var lines = _kds.GetTickets(_branchId, filterReyon, onlyCookable: true, takeOrders: 30);
+            var lines = _kds.GetTickets(_branchId, filterReyon, includeDone: true, doneWithinMin: 30);
 
             var orders = lines.GroupBy(l => l.OrderId);
             orders = _filterReyonId switch
@@ -128,16 +128,16 @@ public partial class KdsWindowV2 : Window
             };
             var cards = orders.Select(g => BuildCard(g)).ToList();
 
-            FillColumn(Col0, cards.Where(c => c.Stage == OrderLineStatus.Waiting), Col0Avg);
-            FillColumn(Col1, cards.Where(c => c.Stage == OrderLineStatus.Received), Col1Avg);
-            FillColumn(Col2, cards.Where(c => c.Stage == OrderLineStatus.Ready), Col2Avg);
-            FillColumn(Col3, cards.Where(c => c.Stage == OrderLineStatus.Delivered), Col3Avg);
+            FillColumn(Col0, cards.Where(c => c.Stage == OrderLineStatus.MutfagaGonderildi), Col0Avg);
+            FillColumn(Col1, cards.Where(c => c.Stage == OrderLineStatus.Hazirlaniyor), Col1Avg);
+            FillColumn(Col2, cards.Where(c => c.Stage == OrderLineStatus.Hazir), Col2Avg);
+            FillColumn(Col3, cards.Where(c => c.Stage == OrderLineStatus.Teslim), Col3Avg);
 
             // Tab counts and header stats count only open stages. Delivered lines from the fetch
             // still fill the last column, but they are excluded here.
-            var allActive = lines.Where(l => l.LineStatus == OrderLineStatus.Waiting
-                                          || l.LineStatus == OrderLineStatus.Received
-                                          || l.LineStatus == OrderLineStatus.Ready).ToList();
+            var allActive = lines.Where(l => l.LineStatus == OrderLineStatus.MutfagaGonderildi
+                                          || l.LineStatus == OrderLineStatus.Hazirlaniyor
+                                          || l.LineStatus == OrderLineStatus.Hazir).ToList();
             BuildTabs(allActive);
             StatActive.Text = allActive.Count.ToString();
             var critical = allActive.Where(l => l.IsCritical).ToList();
@@ -174,18 +174,18 @@ public partial class KdsWindowV2 : Window
         bool critical = lines.Any(x => x.IsCritical);
         // A card sits in the earliest stage any of its lines is still in. One waiting line keeps
         // the whole ticket in the first column even if the other lines are ready.
-        var stage = lines.Any(l => l.LineStatus == OrderLineStatus.Waiting) ? OrderLineStatus.Waiting
-            : lines.Any(l => l.LineStatus == OrderLineStatus.Received) ? OrderLineStatus.Received
-            : lines.Any(l => l.LineStatus == OrderLineStatus.Ready) ? OrderLineStatus.Ready
-            : OrderLineStatus.Delivered;
+        var stage = lines.Any(l => l.LineStatus == OrderLineStatus.MutfagaGonderildi) ? OrderLineStatus.MutfagaGonderildi
+            : lines.Any(l => l.LineStatus == OrderLineStatus.Hazirlaniyor) ? OrderLineStatus.Hazirlaniyor
+            : lines.Any(l => l.LineStatus == OrderLineStatus.Hazir) ? OrderLineStatus.Hazir
+            : OrderLineStatus.Teslim;
 
         // Delivered cards get no action button; their lines can no longer advance, and Line_Click
         // ignores delivered lines too.
         var (col, btn, showAction) = stage switch
         {
-            OrderLineStatus.Waiting => (ColWait, "Başlat", true),
-            OrderLineStatus.Received => (ColPrep, "Hazır", true),
-            OrderLineStatus.Ready => (ColReady, "Teslim Et", true),
+            OrderLineStatus.MutfagaGonderildi => (ColWait, "Başlat", true),
+            OrderLineStatus.Hazirlaniyor => (ColPrep, "Hazır", true),
+            OrderLineStatus.Hazir => (ColReady, "Teslim Et", true),
             _ => (ColDone, "", false),
         };
 
@@ -198,7 +198,7 @@ public partial class KdsWindowV2 : Window
             TableTitle = string.IsNullOrWhiteSpace(first.TableCodes) ? first.OrderCode : "Masa " + first.TableCodes,
             TypeLabel = first.TypeLabel,
             TypeBg = TypeColor(first),
-            IsNew = elapsed <= 2 && stage == OrderLineStatus.Waiting,
+            IsNew = elapsed <= 2 && stage == OrderLineStatus.MutfagaGonderildi,
             WaiterName = first.WaiterName ?? "",
             CoverText = first.CoverCount > 0 ? $"👤 {first.CoverCount} kişi" : "",
             ZoneText = first.ZoneName ?? "",
@@ -267,7 +267,7 @@ public partial class KdsWindowV2 : Window
     {
         // Bireysel kalemi ilerlet
         if (sender is not FrameworkElement fe || fe.Tag is not KdsLine line) return;
-        if (line.LineStatus == OrderLineStatus.Delivered) return;
+        if (line.LineStatus == OrderLineStatus.Teslim) return;
         try { _orders.SetLineStatus(line.LineId, NextStatus(line.LineStatus), Session.CurrentUserId); }
         catch (Exception ex) { Dialog.Error(ex.Message, "Mutfak"); }
         Load();
@@ -279,10 +279,10 @@ public partial class KdsWindowV2 : Window
     /// </summary>
     private static OrderLineStatus NextStatus(OrderLineStatus s) => s switch
     {
-        OrderLineStatus.Waiting => OrderLineStatus.Received,
-        OrderLineStatus.Received => OrderLineStatus.Ready,
-        OrderLineStatus.Ready => OrderLineStatus.Delivered,
-        _ => OrderLineStatus.Delivered,
+        OrderLineStatus.MutfagaGonderildi => OrderLineStatus.Hazirlaniyor,
+        OrderLineStatus.Hazirlaniyor => OrderLineStatus.Hazir,
+        OrderLineStatus.Hazir => OrderLineStatus.Teslim,
+        _ => OrderLineStatus.Teslim,
     };
 
     private void Info_Click(object sender, RoutedEventArgs e)

@@ -170,7 +170,7 @@ public partial class KioskWindow : Window
             var total = _cart.Sum(x => x.Qty * x.Price);
             // Kart ödemesi
             _orders.SettleLines(order.Id, null, new[] {
-                new PaymentLine { Kind = PaymentKind.Card, InstrumentId = posId, CurrencyId = _cur, Amount = total }
+                new PaymentLine { Kind = PaymentKind.KrediKarti, InstrumentId = posId, CurrencyId = _cur, Amount = total }
             }, null, Session.CurrentUserId);
             OrderNoText.Text = order.Code;
             SuccessOverlay.Visibility = Visibility.Visible;

@@ -21,6 +21,10 @@ public partial class LicenseWindow : Window
     public bool Usable { get; private set; }
     public LicenseStatus Status { get; private set; }
 
+    /// <summary>Oturumdaki şirket için (menü aramasından açılış).</summary>
+    public LicenseWindow() : this(Session.CurrentCompany?.Code ?? "", Session.CurrentCompany?.Name ?? "",
+        new LicenseService().GetStatus(Session.CurrentCompany?.Code ?? "", HardwareId.Current)) { }
+
     public LicenseWindow(string companyCode, string companyName, LicenseStatus status)
     {
         InitializeComponent();
@@ -38,7 +42,7 @@ public partial class LicenseWindow : Window
         };
         // An active licence always preselects package 1; otherwise the status's package value
         // selects the matching ComboItem Id (0–2).
-        PkgCombo.SelectedValue = status.State == LicenseState.Active ? 1 : (int)status.Package;
+        PkgCombo.SelectedValue = status.State == LicenseState.Trial ? 1 : (int)status.Package;
         ShowStatus();
     }
 
@@ -46,7 +50,7 @@ public partial class LicenseWindow : Window
     {
         StatusText.Text = Status.StateText;
         // Continuing without activation is offered only when the current state is Active.
-        TrialButton.Visibility = Status.State == LicenseState.Active ? Visibility.Visible : Visibility.Collapsed;
+        TrialButton.Visibility = Status.State == LicenseState.Trial ? Visibility.Visible : Visibility.Collapsed;
         RebuildRequest();
     }
 

@@ -477,7 +477,7 @@ public partial class MasaBoardWindow : Window
         }
 
         var lines = _orderService.GetLines(fromId)
-            .Where(l => l.LineStatus != OrderLineStatus.Voided && l.ParentLineId == null
+            .Where(l => l.LineStatus != OrderLineStatus.Iptal && l.ParentLineId == null
                         && l.SettledClFicheId == null)
             .ToList();
         if (lines.Count == 0)

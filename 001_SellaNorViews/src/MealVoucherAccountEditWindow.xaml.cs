@@ -15,6 +15,37 @@ namespace SellaNor.Views
         private readonly MealVoucherService _voucherService = new();
         private readonly MealVoucherAccount _account;
 
+        public MealVoucherAccountEditWindow(MealVoucherAccount? existing = null)
+        {
+            InitializeComponent();
+            _account = existing ?? new MealVoucherAccount { IsActive = true };
+            if (existing != null) TitleText.Text = "Yemek Çeki Hesabı · " + existing.Code;
+
+            var company = Session.CurrentCompany;
+            BranchPicker.Configure(() => company == null ? null : _branchService.GetByCompany(company.Id), AddBranch,
+                existing?.BranchId ?? Session.CurrentBranch?.Id);
+            BranchPicker.SelectionChanged += (_, _) => LoadKiosks();
+            VoucherPicker.Configure(() => _voucherService.GetAll(), AddVoucher, existing?.MealVoucherId);
+
+            CurrencyCombo.ItemsSource = new CurrencyService().GetAll().Select(c => new ComboItem(c.Id, c.Code)).ToList();
+            CurrencyCombo.SelectedValue = existing?.CurrencyId ?? new CurrencyService().GetDefaultId();
+
+            ScopeCombo.ItemsSource = new System.Collections.Generic.List<ComboItem>
+            {
+                new((int)FinanceScope.Sube, "Şube"),
+                new((int)FinanceScope.Kiosk, "KIOSK")
+            };
+            // Raises Scope_Changed, which loads the kiosks for a kiosk-scoped account.
+            ScopeCombo.SelectedValue = (int)_account.Scope;
+
+            CodeBox.Text = _account.Code;
+            NameBox.Text = _account.Name;
+            ActiveCheck.IsChecked = _account.IsActive;
+            if (_account.KioskId is int kid) KioskCombo.SelectedValue = kid;
+
+            Loaded += (_, _) => CodeBox.Focus();
+        }
+
         /// <summary>
         /// Kiosks depend on the chosen branch; with no branch the list is cleared.
         /// </summary>

@@ -63,16 +63,16 @@ namespace SellaNor.Views
             // the fallback colour.
             DStatusBadge.Background = new System.Windows.Media.SolidColorBrush(o.DeliveryStatus switch
             {
-                DeliveryStatus.Delivered => System.Windows.Media.Color.FromRgb(0x17, 0xB2, 0x6A),
-                DeliveryStatus.OutForDelivery => System.Windows.Media.Color.FromRgb(0x3F, 0x51, 0xB5),
-                DeliveryStatus.Cancelled => System.Windows.Media.Color.FromRgb(0xF4, 0x43, 0x36),
+                DeliveryStatus.TeslimEdildi => System.Windows.Media.Color.FromRgb(0x17, 0xB2, 0x6A),
+                DeliveryStatus.YolaCikti => System.Windows.Media.Color.FromRgb(0x3F, 0x51, 0xB5),
+                DeliveryStatus.Iptal => System.Windows.Media.Color.FromRgb(0xF4, 0x43, 0x36),
                 _ => System.Windows.Media.Color.FromRgb(0xE9, 0xA2, 0x3B)
             });
 
             // Only top-level lines are shown. Child lines (those with a ParentLineId) and
             // cancelled lines are left out.
             ItemsHost.ItemsSource = _orders.GetLines(o.Id)
-                .Where(l => l.ParentLineId == null && l.LineStatus != OrderLineStatus.Cancelled)
+                .Where(l => l.ParentLineId == null && l.LineStatus != OrderLineStatus.Iptal)
                 .ToList();
 
             // Only active couriers are offered. If the order's courier is inactive, the combo
@@ -122,15 +122,15 @@ namespace SellaNor.Views
             _orders.SetDeliveryStatus(Selected.Id, s, Session.CurrentUserId);
             LoadList();
         }
-        private void StHazir_Click(object sender, RoutedEventArgs e) => SetStatus(DeliveryStatus.Ready);
-        private void StYola_Click(object sender, RoutedEventArgs e) => SetStatus(DeliveryStatus.OutForDelivery);
-        private void StTeslim_Click(object sender, RoutedEventArgs e) => SetStatus(DeliveryStatus.Delivered);
+        private void StHazir_Click(object sender, RoutedEventArgs e) => SetStatus(DeliveryStatus.Hazirlaniyor);
+        private void StYola_Click(object sender, RoutedEventArgs e) => SetStatus(DeliveryStatus.YolaCikti);
+        private void StTeslim_Click(object sender, RoutedEventArgs e) => SetStatus(DeliveryStatus.TeslimEdildi);
         private void StIptal_Click(object sender, RoutedEventArgs e)
         {
             if (Selected == null) return;
             // Cancelling asks for confirmation, while the other status changes apply at once.
             if (!Dialog.Confirm("Sipariş iptal edilsin mi?", "İptal")) return;
-            SetStatus(DeliveryStatus.Cancelled);
+            SetStatus(DeliveryStatus.Iptal);
         }
         private void AssignCourier_Click(object sender, RoutedEventArgs e)
         {

@@ -29,10 +29,10 @@ namespace SellaNor.Views
             // Each line status gets its own colour. Any status not listed here shows as grey.
             StatusBg = l.LineStatus switch
             {
-                OrderLineStatus.Served => "#10B981",
-                OrderLineStatus.Ready => "#17B26A",
-                OrderLineStatus.Preparing => "#3B82F6",
-                OrderLineStatus.Sent => "#E9A23B",
+                OrderLineStatus.Teslim => "#10B981",
+                OrderLineStatus.Hazir => "#17B26A",
+                OrderLineStatus.Hazirlaniyor => "#3B82F6",
+                OrderLineStatus.MutfagaGonderildi => "#E9A23B",
                 _ => "#6B7280"
             };
             Mods = string.IsNullOrWhiteSpace(l.KitchenNote) ? "" : "+ " + l.KitchenNote;

@@ -19,7 +19,7 @@ namespace SellaNor.Views
         private readonly Order _order;
         private readonly int _branchId, _cur;
         public bool Paid { get; private set; }
-        private PaymentKind _kind = PaymentKind.Cash;
+        private PaymentKind _kind = PaymentKind.Nakit;
         private int? _overrideCustomer;          // account payment attaches the fiche to THIS customer (e.g. "PA")
         private readonly OrderService _orders = new OrderService();
         private readonly CustomerService _customers = new CustomerService();
@@ -44,7 +44,7 @@ namespace SellaNor.Views
             // Sub-lines (with a parent), voided lines and treats (free, never charged) are
             // excluded from every total on this screen.
             var lines = _orders.GetLines(order.Id).Where(l => !l.ParentLineId.HasValue
-                                                              && l.LineStatus != OrderLineStatus.Voided && !l.IsTreat).ToList();  // tadımlık = bedava, tahsil edilmez
+                                                              && l.LineStatus != OrderLineStatus.Iptal && !l.IsTreat).ToList();  // tadımlık = bedava, tahsil edilmez
             _orderTotal = lines.Sum(l => l.LineTotal);
             // Lines that already carry a settlement fiche count as paid and are not offered for
             // selection. Both totals are fixed when the window opens.
@@ -64,7 +64,7 @@ namespace SellaNor.Views
             BuildPaymentBreakdown(order.Id);
             // Cash is selected only once the window has loaded, which fills the instrument combo
             // and the totals on first display.
-            Loaded += (_, _) => { SelectMethod(PaymentKind.Cash); Recalc(); };
+            Loaded += (_, _) => { SelectMethod(PaymentKind.Nakit); Recalc(); };
         }
 
         // ------------------------------------------------------------------ SEAT CARDS
@@ -204,11 +204,11 @@ namespace SellaNor.Views
                 b.Foreground = active ? white : text;
             }
 
-            var openAcc = kind == PaymentKind.OpenAccount || kind == PaymentKind.Loyalty;
-            var isLoyalty = kind == PaymentKind.Loyalty;
-            var isGift = kind == PaymentKind.GiftCard;
-            var needInstr = kind == PaymentKind.Cash || kind == PaymentKind.MealVoucher
-                                    || kind.IsCardType() || kind == PaymentKind.BankTransfer;
+            var openAcc = kind == PaymentKind.AcikHesap || kind == PaymentKind.PuanSadakat;
+            var isLoyalty = kind == PaymentKind.PuanSadakat;
+            var isGift = kind == PaymentKind.HediyeCeki;
+            var needInstr = kind == PaymentKind.Nakit || kind == PaymentKind.YemekCeki
+                                    || kind.IsCardType() || kind == PaymentKind.HavaleEft;
             CustomerPanel.Visibility = openAcc ? Visibility.Visible : Visibility.Collapsed;
             GiftPanel.Visibility = isGift ? Visibility.Visible : Visibility.Collapsed;
             InstrumentCombo.Visibility = needInstr ? Visibility.Visible : Visibility.Collapsed;
@@ -233,13 +233,13 @@ namespace SellaNor.Views
             if (needInstr)
             {
                 List<ComboItem> items;
-                if (kind == PaymentKind.Cash)
+                if (kind == PaymentKind.Nakit)
                     items = Scoped(new CashRegisterService().GetAll().Where(x => x.IsActive && x.BranchId == _branchId).ToList(),
                         x => InScope(x.Scope, x.KioskId), x => new ComboItem(x.Id, x.Name));
                 else if (kind.IsCardType())
                     items = Scoped(new PosService().GetAll().Where(x => x.IsActive && x.BranchId == _branchId).ToList(),
                         x => InScope(x.Scope, x.KioskId), x => new ComboItem(x.Id, x.Name));
-                else if (kind == PaymentKind.BankTransfer)
+                else if (kind == PaymentKind.HavaleEft)
                     items = new BankAccountService().GetAll().Where(x => x.IsActive)
                               .Select(x => new ComboItem(x.Id, x.Name + " (" + x.CurrencyCode + ")")).ToList();  // master list: no branch/kiosk scope column
                 else
@@ -282,7 +282,7 @@ namespace SellaNor.Views
             {
                 var gc = new GiftCardService().GetByCode(code);
                 if (gc == null) { GiftBalanceText.Text = "⚠ Hediye çeki bulunamadı."; return; }
-                if (gc.Status != GiftCardStatus.Active) { GiftBalanceText.Text = "⚠ Hediye çeki aktif değil (" + gc.StatusText + ")."; return; }
+                if (gc.Status != GiftCardStatus.Aktif) { GiftBalanceText.Text = "⚠ Hediye çeki aktif değil (" + gc.StatusText + ")."; return; }
                 if (gc.Balance <= 0) { GiftBalanceText.Text = "⚠ Hediye çeki bakiyesi yok."; return; }
                 _giftCard = gc;
                 GiftBalanceText.Text = "✓ Bakiye: " + gc.BalanceText + (gc.CustomerName == null ? "" : " · " + gc.CustomerName);
@@ -338,7 +338,7 @@ namespace SellaNor.Views
 
             int? instrId = null;
             string instrName = "";
-            if (_kind == PaymentKind.OpenAccount)
+            if (_kind == PaymentKind.AcikHesap)
             {
                 if (CustomerPicker.SelectedValue is not int cid)
                 { Dialog.Info("Açık hesap için müşteri seçin (PA olamaz)."); return; }
@@ -347,7 +347,7 @@ namespace SellaNor.Views
                 _overrideCustomer = cid;
                 instrName = "Cari"; // no instrument binding
             }
-            else if (_kind == PaymentKind.Loyalty)
+            else if (_kind == PaymentKind.PuanSadakat)
             {
                 _loyalty = _loyalty ?? new LoyaltyService().GetSettings();
                 if (!_loyalty.IsActive) { Dialog.Warn("Sadakat programı aktif değil. Puanla ödeme alınamaz.", "Puan/Sadakat"); return; }
@@ -361,10 +361,10 @@ namespace SellaNor.Views
                 _overrideCustomer = lcid;
                 instrName = "Puan";
             }
-            else if (_kind == PaymentKind.GiftCard)
+            else if (_kind == PaymentKind.HediyeCeki)
             {
                 if (_giftCard == null) { Dialog.Info("Önce hediye çeki kodunu 'Sorgula' ile doğrulayın.", "Hediye Çeki"); return; }
-                if (_giftCard.Status != GiftCardStatus.Active || _giftCard.Balance <= 0)
+                if (_giftCard.Status != GiftCardStatus.Aktif || _giftCard.Balance <= 0)
                 { Dialog.Warn("Hediye çeki aktif değil ya da bakiyesi yok.", "Hediye Çeki"); return; }
                 // The gift card clamp uses the balance captured when the code was queried; it is
                 // not re-read here.
@@ -372,8 +372,8 @@ namespace SellaNor.Views
                 instrId = _giftCard.Id;
                 instrName = _giftCard.Code;
             }
-            else if (_kind == PaymentKind.Cash || _kind == PaymentKind.MealVoucher
-                      || _kind.IsCardType() || _kind == PaymentKind.BankTransfer)
+            else if (_kind == PaymentKind.Nakit || _kind == PaymentKind.YemekCeki
+                      || _kind.IsCardType() || _kind == PaymentKind.HavaleEft)
             {
                 if (InstrumentCombo.SelectedValue is not int id)
                 { Dialog.Info("Araç (kasa/POS/banka/hesap) seçin."); return; }
@@ -424,7 +424,7 @@ namespace SellaNor.Views
             if (_payments.Count == 0) { Dialog.Info("En az bir ödeme ekleyin."); return; }
             var selTotal = _payLines.Where(v => v.IsSelected).Sum(v => v.Line.LineTotal);
             var paymentsTotal = _payments.Sum(p => p.Amount);
-            var hasAccount = _payments.Any(p => p.Kind == PaymentKind.OpenAccount);
+            var hasAccount = _payments.Any(p => p.Kind == PaymentKind.AcikHesap);
             // Hesap tek seferde TAMAMEN kapatılmalı. < selTotal ve cari yoksa masa ASLA kapatılamaz.
             if (paymentsTotal + 0.005m < selTotal && !hasAccount)
             {
@@ -455,6 +455,6 @@ namespace SellaNor.Views
         /// <summary>Kiosk scoping: a kiosk operator sees its own records by default; outside kiosk mode
         /// only the global records are in scope.</summary>
         private bool InScope(FinanceScope sc, int? kid) =>
-        _kioskId is int k ? (sc == FinanceScope.Kiosk && kid == k) : sc == FinanceScope.Global;
+        _kioskId is int k ? (sc == FinanceScope.Kiosk && kid == k) : sc == FinanceScope.Sube;
     }
 }

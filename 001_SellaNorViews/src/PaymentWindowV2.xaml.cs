@@ -32,7 +32,7 @@ public partial class PaymentWindowV2 : Window
     private decimal _orderTotal, _orderPaid;
     private int _coverCount = 1;
     private string _entered = "0";
-    private PaymentKind _kind = PaymentKind.Cash;
+    private PaymentKind _kind = PaymentKind.Nakit;
     private int? _overrideCustomer;
     private string _filter = "all";
     private GiftCard? _giftCard;
@@ -61,7 +61,7 @@ public partial class PaymentWindowV2 : Window
             _clock.Start();
             LoadUnpaid();
             if (order is not null) SelectOrder(order.Id);
-            SelectMethod(PaymentKind.Cash);
+            SelectMethod(PaymentKind.Nakit);
             UpdateActionButtons();
         };
         Closed += (_, _) => _clock?.Stop();
@@ -166,7 +166,7 @@ public partial class PaymentWindowV2 : Window
 
         // Only top-level lines that are neither void nor treats count towards the bill.
         // Complete_Click uses the same filter plus "not yet settled", so change the two together.
-        var lines = _orders.GetLines(orderId).Where(l => l.ParentLineId is null && l.LineStatus != OrderLineStatus.Void && !l.IsTreat).ToList();
+        var lines = _orders.GetLines(orderId).Where(l => l.ParentLineId is null && l.LineStatus != OrderLineStatus.Iptal && !l.IsTreat).ToList();
         LineHost.ItemsSource = lines.Select(l => new PayLineRow(l, Res)).ToList();
         int qtyTotal = (int)lines.Sum(l => l.Qty);
         LinesHeader.Text = $"ADİSYON · {lines.Count} KALEM";
@@ -221,10 +221,10 @@ public partial class PaymentWindowV2 : Window
     {
         var defs = new[]
         {
-            (PaymentKind.Cash, "💵 Nakit"), (PaymentKind.CreditCard, "💳 Kredi Kartı"), (PaymentKind.DebitCard, "🏦 Banka Kartı"),
-            (PaymentKind.Contactless, "📶 Temassız"), (PaymentKind.Qr, "🔳 QR Ödeme"), (PaymentKind.EWallet, "📱 Mobil Ödeme"),
-            (PaymentKind.Eft, "🏛 Havale/EFT"), (PaymentKind.CariHesap, "🧾 Cari Hesap"), (PaymentKind.MealVoucher, "🍽 Yemek Kartı"),
-            (PaymentKind.Online, "🌐 Online"), (PaymentKind.GiftCard, "🎁 Hediye Çeki"), (PaymentKind.LoyaltyRedeem, "⭐ Puan/Sadakat")
+            (PaymentKind.Nakit, "💵 Nakit"), (PaymentKind.KrediKarti, "💳 Kredi Kartı"), (PaymentKind.BankaKarti, "🏦 Banka Kartı"),
+            (PaymentKind.Temassiz, "📶 Temassız"), (PaymentKind.QrOdeme, "🔳 QR Ödeme"), (PaymentKind.MobilOdeme, "📱 Mobil Ödeme"),
+            (PaymentKind.HavaleEft, "🏛 Havale/EFT"), (PaymentKind.AcikHesap, "🧾 Cari Hesap"), (PaymentKind.YemekCeki, "🍽 Yemek Kartı"),
+            (PaymentKind.OnlineOdeme, "🌐 Online"), (PaymentKind.HediyeCeki, "🎁 Hediye Çeki"), (PaymentKind.PuanSadakat, "⭐ Puan/Sadakat")
         };
         MethodHost.ItemsSource = defs.Select(d => new PayMethodVM(d.Item1, d.Item2, Res)).ToList();
     }
@@ -241,15 +241,15 @@ public partial class PaymentWindowV2 : Window
         foreach (PayMethodVM m in MethodHost.ItemsSource as IEnumerable<PayMethodVM> ?? Enumerable.Empty<PayMethodVM>()) m.SetActive(m.Kind == kind);
         MethodHost.Items.Refresh();
 
-        bool customerKind = kind is PaymentKind.CariHesap or PaymentKind.LoyaltyRedeem;
+        bool customerKind = kind is PaymentKind.AcikHesap or PaymentKind.PuanSadakat;
         // The override customer is kept while any customer-account or loyalty payment is still in
         // the list. Otherwise it would be lost before settlement.
-        if (!customerKind && !_payments.Any(p => p.Kind is PaymentKind.CariHesap or PaymentKind.LoyaltyRedeem)) _overrideCustomer = null;
+        if (!customerKind && !_payments.Any(p => p.Kind is PaymentKind.AcikHesap or PaymentKind.PuanSadakat)) _overrideCustomer = null;
         // These kinds need an instrument (register, POS, voucher account, bank account). The same
         // list is repeated in AddPayment_Internal, so keep both in sync.
-        bool isCashReg = kind == PaymentKind.Cash || kind.IsCardType() || kind == PaymentKind.MealVoucher || kind == PaymentKind.Eft;
-        bool isGift = kind == PaymentKind.GiftCard;
-        bool isLoyalty = kind == PaymentKind.LoyaltyRedeem;
+        bool isCashReg = kind == PaymentKind.Nakit || kind.IsCardType() || kind == PaymentKind.YemekCeki || kind == PaymentKind.HavaleEft;
+        bool isGift = kind == PaymentKind.HediyeCeki;
+        bool isLoyalty = kind == PaymentKind.PuanSadakat;
 
         CustomerPicker.Visibility = customerKind ? Visibility.Visible : Visibility.Collapsed;
         InstrumentCombo.Visibility = isCashReg ? Visibility.Visible : Visibility.Collapsed;
@@ -283,11 +283,11 @@ public partial class PaymentWindowV2 : Window
             // for EFT are filtered only by IsActive, not by branch or scope.
             List<ComboItem> items = kind switch
             {
-                PaymentKind.Cash => Scoped(new CashRegisterService().GetAll().Where(x => x.IsActive && x.BranchId == _branchId).ToList(),
+                PaymentKind.Nakit => Scoped(new CashRegisterService().GetAll().Where(x => x.IsActive && x.BranchId == _branchId).ToList(),
                     x => ScopeOk(x.Scope, x.KioskId), x => new ComboItem(x.Id, x.Name)),
-                PaymentKind.MealVoucher => Scoped(new MealVoucherAccountService().GetAll().Where(x => x.IsActive && x.BranchId == _branchId).ToList(),
+                PaymentKind.YemekCeki => Scoped(new MealVoucherAccountService().GetAll().Where(x => x.IsActive && x.BranchId == _branchId).ToList(),
                     x => ScopeOk(x.Scope, x.KioskId), x => new ComboItem(x.Id, x.Name)),
-                PaymentKind.Eft => new BankAccountService().GetAll().Where(x => x.IsActive)
+                PaymentKind.HavaleEft => new BankAccountService().GetAll().Where(x => x.IsActive)
                     .Select(x => new ComboItem(x.Id, x.Name + " (" + x.CurrencyCode + ")")).ToList(),
                 _ => Scoped(new PosService().GetAll().Where(x => x.IsActive && x.BranchId == _branchId).ToList(),
                     x => ScopeOk(x.Scope, x.KioskId), x => new ComboItem(x.Id, x.Name))
@@ -330,7 +330,7 @@ public partial class PaymentWindowV2 : Window
         {
             var card = new GiftCardService().GetByCode(code);
             if (card is null) { GiftBalanceText.Text = "⚠ Hediye çeki bulunamadı."; return; }
-            if (card.Status != GiftCardStatus.Active) { GiftBalanceText.Text = "⚠ Hediye çeki aktif değil (" + card.StatusText + ")."; return; }
+            if (card.Status != GiftCardStatus.Aktif) { GiftBalanceText.Text = "⚠ Hediye çeki aktif değil (" + card.StatusText + ")."; return; }
             if (card.Balance <= 0) { GiftBalanceText.Text = "⚠ Hediye çeki bakiyesi yok."; return; }
             _giftCard = card;
             GiftBalanceText.Text = "✓ Bakiye: " + card.BalanceText + (card.CustomerName is null ? "" : " · " + card.CustomerName);
@@ -353,7 +353,7 @@ public partial class PaymentWindowV2 : Window
     /// </summary>
     private bool ScopeOk(FinanceScope scope, int? kioskId)
     {
-        if (_kioskId is not int kiosk) return scope == FinanceScope.Branch;
+        if (_kioskId is not int kiosk) return scope == FinanceScope.Sube;
         if (scope == FinanceScope.Kiosk) return kioskId == kiosk;
         return false;
     }
@@ -426,13 +426,13 @@ public partial class PaymentWindowV2 : Window
 
         int? instrument = null;
         const decimal epsilon = 0.005m;
-        if (_kind == PaymentKind.CariHesap)
+        if (_kind == PaymentKind.AcikHesap)
         {
             if (CustomerPicker.SelectedValue is not int c)
             { Dialog.Info("Cari hesap için müşteri seçin (PA olamaz).", "Ödeme"); return; }
             _overrideCustomer = c;
         }
-        else if (_kind == PaymentKind.LoyaltyRedeem)
+        else if (_kind == PaymentKind.PuanSadakat)
         {
             _loyalty ??= new LoyaltyService().GetSettings();
             if (!_loyalty.IsActive) { Dialog.Warn("Sadakat programı aktif değil. Puanla ödeme alınamaz.", "Puan/Sadakat"); return; }
@@ -444,15 +444,15 @@ public partial class PaymentWindowV2 : Window
             if (amount > _loyaltyMaxAmount + epsilon) amount = _loyaltyMaxAmount;
             _overrideCustomer = c;
         }
-        else if (_kind == PaymentKind.GiftCard)
+        else if (_kind == PaymentKind.HediyeCeki)
         {
             if (_giftCard is null) { Dialog.Info("Önce hediye çeki kodunu 'Sorgula' ile doğrulayın.", "Hediye Çeki"); return; }
             // The card is the one cached at query time; its balance is not re-read here.
-            if (_giftCard.Status != GiftCardStatus.Active || _giftCard.Balance <= 0) { Dialog.Warn("Hediye çeki aktif değil ya da bakiyesi yok.", "Hediye Çeki"); return; }
+            if (_giftCard.Status != GiftCardStatus.Aktif || _giftCard.Balance <= 0) { Dialog.Warn("Hediye çeki aktif değil ya da bakiyesi yok.", "Hediye Çeki"); return; }
             if (amount > _giftCard.Balance + epsilon) amount = _giftCard.Balance;
             instrument = _giftCard.Id;
         }
-        else if (_kind == PaymentKind.Cash || _kind.IsCardType() || _kind == PaymentKind.MealVoucher || _kind == PaymentKind.Eft)
+        else if (_kind == PaymentKind.Nakit || _kind.IsCardType() || _kind == PaymentKind.YemekCeki || _kind == PaymentKind.HavaleEft)
         {
             if (InstrumentCombo.SelectedValue is not int c)
             { Dialog.Info("Araç (kasa/POS/banka/hesap) seçin.", "Ödeme"); return; }
@@ -493,10 +493,10 @@ public partial class PaymentWindowV2 : Window
 
         // Only still-unsettled lines go to settlement; lines settled by earlier partial payments
         // are left alone.
-        var lineIds = _orders.GetLines(_order.Id).Where(l => l.ParentLineId is null && l.LineStatus != OrderLineStatus.Void && !l.IsTreat && l.SettledClFicheId is null)
+        var lineIds = _orders.GetLines(_order.Id).Where(l => l.ParentLineId is null && l.LineStatus != OrderLineStatus.Iptal && !l.IsTreat && l.SettledClFicheId is null)
             .Select(l => l.Id).ToList();
         decimal paidSum = _payments.Sum(p => p.Amount);
-        bool hasCari = _payments.Any(p => p.Kind == PaymentKind.CariHesap);
+        bool hasCari = _payments.Any(p => p.Kind == PaymentKind.AcikHesap);
         decimal remainingAmount = _orderTotal - _orderPaid;
         // An amount short of the remaining balance is accepted only when a customer-account
         // payment is present. There is a tolerance of half a kuruş.

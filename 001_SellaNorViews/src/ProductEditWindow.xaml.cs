@@ -429,7 +429,7 @@ public partial class ProductEditWindow : Window
         _product.PurchaseTaxGroupId = PurchaseTaxPicker.SelectedValue;
         _product.ReturnTaxGroupId = ReturnTaxPicker.SelectedValue;
         // With no selection, tracking falls back to None.
-        _product.TrackingType = TrackingCombo.SelectedValue is int ti ? (TrackingType)ti : TrackingType.None;
+        _product.TrackingType = TrackingCombo.SelectedValue is int ti ? (TrackingType)ti : TrackingType.Yok;
         _product.IsActive = ActiveCheck.IsChecked == true;
         _product.IsSpicy = SpicyCheck.IsChecked == true;
 

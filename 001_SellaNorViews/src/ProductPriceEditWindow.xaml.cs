@@ -65,7 +65,7 @@ public partial class ProductPriceEditWindow : Window
             CurrencyCombo.SelectedValue = existing.CurrencyId;
             // An existing record fills only the box for its own type. If the other box is also
             // filled on save, a second record of that type is returned.
-            if (existing.PriceType == PriceType.Purchase)
+            if (existing.PriceType == PriceType.Alis)
                 BuyPriceBox.Text = existing.Price.ToString("0.##", Tr);
             else
                 SalePriceBox.Text = existing.Price.ToString("0.##", Tr);
@@ -186,8 +186,8 @@ public partial class ProductPriceEditWindow : Window
             };
             Results.Add(p);
         }
-        if (hasSale) Add(PriceType.Sale, sale);
-        if (hasBuy) Add(PriceType.Purchase, buy);
+        if (hasSale) Add(PriceType.Satis, sale);
+        if (hasBuy) Add(PriceType.Alis, buy);
 
         DialogResult = true;
         Close();

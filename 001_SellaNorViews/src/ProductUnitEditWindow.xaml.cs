@@ -43,7 +43,7 @@ public partial class ProductUnitEditWindow : Window
     {
         var win = new QuickAddWindow("Yeni Birim", "Kod", "Birim Adı",
             (code, name) => _unitService.Create(code, name, Session.CurrentUserId),
-            uppercaseFields: true) { Owner = this };
+            field1Upper: true) { Owner = this };
         // A cancelled quick-add returns null, so the picker keeps its current choice.
         return win.ShowDialog() == true ? win.CreatedId : null;
     }

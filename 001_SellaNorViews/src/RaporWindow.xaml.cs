@@ -49,7 +49,7 @@ namespace SellaNor.Views
 
                 // Hedef kasa/POS seçenekleri (bu şube — sadece ana).
                 var cashRegs = new CashRegisterService().GetAll()
-                    .Where(k => k.BranchId == _branchId && k.IsActive && k.Scope == FinanceScope.Normal)
+                    .Where(k => k.BranchId == _branchId && k.IsActive && k.Scope == FinanceScope.Sube)
                     .Select(k => new ComboItem(k.Id, k.Name)).ToList();
                 TargetCashCombo.ItemsSource = cashRegs;
                 // The first entry is picked only when nothing is selected, so a choice the user
@@ -57,7 +57,7 @@ namespace SellaNor.Views
                 if (cashRegs.Count > 0 && TargetCashCombo.SelectedValue == null) TargetCashCombo.SelectedIndex = 0;
 
                 var posList = new PosService().GetAll()
-                    .Where(p => p.BranchId == _branchId && p.IsActive && p.Scope == FinanceScope.Normal)
+                    .Where(p => p.BranchId == _branchId && p.IsActive && p.Scope == FinanceScope.Sube)
                     .Select(p => new ComboItem(p.Id, p.Name)).ToList();
                 TargetPosCombo.ItemsSource = posList;
                 if (posList.Count > 0 && TargetPosCombo.SelectedValue == null) TargetPosCombo.SelectedIndex = 0;

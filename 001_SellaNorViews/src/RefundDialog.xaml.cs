@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using SellaNor.Core.Helpers;
 using SellaNor.Models;
 using SellaNor.Services;
 
@@ -39,9 +38,9 @@ public partial class RefundDialog : Window
 
         MethodCombo.ItemsSource = new List<ComboItem>
         {
-            new((int)PaymentKind.Cash, "Nakit"),
-            new((int)PaymentKind.CreditCard, "Kredi Kartı"),
-            new((int)PaymentKind.MealVoucher, "Yemek Çeki"),
+            new((int)PaymentKind.Nakit, "Nakit"),
+            new((int)PaymentKind.KrediKarti, "Kredi Kartı"),
+            new((int)PaymentKind.YemekCeki, "Yemek Çeki"),
         };
         // Setting the index fires Method_Changed, which fills InstrumentCombo. It reads _branchId,
         // so that field must already be assigned above.
@@ -56,13 +55,13 @@ public partial class RefundDialog : Window
         var method = (PaymentKind)mv;
         List<ComboItem> items = method switch
         {
-            PaymentKind.Cash => new CashRegisterService().GetAll()
+            PaymentKind.Nakit => new CashRegisterService().GetAll()
                 .Where(x => x.IsActive && x.BranchId == _branchId)
                 .Select(x => new ComboItem(x.Id, x.Name)).ToList(),
-            PaymentKind.CreditCard => new PosService().GetAll()
+            PaymentKind.KrediKarti => new PosService().GetAll()
                 .Where(x => x.IsActive && x.BranchId == _branchId)
                 .Select(x => new ComboItem(x.Id, x.Name)).ToList(),
-            PaymentKind.MealVoucher => new MealVoucherAccountService().GetAll()
+            PaymentKind.YemekCeki => new MealVoucherAccountService().GetAll()
                 .Where(x => x.IsActive && x.BranchId == _branchId)
                 .Select(x => new ComboItem(x.Id, x.Name)).ToList(),
             _ => new List<ComboItem>(),
@@ -91,7 +90,7 @@ public partial class RefundDialog : Window
         // scrap.
         ReturnToStock = (KindCombo.SelectedValue as int?) == 1;
         // Falls back to Cash when no payment method is selected.
-        Kind = (PaymentKind)(MethodCombo.SelectedValue ?? (int)PaymentKind.Cash);
+        Kind = (PaymentKind)(MethodCombo.SelectedValue ?? (int)PaymentKind.Nakit);
         InstrumentId = inst;
         DialogResult = true;
         Close();

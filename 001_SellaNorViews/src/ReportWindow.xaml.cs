@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using SellaNor.Core.Helpers;
 using SellaNor.Helpers;
 using SellaNor.Models;
 using SellaNor.Services;
@@ -38,13 +37,13 @@ public partial class ReportWindow : Window
 
     private void SetupFilters()
     {
-        DateFromPanel.Visibility = DateToPanel.Visibility = Has(ReportFilterOptions.Date) ? Visibility.Visible : Visibility.Collapsed;
+        DateFromPanel.Visibility = DateToPanel.Visibility = Has(ReportFilterOptions.DateRange) ? Visibility.Visible : Visibility.Collapsed;
         CustomerPanel.Visibility = Has(ReportFilterOptions.Customer) ? Visibility.Visible : Visibility.Collapsed;
         BranchPanel.Visibility = Has(ReportFilterOptions.Branch) ? Visibility.Visible : Visibility.Collapsed;
         WarehousePanel.Visibility = Has(ReportFilterOptions.Warehouse) ? Visibility.Visible : Visibility.Collapsed;
         SearchPanel.Visibility = Has(ReportFilterOptions.Search) ? Visibility.Visible : Visibility.Collapsed;
 
-        if (Has(ReportFilterOptions.Date))
+        if (Has(ReportFilterOptions.DateRange))
         {
             // Defaults to the last 30 days, ending today.
             DateFrom.SelectedDate = DateTime.Today.AddDays(-30);
@@ -83,8 +82,8 @@ public partial class ReportWindow : Window
     /// </summary>
     private ReportFilter ReadFilter() => new()
     {
-        From = Has(ReportFilterOptions.Date) ? DateFrom.SelectedDate : null,
-        To = Has(ReportFilterOptions.Date) ? DateTo.SelectedDate : null,
+        From = Has(ReportFilterOptions.DateRange) ? DateFrom.SelectedDate : null,
+        To = Has(ReportFilterOptions.DateRange) ? DateTo.SelectedDate : null,
         CustomerId = Has(ReportFilterOptions.Customer) && CustomerCombo.SelectedValue is int c && c > 0 ? c : null,
         BranchId = Has(ReportFilterOptions.Branch) && BranchCombo.SelectedValue is int b && b > 0 ? b : null,
         WarehouseId = Has(ReportFilterOptions.Warehouse) && WarehouseCombo.SelectedValue is int w && w > 0 ? w : null,

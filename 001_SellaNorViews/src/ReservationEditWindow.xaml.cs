@@ -17,6 +17,39 @@ public partial class ReservationEditWindow : Window
     private readonly int _zoneId;
     private readonly int _branchId;
 
+    public ReservationEditWindow(int zoneId, int branchId, string zoneName, List<Table> tables,
+        DateTime start, DateTime end, Reservation? existing = null)
+    {
+        InitializeComponent();
+        _zoneId = zoneId;
+        _branchId = branchId;
+        _tableIds = tables.Select(t => t.Id).ToList();
+        _reservation = existing ?? new Reservation();
+
+        TitleText.Text = existing == null ? "Yeni Rezervasyon" : "Rezervasyon · " + existing.Code;
+        SubText.Text = zoneName;
+        TablesHost.ItemsSource = tables.Select(t => string.IsNullOrWhiteSpace(t.Name) ? t.Code : t.Name).ToList();
+
+        CustomerPicker.Configure(() => _customerService.GetAll(), AddCustomer, existing?.CustomerId);
+        TagPicker.Configure(() => _tagService.GetAll(), AddTag, existing?.TagId);
+        StatusCombo.ItemsSource = new List<ComboItem>
+        {
+            new((int)ReservationStatus.Beklemede, "Beklemede"),
+            new((int)ReservationStatus.Onaylandi, "Onaylandı"),
+            new((int)ReservationStatus.Geldi, "Geldi"),
+            new((int)ReservationStatus.Tamamlandi, "Tamamlandı"),
+            new((int)ReservationStatus.Iptal, "İptal"),
+            new((int)ReservationStatus.Gelmedi, "Gelmedi")
+        };
+        StatusCombo.SelectedValue = (int)(existing?.Status ?? ReservationStatus.Onaylandi);
+
+        DateBox.SelectedDate = start.Date;
+        StartBox.Text = start.ToString("HH:mm");
+        EndBox.Text = end.ToString("HH:mm");
+        PartyBox.Text = existing?.PartySize.ToString() ?? "";
+        NoteBox.Text = existing?.Note ?? "";
+    }
+
     /// <summary>Rezervasyon ekranından yeni bir müşteri ekler (tam düzenleme çerçevesiyle);
     /// oluşan müşterinin Id'sini döndürür (iptal edilirse null).</summary>
     private int? AddCustomer()
@@ -63,7 +96,7 @@ public partial class ReservationEditWindow : Window
         _reservation.EndTime = endDt;
         _reservation.PartySize = party;
         // When no status is picked, the reservation is saved as Confirmed.
-        _reservation.Status = StatusCombo.SelectedValue is int st ? (ReservationStatus)st : ReservationStatus.Confirmed;
+        _reservation.Status = StatusCombo.SelectedValue is int st ? (ReservationStatus)st : ReservationStatus.Onaylandi;
 
         try
         {

@@ -203,7 +203,7 @@ namespace SellaNor.Views
                 // The order is created before the status changes, so a failed order leaves the
                 // booking unmarked; a failing SetStatus still leaves the created order.
                 var order = orders.CreateOrder(branch, res.ZoneId, customerId, ids, Session.CurrentUserId, res.Id);
-                _reservationService.SetStatus(res.Id, ReservationStatus.Arrived, Session.CurrentUserId);
+                _reservationService.SetStatus(res.Id, ReservationStatus.Geldi, Session.CurrentUserId);
 
                 var win = new AdisyonWindow(order) { Owner = this };
                 win.ShowDialog();

@@ -460,7 +460,7 @@ public partial class RestaurantWizardWindow : Window
             {
                 int num = start + i;
                 created.Add(new Table { ZoneId = zid, BranchId = z.BranchId, Code = $"MASA{num}", Name = $"Masa {num}", Seats = seats,
-                    Shape = TableShape.Round, X = 30 + (i % 6) * 110, Y = 30 + (i / 6) * 110, Width = 70, Height = 70, IsActive = true });
+                    Shape = TableShape.Yuvarlak, X = 30 + (i % 6) * 110, Y = 30 + (i / 6) * 110, Width = 70, Height = 70, IsActive = true });
             }
             try
             {
@@ -590,14 +590,14 @@ public partial class RestaurantWizardWindow : Window
                         Name = name,
                         MainUnitId = unitId,
                         SalesTaxGroupId = taxId,
-                        TrackingType = SellaNor.Models.TrackingType.None,
+                        TrackingType = SellaNor.Models.TrackingType.Yok,
                         IsActive = true,
                     };
                     // Each product gets exactly one unit, marked as the main unit with conversion
                     // factors of 1. Prices reference the same unitId.
                     var units = new List<ProductUnit> { new ProductUnit { UnitId = unitId, IsMainUnit = true, ConversionFactor1 = 1m, ConversionFactor2 = 1m } };
                     var prices = price > 0
-                        ? new List<ProductPrice> { new ProductPrice { UnitId = unitId, PriceType = SellaNor.Models.PriceType.Sales, Price = price, CurrencyId = currId, IsTaxIncluded = true, IsActive = true } }
+                        ? new List<ProductPrice> { new ProductPrice { UnitId = unitId, PriceType = SellaNor.Models.PriceType.Satis, Price = price, CurrencyId = currId, IsTaxIncluded = true, IsActive = true } }
                         : new List<ProductPrice>();
                     svc.Save(prod, new[] { catId }, Array.Empty<SellaNor.Models.ProductImage>(),
                         Array.Empty<SellaNor.Models.ProductDescription>(), units, Array.Empty<SellaNor.Models.ProductBarcode>(),
@@ -636,7 +636,7 @@ public partial class RestaurantWizardWindow : Window
                 // A cash register is created only for branches that have none. The check uses a
                 // snapshot taken before the loop.
                 if (!existingCash.Any(x => x.BranchId == b.Id))
-                    try { cashSvc.Save(new CashRegister { Code = CodeHelper.Normalize($"KASA{b.Id}"), Name = b.Name + " Nakit Kasa", BranchId = b.Id, CurrencyId = curId, Scope = FinanceScope.Store, IsActive = true }, Session.CurrentUserId); kas++; }
+                    try { cashSvc.Save(new CashRegister { Code = CodeHelper.Normalize($"KASA{b.Id}"), Name = b.Name + " Nakit Kasa", BranchId = b.Id, CurrencyId = curId, Scope = FinanceScope.Sube, IsActive = true }, Session.CurrentUserId); kas++; }
                     catch { }
                 // Runs for every branch on every click. The kiosk count rises whenever the call
                 // returns, whether or not a kiosk was new.

@@ -116,9 +116,9 @@ namespace SellaNor.Views
             {
                 int tables = _orders.GetUnpaidTables(_branchId).Count;
                 var tickets = _kds.GetTickets(_branchId, 0, false, 30);
-                int orders = tickets.Where(l => l.StationType == StationType.Food && l.LineStatus == OrderLineStatus.Ready)
+                int orders = tickets.Where(l => l.StationType == StationType.Mutfak && l.LineStatus == OrderLineStatus.Hazir)
                                     .GroupBy(l => l.OrderId).Count();
-                int bev = tickets.Where(l => l.StationType == StationType.Beverage && l.LineStatus == OrderLineStatus.Ready)
+                int bev = tickets.Where(l => l.StationType == StationType.Bar && l.LineStatus == OrderLineStatus.Hazir)
                                  .GroupBy(l => l.OrderId).Count();
                 int services = _requests.GetActive(_branchId).Count;
                 return (tables, orders, bev, services);
@@ -175,8 +175,8 @@ namespace SellaNor.Views
                 switch (_tab)
                 {
                     case "tables": LoadTables(); break;
-                    case "deliver": LoadDeliver(StationType.Food); break;
-                    case "beverage": LoadDeliver(StationType.Beverage); break;
+                    case "deliver": LoadDeliver(StationType.Mutfak); break;
+                    case "beverage": LoadDeliver(StationType.Bar); break;
                     case "service": LoadServices(); break;
                 }
             }
@@ -201,7 +201,7 @@ namespace SellaNor.Views
 
             // Only Call requests mark the card as calling. Every request type with a table still
             // appears in the card's task list.
-            var callingTableIds = buf.Where(r => r.Type == ServiceRequestType.Call && r.TableId is int)
+            var callingTableIds = buf.Where(r => r.Type == ServiceRequestType.CagriGarson && r.TableId is int)
                                      .Select(r => r.TableId!.Value).ToHashSet();
             var requestsByTableId = buf.Where(r => r.TableId is int)
                                        .GroupBy(r => r.TableId!.Value)
@@ -223,14 +223,14 @@ namespace SellaNor.Views
                     Status = it.Status,
                     StatusColor = it.StatusColor,
                     StatusText = it.StatusText,
-                    StatusBg = it.Status == TableBoardStatus.Full ? "#E91E63" : it.Status == TableBoardStatus.Reserved ? "#E9A23B" : "#6B7280",
-                    BorderCol = it.Status == TableBoardStatus.Full ? "#E91E63" : it.Status == TableBoardStatus.Reserved ? "#E9A23B" : "#22808080",
-                    IsLate = it.Status == TableBoardStatus.Full && elapsedMin >= LateMinutes,
-                    ElapsedText = it.Status == TableBoardStatus.Full ? it.ElapsedText
+                    StatusBg = it.Status == TableBoardStatus.Occupied ? "#E91E63" : it.Status == TableBoardStatus.Reserved ? "#E9A23B" : "#6B7280",
+                    BorderCol = it.Status == TableBoardStatus.Occupied ? "#E91E63" : it.Status == TableBoardStatus.Reserved ? "#E9A23B" : "#22808080",
+                    IsLate = it.Status == TableBoardStatus.Occupied && elapsedMin >= LateMinutes,
+                    ElapsedText = it.Status == TableBoardStatus.Occupied ? it.ElapsedText
                                  : it.Status == TableBoardStatus.Reserved ? it.TimeText : ""
                 };
 
-                if (it.Status == TableBoardStatus.Full && it.OrderId is int oid)
+                if (it.Status == TableBoardStatus.Occupied && it.OrderId is int oid)
                 {
                     card.OrderId = oid;
                     if (unpaid.TryGetValue(oid, out var ut))
@@ -246,14 +246,14 @@ namespace SellaNor.Views
                     {
                         // Only Draft and Queued lines count as waiting for an order. Ready
                         // beverage lines are tracked separately as waiting to be served.
-                        card.OrderWaiting = lines.Any(l => l.LineStatus is OrderLineStatus.Draft or OrderLineStatus.Queued);
-                        card.BeverageWaiting = lines.Any(l => l.StationType == StationType.Beverage && l.LineStatus == OrderLineStatus.Ready);
-                        var bev = lines.Where(l => l.StationType == StationType.Beverage && l.LineStatus == OrderLineStatus.Ready).ToList();
+                        card.OrderWaiting = lines.Any(l => l.LineStatus is OrderLineStatus.MutfagaGonderildi or OrderLineStatus.Hazirlaniyor);
+                        card.BeverageWaiting = lines.Any(l => l.StationType == StationType.Bar && l.LineStatus == OrderLineStatus.Hazir);
+                        var bev = lines.Where(l => l.StationType == StationType.Bar && l.LineStatus == OrderLineStatus.Hazir).ToList();
                         if (bev.Count > 0)
                             tasks.Add(new TableTask("#E91E63", $"Meşrubat Bekliyor ({bev.Sum(l => (int)l.Qty)})",
                                 $"{bev.Max(l => l.ElapsedMinutes)} dk"));
-                        var food = lines.Where(l => l.StationType == StationType.Food
-                            && l.LineStatus is OrderLineStatus.Draft or OrderLineStatus.Queued).ToList();
+                        var food = lines.Where(l => l.StationType == StationType.Mutfak
+                            && l.LineStatus is OrderLineStatus.MutfagaGonderildi or OrderLineStatus.Hazirlaniyor).ToList();
                         if (food.Count > 0)
                             tasks.Add(new TableTask("#E9A23B", $"Sipariş Bekliyor ({food.Sum(l => (int)l.Qty)})",
                                 $"{food.Max(l => l.ElapsedMinutes)} dk"));
@@ -262,8 +262,8 @@ namespace SellaNor.Views
                     {
                         string col = r.Type switch
                         {
-                            ServiceRequestType.Call => "#EF4444",
-                            ServiceRequestType.Exception => "#EF4444",
+                            ServiceRequestType.CagriGarson => "#EF4444",
+                            ServiceRequestType.Diger => "#EF4444",
                             _ => "#3B82F6"
                         };
                         tasks.Add(new TableTask(col, r.TypeText, r.ElapsedText));
@@ -278,7 +278,7 @@ namespace SellaNor.Views
                         {
                             // The summary and detail show top-level lines only. Component lines
                             // (those with a ParentLineId) and cancelled lines are left out.
-                            var parentLines = _orders.GetLines(oid).Where(l => l.ParentLineId == null && l.LineStatus != OrderLineStatus.Cancelled).ToList();
+                            var parentLines = _orders.GetLines(oid).Where(l => l.ParentLineId == null && l.LineStatus != OrderLineStatus.Iptal).ToList();
                             if (parentLines.Count > 0)
                             {
                                 var first = parentLines[0];
@@ -324,7 +324,7 @@ namespace SellaNor.Views
                 view = cards.Where(c => c.ZoneId == zid);
             else switch (_tableFilter)
             {
-                case "full": view = cards.Where(c => c.Status == TableBoardStatus.Full); break;
+                case "full": view = cards.Where(c => c.Status == TableBoardStatus.Occupied); break;
                 case "order": view = cards.Where(c => c.OrderWaiting || c.BeverageWaiting); break;
                 case "reserve": view = cards.Where(c => c.Status == TableBoardStatus.Reserved); break;
                 case "empty": view = cards.Where(c => c.Status == TableBoardStatus.Empty); break;
@@ -348,7 +348,7 @@ namespace SellaNor.Views
             var chips = new List<WtChip> { new("all", $"Tümü ({cards.Count})") };
             foreach (var z in zones)
                 chips.Add(new WtChip($"zone:{z.Id}", $"{z.Name} ({cards.Count(c => c.ZoneId == z.Id)})"));
-            chips.Add(new WtChip("full", $"Dolu ({cards.Count(c => c.Status == TableBoardStatus.Full)})"));
+            chips.Add(new WtChip("full", $"Dolu ({cards.Count(c => c.Status == TableBoardStatus.Occupied)})"));
             chips.Add(new WtChip("order", $"Sipariş Bekleyen ({cards.Count(c => c.OrderWaiting || c.BeverageWaiting)})"));
             chips.Add(new WtChip("reserve", $"Rezerve ({cards.Count(c => c.Status == TableBoardStatus.Reserved)})"));
             chips.Add(new WtChip("empty", $"Boş ({cards.Count(c => c.Status == TableBoardStatus.Empty)})"));
@@ -375,7 +375,7 @@ namespace SellaNor.Views
             try
             {
                 Order order;
-                if (item.Status == TableBoardStatus.Full && item.OrderId is int oid)
+                if (item.Status == TableBoardStatus.Occupied && item.OrderId is int oid)
                 {
                     var existing = _orders.GetById(oid);
                     // The board may be stale by up to one timer tick. If the order has meanwhile
@@ -647,7 +647,7 @@ namespace SellaNor.Views
         {
             if (_order is null) return;
             _order = _orders.GetById(_order.Id) ?? _order;
-            var lines = _orders.GetLines(_order.Id).Where(l => l.LineStatus != OrderLineStatus.Cancelled).ToList();
+            var lines = _orders.GetLines(_order.Id).Where(l => l.LineStatus != OrderLineStatus.Iptal).ToList();
             _liveLines.Clear();
             foreach (var l in lines)
                 _liveLines.Add(new LiveLineVM(l, l.Id == _lastAddedLineId));
@@ -820,14 +820,14 @@ namespace SellaNor.Views
             if (!Permissions.Payment) { Dialog.Warn("Ödeme alma yetkiniz yok.", "Uyarı"); return; }
             // Payment opens only if at least one line is not cancelled, not already settled and
             // not a treat. An order containing only treats therefore cannot be paid from here.
-            if (_orders.GetLines(_order.Id).All(l => l.LineStatus == OrderLineStatus.Cancelled || l.SettledClFicheId is not null || l.IsTreat))
+            if (_orders.GetLines(_order.Id).All(l => l.LineStatus == OrderLineStatus.Iptal || l.SettledClFicheId is not null || l.IsTreat))
             { Dialog.Info("Ödenecek açık satır yok.", "Ödeme"); return; }
 
             new PaymentWindowV2(_order, Session.CurrentKioskId) { Owner = this }.ShowDialog();
             // After the payment window the order is re-read. A null result or a closed status
             // means it was fully paid, so the screen returns to the table list.
             _order = _orders.GetById(_order.Id);
-            if (_order is null || _order.Status == OrderStatus.Closed)
+            if (_order is null || _order.Status == OrderStatus.Kapandi)
             {
                 _order = null; _tab = "tables"; BuildTabs(); Load();
             }
@@ -899,7 +899,7 @@ namespace SellaNor.Views
 
         private void LoadDeliver(StationType station)
         {
-            var deliver = _kds.GetTickets(_branchId, 0, false, 30).Where(l => l.StationType == station && l.LineStatus == OrderLineStatus.Ready)
+            var deliver = _kds.GetTickets(_branchId, 0, false, 30).Where(l => l.StationType == station && l.LineStatus == OrderLineStatus.Hazir)
                 .GroupBy(l => l.OrderId)
                 .Select(g =>
                 {
@@ -920,7 +920,7 @@ namespace SellaNor.Views
             DeliverHost.ItemsSource = deliver;
             if (deliver.Count == 0)
             {
-                EmptyHint.Text = station == StationType.Beverage ? "Teslim bekleyen meşrubat yok." : "Teslim bekleyen sipariş yok.";
+                EmptyHint.Text = station == StationType.Bar ? "Teslim bekleyen meşrubat yok." : "Teslim bekleyen sipariş yok.";
                 EmptyHint.Visibility = Visibility.Visible;
             }
         }
@@ -934,7 +934,7 @@ namespace SellaNor.Views
                 // Every line on the card is marked one by one. If a call throws midway, the
                 // earlier lines stay served and the list is not reloaded.
                 foreach (var l in card.Lines)
-                    _orders.SetLineStatus(l.LineId, OrderLineStatus.Served, Session.CurrentUserId);
+                    _orders.SetLineStatus(l.LineId, OrderLineStatus.Teslim, Session.CurrentUserId);
                 BuildTabs();
                 Load();
             }
@@ -991,7 +991,7 @@ namespace SellaNor.Views
                     if (excludeTableId is int excluded && it.TableId == excluded) continue;
                     // A table counts as full only if it also has an order id. A Full status
                     // without one is offered as neither empty nor full.
-                    bool full = it.Status == TableBoardStatus.Full && it.OrderId is int;
+                    bool full = it.Status == TableBoardStatus.Occupied && it.OrderId is int;
                     if (wantEmpty)
                     {
                         if (full) continue;
@@ -1089,7 +1089,7 @@ namespace SellaNor.Views
             _linePickMode = mode;
             LinePickTitle.Text = title;
             var rows = _orders.GetLines(_order.Id)
-                .Where(l => l.ParentLineId == null && l.LineStatus != OrderLineStatus.Cancelled && l.SettledClFicheId == null)
+                .Where(l => l.ParentLineId == null && l.LineStatus != OrderLineStatus.Iptal && l.SettledClFicheId == null)
                 .Select(l => new LinePickVM(l))
                 .ToList();
             // Only top-level lines that are neither cancelled nor already settled can be split or

@@ -72,10 +72,10 @@ namespace SellaNor.Views
             // change both together.
             StatusBg = l.LineStatus switch
             {
-                OrderLineStatus.Served => "#10B981",
-                OrderLineStatus.Ready => "#17B26A",
-                OrderLineStatus.Kitchen => "#3B82F6",
-                OrderLineStatus.Hold => "#E9A23B",
+                OrderLineStatus.Teslim => "#10B981",
+                OrderLineStatus.Hazir => "#17B26A",
+                OrderLineStatus.Hazirlaniyor => "#3B82F6",
+                OrderLineStatus.MutfagaGonderildi => "#E9A23B",
                 _ => "#6B7280",
             };
             // Treat lines show the label in place of an amount, whatever LineTotal holds.
@@ -118,8 +118,8 @@ namespace SellaNor.Views
             IsComponent = l.IsComponent;
             IsTreat = l.IsTreat;
             // Any status outside these four counts as not yet sent.
-            Sent = l.LineStatus is OrderLineStatus.Hold or OrderLineStatus.Kitchen
-                or OrderLineStatus.Ready or OrderLineStatus.Served;
+            Sent = l.LineStatus is OrderLineStatus.MutfagaGonderildi or OrderLineStatus.Hazirlaniyor
+                or OrderLineStatus.Hazir or OrderLineStatus.Teslim;
             // Component lines are never marked new, so only their parent line is highlighted.
             IsNew = isNew && !l.IsComponent;
             UnitPrice = l.UnitPrice;
@@ -127,10 +127,10 @@ namespace SellaNor.Views
             StatusText = l.LineStatus.ToTr();
             StatusBg = l.LineStatus switch
             {
-                OrderLineStatus.Served => "#10B981",
-                OrderLineStatus.Ready => "#17B26A",
-                OrderLineStatus.Kitchen => "#3B82F6",
-                OrderLineStatus.Hold => "#E9A23B",
+                OrderLineStatus.Teslim => "#10B981",
+                OrderLineStatus.Hazir => "#17B26A",
+                OrderLineStatus.Hazirlaniyor => "#3B82F6",
+                OrderLineStatus.MutfagaGonderildi => "#E9A23B",
                 _ => "#6B7280",
             };
             // Component lines show no total. The component check comes before the treat check, so
@@ -177,7 +177,7 @@ namespace SellaNor.Views
         {
             Id = r.Id;
             // Types that are not listed get the question-mark icon.
-            Icon = r.Type switch { ServiceRequestType.CallWaiter => "🔔", ServiceRequestType.NeedWater => "🧹", ServiceRequestType.Bill => "🧾", _ => "❔" };
+            Icon = r.Type switch { ServiceRequestType.CagriGarson => "🔔", ServiceRequestType.MasaTemizlik => "🧹", ServiceRequestType.Hesap => "🧾", _ => "❔" };
             TypeText = r.TypeText;
             // A blank table code shows "Masa —". The zone is appended only when present, for
             // example "Masa 12 · Teras".

@@ -28,7 +28,7 @@ namespace SellaNor.Views
             // 0.
             var companyId = Session.CurrentCompany?.Id ?? 0;
             BranchPicker.Configure(
-                () => _branchService.GetByCompany(companyId, includeInactive: false),
+                () => _branchService.GetByCompany(companyId, includeDeleted: false),
                 AddBranch,
                 existing?.BranchId);
 

@@ -49,7 +49,7 @@ namespace SellaNor.Views
                 new(1, "Yuvarlak"),
             };
 
-            var zones = _zoneService.GetAll(includeInactive: false);
+            var zones = _zoneService.GetAll(includeDeleted: false);
             foreach (var z in zones) _zoneBranch[z.Id] = z.BranchId;
             ZoneCombo.ItemsSource = zones.Select(z => new ComboItem(z.Id, z.Display)).ToList();
         }
@@ -64,13 +64,13 @@ namespace SellaNor.Views
             _items.Clear();
             _deletedIds.Clear();
 
-            foreach (var t in _tableService.GetByZone(id, includeInactive: false))
+            foreach (var t in _tableService.GetByZone(id, includeDeleted: false))
                 _items.Add(TableItemVM.From(t));
             Select(null);
         }
 
-        private void AddSquare_Click(object sender, RoutedEventArgs e) => AddTable(TableShape.Square);
-        private void AddRound_Click(object sender, RoutedEventArgs e) => AddTable(TableShape.Round);
+        private void AddSquare_Click(object sender, RoutedEventArgs e) => AddTable(TableShape.Kare);
+        private void AddRound_Click(object sender, RoutedEventArgs e) => AddTable(TableShape.Yuvarlak);
 
         private void AddTable(TableShape shape)
         {
@@ -220,7 +220,7 @@ namespace SellaNor.Views
                 _items.Clear();
                 // Reloading also drops tables the service returned as inactive, and it clears the
                 // selection.
-                foreach (var t in _tableService.GetByZone(_zoneId.Value, includeInactive: false))
+                foreach (var t in _tableService.GetByZone(_zoneId.Value, includeDeleted: false))
                     _items.Add(TableItemVM.From(t));
                 Select(null);
                 Dialog.Info("Yerleşim planı kaydedildi.", "Bilgi");

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Threading;
 using SellaNor.Data;
 using SellaNor.Helpers;
+using SellaNor.Services;
 using SellaNor.Views;
 
 namespace SellaNor;
@@ -50,6 +51,9 @@ public partial class App : Application
             Shutdown(1);
             return;
         }
+
+        // Kurlar açılışta, arka planda güncellenir (hata olursa sessizce geçer).
+        Task.Run(() => new CurrencyRateService().EnsureUpToDate());
 
         var login = new LoginWindow();
         login.Show();

@@ -57,14 +57,14 @@ namespace SellaNor
             // Each leaf takes a gate and an action. The gate is the same licence feature or
             // permission that guards the normal route, so search cannot open a screen the user
             // could not reach otherwise.
-            NavLeaf("🍽", "POS / Adisyon (Masalar)", () => Permissions.Orders, () => OpenPosAdisyon());
-            NavLeaf("🍳", "Mutfak (KDS)", () => HasFeature(KITCHEN), () => OpenKitchen());
+            NavLeaf("🍽", "POS / Adisyon (Masalar)", () => Permissions.Orders, () => Pos_Click(this, new()));
+            NavLeaf("🍳", "Mutfak (KDS)", () => HasFeature(KITCHEN), () => Kds_Click(this, new()));
             NavLeaf("🖥", "KIOSK", () => HasFeature(SELF), () => new Views.KioskWindow().Show());
-            NavLeaf("📦", "Paket / Take Away", () => Permissions.Orders, () => { });
+            NavLeaf("📦", "Paket / Take Away", () => Permissions.Orders, () => Paket_Click(this, new()));
             NavLeaf("💰", "Kasa", () => Permissions.Cash, () => OpenDekont(Views.DekontKind.KasaGiris));
-            NavLeaf("📊", "X / Z Rapor", () => Permissions.Reports, () => OpenFicheReport());
-            NavLeaf("🧾", "Vardiya Kapanışı", () => Permissions.Payment, () => { });
-            NavLeaf("↩", "İade", () => Permissions.Payment, () => { });
+            NavLeaf("📊", "X / Z Rapor", () => Permissions.Reports, () => FicheReport_Click(this, new()));
+            NavLeaf("🧾", "Vardiya Kapanışı", () => Permissions.Payment, () => ShiftClose_Click(this, new()));
+            NavLeaf("↩", "İade", () => Permissions.Payment, () => Iade_Click(this, new()));
             // AI Hub needs both the Ai permission and the AiHub licence feature.
             NavLeaf("🧠", "AI Hub", () => Permissions.Ai && HasFeature(Feature.AiHub), () => new Views.AiHubWindow().ShowDialog());
 
@@ -84,30 +84,47 @@ namespace SellaNor
             // The report window is owned by this window, so it stays on top of it and closes with
             // it.
             NavFinance("⏰", "Vadesi Yaklaşan Çek/Senet", () => { new Views.ReportWindow("Vadesi Yaklaşan Çek/Senet", ReportFilterOptions.DateRange, f => ReportBuilders.VadeUyari(f)) { Owner = this }.ShowDialog(); });
-            NavFinance("📒", "Nakit Kasa Ekstresi", () => new Views.CashLedgerWindow().ShowDialog());
-            NavFinance("📒", "Banka Hesap Ekstresi", () => new Views.BankLedgerWindow().ShowDialog());
-            NavFinance("📒", "POS Hareket Ekstresi", () => new Views.PosLedgerWindow().ShowDialog());
-            NavFinance("📒", "Yemek Çeki Ekstresi", () => new Views.MealVoucherLedgerWindow().ShowDialog());
-            NavFinance("🎫", "Yemek Çeki Çıkışı (Satış Faturası)", () => new Views.MealVoucherCheckoutWindow().ShowDialog());
-            NavLeaf("🎁", "Hediye Çekleri (sat / iptal / ekstre)", () => Permissions.Cash, () => new Views.GiftVoucherWindow().ShowDialog());
+            NavFinance("📒", "Nakit Kasa Ekstresi", () => new Views.ExtractWindow(Views.ExtractSource.Cash).ShowDialog());
+            NavFinance("📒", "Banka Hesap Ekstresi", () => new Views.ExtractWindow(Views.ExtractSource.Bank).ShowDialog());
+            NavFinance("📒", "POS Hareket Ekstresi", () => new Views.ExtractWindow(Views.ExtractSource.Pos).ShowDialog());
+            NavFinance("📒", "Yemek Çeki Ekstresi", () => new Views.ExtractWindow(Views.ExtractSource.MealVoucher).ShowDialog());
+            NavFinance("🎫", "Yemek Çeki Çıkışı (Satış Faturası)", () => new Views.YemekCekiCikisWindow().ShowDialog());
+            NavLeaf("🎁", "Hediye Çekleri (sat / iptal / ekstre)", () => Permissions.Cash, () => new Views.GiftCardWindow().ShowDialog());
             NavLeaf("⭐", "Sadakat Ayarları (puan oranları)", () => HasFeature(Feature.Loyalty), () => new Views.LoyaltySettingsWindow().ShowDialog());
             NavLeaf("⭐", "Puan / Sadakat Raporu (yükümlülük / bakiye / ekstre)", () => HasFeature(Feature.Loyalty), () => new Views.LoyaltyReportWindow().ShowDialog());
             NavLeaf("💳", "Ödeme Yöntemi Kırılımı (tahsilat raporu)", () => Permissions.Cash, () => new Views.PaymentBreakdownWindow().ShowDialog());
             // A customer is picked first, and the statement opens for the chosen customer from
             // inside that picker's callback.
-            NavFinance("📄", "Cari Hesap Ekstresi", () => new Views.SelectCustomerWindow(c => new Views.CariEkstreWindow(c).ShowDialog()).ShowDialog());
+            NavFinance("📄", "Cari Hesap Ekstresi", () => CariEkstre_Click(this, new()));
             NavSub("📑", "Fiş / Adisyon Raporu", () => new Views.FicheReportWindow().ShowDialog());
             NavSub("📅", "Z Raporları Listesi", () => new Views.ZReportListWindow().ShowDialog());
             NavSub("🪑", "Masa Raporları (anlık + geçmiş)", () => new Views.MasaRaporWindow().ShowDialog());
             NavSub("💰", "KIOSK Kasa Paneli", () => new Views.KioskDashboardWindow().ShowDialog());
             NavAdmin("🚀", "Kurulum Sihirbazı (adım adım hızlı kurulum)", () => OpenSetupWizard());
-            NavAdmin("📋", "Restoran Tanımları (tüm tanımlar)", () => new Views.DefinitionsWizardWindow().ShowDialog());
+            NavAdmin("📋", "Restoran Tanımları (tüm tanımlar)", () => new Views.RestaurantWizardWindow().ShowDialog());
             NavAdmin("🔐", "Lisans (paket / yükselt / talep anahtarı)", () => new Views.LicenseWindow().ShowDialog());
-            NavAdmin("📱", "Mobil Sunucu (adres + QR + başlat/durdur)", () => { var w = new Views.MobileSunucuWindow(); var o = MessageBox.Show(string.IsNullOrEmpty(SellaNor.Services.AppSettings.ApiUrl) ? "Site sunucusu tanımlı değil — Ayarlar'dan 'Site sunucu adresi'ni girin. Yine de bu makinede sunucu başlatılacak.\n\nDevam edilsin mi?" : "Bu makinede uygulama sunucusu başlatılacak (site hosting varsa canlı adresleri tanıtılır).", "Mobil Sunucu", MessageBoxButton.OK, MessageBoxImage.Information); if (o == MessageBoxResult.Cancel) return; w.Owner = this; w.ShowDialog(); });
+            NavAdmin("📱", "Mobil Sunucu (adres + QR + başlat/durdur)", () => { var w = new Views.MobileServerWindow(); var o = MessageBox.Show(string.IsNullOrEmpty(SellaNor.Services.AppSettings.ApiUrl) ? "Site sunucusu tanımlı değil — Ayarlar'dan 'Site sunucu adresi'ni girin. Yine de bu makinede sunucu başlatılacak.\n\nDevam edilsin mi?" : "Bu makinede uygulama sunucusu başlatılacak (site hosting varsa canlı adresleri tanıtılır).", "Mobil Sunucu", MessageBoxButton.OK, MessageBoxImage.Information); if (o == MessageBoxResult.Cancel) return; w.Owner = this; w.ShowDialog(); });
             // Reyon routing is gated by CanEditReyon rather than by a licence feature.
             NavLeaf("🔀", "Reyon Yönlendirme (Mutfak/Bar)", () => CanEditReyon(), () => { var w = new Views.ReyonRouteMatrixWindow { Owner = this }; w.ShowDialog(); });
-            NavFinance("📄", "Satış Faturaları", () => OpenDocList(DocType.SalesInvoice));
-            NavFinance("📄", "Alış Faturaları", () => OpenDocList(DocType.PurchaseInvoice));
+            NavFinance("📄", "Satış Faturaları", () => OpenDocList(DocType.SatisFatura));
+            NavFinance("📄", "Alış Faturaları", () => OpenDocList(DocType.AlisFatura));
+        }
+
+        /// <summary>Adds a search entry only when its gate lets the user reach that screen.</summary>
+        private void NavLeaf(string icon, string label, Func<bool> gate, Action go)
+        {
+            if (gate()) _navCatalog.Add(new NavSearchItem { Icon = icon, Label = label, Group = "Ekran", Go = go });
+        }
+
+        private void NavAdmin(string icon, string label, Action go) => NavLeaf(icon, label, () => Session.IsSysAdmin, go);
+        private void NavFinance(string icon, string label, Action go) => NavLeaf(icon, label, () => HasFeature(Feature.Accounts), go);
+        private void NavSub(string icon, string label, Action go) => NavLeaf(icon, label, () => HasFeature(Feature.Report), go);
+
+        /// <summary>Record count for a setup step; a failing query counts as 0.</summary>
+        private static int Count(Func<int> count)
+        {
+            try { return count(); }
+            catch { return 0; }
         }
 
         private static IEnumerable<RadioButton> FindRadios(DependencyObject root)
@@ -214,52 +231,59 @@ namespace SellaNor
             int companyId = Session.CurrentCompany?.Id ?? 0;
             var steps = new List<Views.SetupStepVM>();
             int n = 0;
+            // Numbers the step and shows its record count, e.g. "3 şube"; a count of 0 leaves the
+            // step undone.
+            void SetupStep(string icon, string title, string desc, Func<int> count, string unit, Action open)
+                => steps.Add(new Views.SetupStepVM
+                {
+                    No = ++n, Icon = icon, Title = title, Desc = desc, OpenAction = open,
+                    StatusFunc = () => { int c = count(); return (c, c > 0 ? $"{c} {unit}" : "Henüz tanımlı değil"); }
+                });
             // Each step gets an icon, a title, a help text, a counter, a unit word and an edit
             // action. The counter shows how many records already exist, and the unit word labels
             // that number in the checklist.
             SetupStep("🏢", "Şirket Bilgileri", "Şirket adı, logo, vergi bilgileri. (Sistem zaten bir şirketle açılır.)",
-                () => Count(() => new CompanyService().GetAll().Count), "şirket", () => { OpenCompanyEdit(null); });
+                () => Count(() => new CompanyService().GetAll().Count), "şirket", () => { EditCompany(); });
             // Branches are counted only for the current company; with no company the count is 0
             // and the service is not called.
             SetupStep("🏪", "Şubeler", "Restoranın şubelerini tanımlayın. Her şubenin kendi lokasyon/kasa/POS'u olur.",
                 () => Session.CurrentCompany is { } cc ? Count(() => new BranchService().GetByCompany(cc.Id).Count) : 0,
-                "şube", () => OpenBranchEdit(null));
+                "şube", () => EditBranch(null));
             SetupStep("📍", "Lokasyonlar", "Her şubede Salon, Bahçe, Bar gibi lokasyonlar (zone).",
-                () => Count(() => new ZoneService().GetAll(false).Count), "lokasyon", () => OpenZoneEdit(null));
+                () => Count(() => new ZoneService().GetAll(false).Count), "lokasyon", () => EditZone(null));
             SetupStep("🍳", "Reyonlar (Mutfak/Bar)", "Her lokasyona mutfak/bar reyonu + yazıcısı. Mutfak fişi reyonun yazıcısından çıkar.",
-                () => Count(() => new ReyonService().GetAll(false).Count), "reyon", () => OpenReyonEdit(null));
+                () => Count(() => new ReyonService().GetAll(false).Count), "reyon", () => EditReyon(null));
             SetupStep("🔀", "Reyon Yönlendirme", "Lokasyon + Kategori → hangi reyona düşsün? (Beach'ten bira → Beach Bar gibi.)",
-                () => Count(() => new ReyonRouteService().GetAll(false).Count), "kural", () => OpenReyonRoute());
+                () => Count(() => new ReyonRouteService().GetAll(false).Count), "kural", () => ReyonRoute_Click(this, new()));
             // Tables are counted per zone and summed. For example, zones holding 4, 6 and 0 tables
             // give 10.
             SetupStep("🪑", "Masa Planı", "Lokasyonlara masaları yerleştirin (sürükle-bırak plan).",
-                () => Count(() => new ZoneService().GetAll(false).Sum(z => new TableService().GetByZone(z.Id, false).Count)), "masa", () => OpenTableManage());
+                () => Count(() => new ZoneService().GetAll(false).Sum(z => new TableService().GetByZone(z.Id, false).Count)), "masa", () => Layout_Click(this, new()));
             SetupStep("％", "KDV Grupları", "Satış/alış KDV oranları. Ürün fiyatlarında kullanılır.",
-                () => Count(() => new TaxGroupService().GetAll(false).Count), "KDV grubu", () => OpenTaxGroup());
+                () => Count(() => new TaxGroupService().GetAll(false).Count), "KDV grubu", () => EditTaxGroup(null));
             SetupStep("📂", "Kategoriler", "Ürün kategorileri (İçecek, Yemek, Tatlı…). Reyon yönlendirme bunlara göre çalışır.",
-                () => Count(() => new ProductCategoryService().GetAll(false).Count), "kategori", () => OpenCategoryEdit(null));
+                () => Count(() => new ProductCategoryService().GetAll(false).Count), "kategori", () => EditCategory(null));
             SetupStep("🏬", "Depolar", "Stok depoları (şube bazlı). Ürün stokları burada tutulur.",
-                () => Count(() => new WarehouseService().GetAll(false).Count), "depo", () => OpenWarehouseEdit(null));
+                () => Count(() => new WarehouseService().GetAll(false).Count), "depo", () => EditWarehouse(null));
             SetupStep("🍔", "Ürünler & Fiyatlar", "Ürünleri, birim/KDV/fiyatlarını tanımlayın. (Birim/KDV/kategori '+' ile hızlı eklenir.)",
-                () => Count(() => new ProductService().GetAll(false).Count), "ürün", () => OpenProduct());
-            // OpenBasic takes 0, 1 and 2 for bank accounts, cash registers and POS devices, in
-            // that order.
+                () => Count(() => new ProductService().GetAll(false).Count), "ürün", () => EditProduct(null));
+            // Bank accounts, cash registers and POS devices open their own editors.
             SetupStep("🏦", "Bankalar & Hesaplar", "Banka ve banka hesapları. Tahsilat/ödeme dekontlarında kullanılır.",
-                () => Count(() => new BankAccountService().GetAll(false).Count), "banka hesabı", () => OpenBasic(0));
+                () => Count(() => new BankAccountService().GetAll(false).Count), "banka hesabı", () => EditBankAccount(null));
             SetupStep("💵", "Kasalar", "Nakit kasalar (şube/KIOSK kapsamlı). Ödeme ve dekontlarda kullanılır.",
-                () => Count(() => new CashRegisterService().GetAll(false).Count), "kasa", () => OpenBasic(1));
+                () => Count(() => new CashRegisterService().GetAll(false).Count), "kasa", () => EditCashRegister(null));
             SetupStep("💳", "Kredi Kartı POS", "POS cihazları. Kart tahsilatlarında kullanılır.",
-                () => Count(() => new PosService().GetAll(false).Count), "POS", () => OpenBasic(2));
+                () => Count(() => new PosService().GetAll(false).Count), "POS", () => EditPos(null));
             SetupStep("🎫", "Yemek Çek Hesapları", "Yemek çeki firmaları/hesapları (Multinet, Sodexo…).",
-                () => Count(() => new MealVoucherAccountService().GetAll(false).Count), "hesap", () => new Views.MealVoucherAccountsWindow().ShowDialog());
+                () => Count(() => new MealVoucherAccountService().GetAll(false).Count), "hesap", () => EditMealVoucherAccount(null));
             SetupStep("🖥", "KIOSK'lar (+ Fiş Yazıcısı)", "Her terminalin KIOSK tanımı + hesap/fiş yazıcısı. (KIOSKNO appsettings.json'dan gelir.)",
-                () => Count(() => new KioskService().GetAll(false).Count), "KIOSK", () => OpenKioskEdit(null));
+                () => Count(() => new KioskService().GetAll(false).Count), "KIOSK", () => EditKiosk(null));
             SetupStep("🛡", "Roller", "Yetki rolleri (SysAdmin, Garson, Kasiyer, Mutfak, İade, Z_Rapor…).",
-                () => Count(() => new RoleService().GetAll(false).Count), "rol", () => OpenRoleEdit(null));
+                () => Count(() => new RoleService().GetAll(false).Count), "rol", () => NavRoles.IsChecked = true);
             SetupStep("👤", "Kullanıcılar", "Personel girişleri + rolleri. Çoklu rol verilebilir.",
-                () => Count(() => new UserService().GetAll().Count), "kullanıcı", () => OpenUserEdit(null));
+                () => Count(() => new UserService().GetAll().Count), "kullanıcı", () => EditUser(null));
             SetupStep("🧾", "Cariler (Müşteriler)", "Müşteri/tedarikçi cari kartları. Adisyon/fatura/dekontlarda kullanılır.",
-                () => Count(() => new CustomerService().GetAll(false).Count), "cari", () => OpenCustomerEdit(null));
+                () => Count(() => new CustomerService().GetAll(false).Count), "cari", () => EditCustomer(null));
             // The wizard is opened with Show, not ShowDialog, so the main window stays usable
             // while steps are edited.
             new Views.SetupWizardWindow(steps) { Owner = this }.Show();
@@ -281,20 +305,20 @@ namespace SellaNor
 
         // ---------------- Cari rapor / Carilerime ----------------
         private void CariEkstre_Click(object sender, RoutedEventArgs e)
-            => new Views.ReportWindow("Cari Hesap Ekstresi", ReportFilterOptions.CariDateRange | ReportFilterOptions.Branch, f => ReportBuilders.CariEkstre(f)) { Owner = this }.ShowDialog();
+            => new Views.ReportWindow("Cari Hesap Ekstresi", ReportFilterOptions.Customer | ReportFilterOptions.DateRange | ReportFilterOptions.Branch, f => ReportBuilders.CariEkstre(f)) { Owner = this }.ShowDialog();
         private void CariBakiye_Click(object sender, RoutedEventArgs e)
             => new Views.ReportWindow("Cari Bakiye Listesi", ReportFilterOptions.DateRange, f => ReportBuilders.CariBakiye(f)) { Owner = this }.ShowDialog();
 
         // ---------------- Stok sayfaları ----------------
         private void OpenDocList(DocType t) => new Views.DocumentListWindow(t) { Owner = this }.ShowDialog();
-        private void SalesOrder_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.SalesOrder);
-        private void PurchaseOrder_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.PurchaseOrder);
-        private void SalesWaybill_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.SalesWaybill);
-        private void PurchaseWaybill_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.PurchaseWaybill);
+        private void SalesOrder_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.SatisSiparis);
+        private void PurchaseOrder_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.AlisSiparis);
+        private void SalesWaybill_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.SatisIrsaliye);
+        private void PurchaseWaybill_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.AlisIrsaliye);
         private void Unbilled_Click(object sender, RoutedEventArgs e)
             => new Views.ReportWindow("Faturalanmamış İrsaliyeler", ReportFilterOptions.DateRange, f => ReportBuilders.FaturalanmamisIrsaliye(f)) { Owner = this }.ShowDialog();
-        private void Transfer_Click2(object sender, RoutedEventArgs e) => OpenDocList(DocType.Transfer);
-        private void Count_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.Count);
+        private void Transfer_Click2(object sender, RoutedEventArgs e) => OpenDocList(DocType.DepoTransfer);
+        private void Count_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.Sayim);
         private void Fire_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.Fire);
         private void Gider_Click(object sender, RoutedEventArgs e) => new Views.GiderListWindow { Owner = this }.ShowDialog();
         private void OrderHistory_Click(object sender, RoutedEventArgs e)
@@ -309,7 +333,7 @@ namespace SellaNor
         /// product and date.
         /// </summary>
         private void StockQty_Click(object sender, RoutedEventArgs e) => new Views.ReportWindow("Stok Miktar Raporu", ReportFilterOptions.Warehouse, f => ReportBuilders.StokMiktar(f)) { Owner = this }.ShowDialog();
-        private void StockMove_Click(object sender, RoutedEventArgs e) => new Views.ReportWindow("Stok Hareket Raporu", ReportFilterOptions.ProductDate, f => ReportBuilders.StokHareket(f)) { Owner = this }.ShowDialog();
+        private void StockMove_Click(object sender, RoutedEventArgs e) => new Views.ReportWindow("Stok Hareket Raporu", ReportFilterOptions.Search | ReportFilterOptions.DateRange, f => ReportBuilders.StokHareket(f)) { Owner = this }.ShowDialog();
 
         private void ExpenseReport_Click(object sender, RoutedEventArgs e) => new Views.ReportWindow("Gider Raporu", ReportFilterOptions.DateRange, f => ReportBuilders.Giderler(f)) { Owner = this }.ShowDialog();
         private void FicheReport_Click(object sender, RoutedEventArgs e) => new Views.FicheReportWindow { Owner = this }.ShowDialog();
@@ -318,10 +342,10 @@ namespace SellaNor
         private void KioskDashboard_Click(object sender, RoutedEventArgs e) => new Views.KioskDashboardWindow { Owner = this }.ShowDialog();
 
         // ---------------- Fatura ----------------
-        private void SalesInvoice_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.SalesInvoice);
-        private void PurchaseInvoice_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.PurchaseInvoice);
-        private void SalesReturn_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.SalesReturn);
-        private void PurchaseReturn_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.PurchaseReturn);
+        private void SalesInvoice_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.SatisFatura);
+        private void PurchaseInvoice_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.AlisFatura);
+        private void SalesReturn_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.SatisIadeFatura);
+        private void PurchaseReturn_Click(object sender, RoutedEventArgs e) => OpenDocList(DocType.AlisIadeFatura);
         private void Banka_Click(object sender, RoutedEventArgs e)
         {
             new Views.BankaWindow { Owner = this }.ShowDialog();

@@ -133,149 +133,149 @@ public partial class MainWindow : Window
         AddAll(NavRoot, NavSearchBox, NavSearchPopup);
 
         AddAll(NavRoot,
-            PosButton = ActionBtn(Pos_Click),
-            KdsButton = ActionBtn(Kds_Click),
-            KioskButton = ActionBtn(Kiosk_Click),
-            PaketButton = ActionBtn(Paket_Click),
-            KasaButton = ActionBtn(Kasa_Click),
-            IadeButton = ActionBtn(Iade_Click),
-            RaporButton = ActionBtn(Rapor_Click),
-            ShiftCloseButton = ActionBtn(ShiftClose_Click),
-            OrderHistoryButton = ActionBtn(OrderHistory_Click),
-            NavDashboard = NavItem(NavDashboard_Checked),
-            RestaurantWizardButton = ActionBtn(RestaurantWizard_Click),
-            SetupWizardButton = ActionBtn(SetupWizard_Click),
-            LicenseButton = ActionBtn(License_Click),
-            MobileServerButton = ActionBtn(MobileServer_Click),
-            SystemMgmtButton = ActionBtn(SystemManagement_Click));
+            PosButton = ActionBtn(Pos_Click, "POS / Adisyon"),
+            KdsButton = ActionBtn(Kds_Click, "Mutfak (KDS)"),
+            KioskButton = ActionBtn(Kiosk_Click, "KIOSK"),
+            PaketButton = ActionBtn(Paket_Click, "Paket"),
+            KasaButton = ActionBtn(Kasa_Click, "Kasa"),
+            IadeButton = ActionBtn(Iade_Click, "İade"),
+            RaporButton = ActionBtn(Rapor_Click, "Rapor"),
+            ShiftCloseButton = ActionBtn(ShiftClose_Click, "Vardiya Kapanışı"),
+            OrderHistoryButton = ActionBtn(OrderHistory_Click, "Sipariş İzleme"),
+            NavDashboard = NavItem(NavDashboard_Checked, "Genel Bakış"),
+            RestaurantWizardButton = ActionBtn(RestaurantWizard_Click, "Restoran Sihirbazı"),
+            SetupWizardButton = ActionBtn(SetupWizard_Click, "Kurulum Sihirbazı"),
+            LicenseButton = ActionBtn(License_Click, "Lisans"),
+            MobileServerButton = ActionBtn(MobileServer_Click, "Mobil Sunucu"),
+            SystemMgmtButton = ActionBtn(SystemManagement_Click, "Sistem Yönetimi"));
 
-        GrpProduct = NavGroup(out GrpProductItems,
-            NavProducts = NavItem(NavProducts_Checked),
-            NavCategories = NavItem(NavCategories_Checked),
-            NavTax = NavItem(NavTax_Checked),
-            NavWarehouses = NavItem(NavWarehouses_Checked),
-            NavPriceLists = NavItem(NavPriceLists_Checked),
-            NavSalesStop = NavItem(NavSalesStop_Checked),
-            NavCodeSeries = NavItem(NavCodeSeries_Checked),
-            CsvImportButton = ActionBtn(CsvImport_Click),
-            PriceTransferButton = ActionBtn(PriceTransfer_Click),
-            BulkPriceButton = ActionBtn(BulkPrice_Click),
-            QuickProductButton = ActionBtn(QuickProduct_Click),
-            PriceMatrixButton = ActionBtn(PriceMatrix_Click),
-            CampaignButton = ActionBtn(Campaign_Click));
+        GrpProduct = NavGroup("Ürün", out GrpProductItems,
+            NavProducts = NavItem(NavProducts_Checked, "Ürünler"),
+            NavCategories = NavItem(NavCategories_Checked, "Kategoriler"),
+            NavTax = NavItem(NavTax_Checked, "Vergi Grupları"),
+            NavWarehouses = NavItem(NavWarehouses_Checked, "Depolar"),
+            NavPriceLists = NavItem(NavPriceLists_Checked, "Fiyat Listeleri"),
+            NavSalesStop = NavItem(NavSalesStop_Checked, "Satış Durdurma"),
+            NavCodeSeries = NavItem(NavCodeSeries_Checked, "Kod Serileri"),
+            CsvImportButton = ActionBtn(CsvImport_Click, "CSV İçe Aktar"),
+            PriceTransferButton = ActionBtn(PriceTransfer_Click, "Fiyat Kopyala"),
+            BulkPriceButton = ActionBtn(BulkPrice_Click, "Toplu Fiyat Güncelleme"),
+            QuickProductButton = ActionBtn(QuickProduct_Click, "Hızlı Ürün Ekle"),
+            PriceMatrixButton = ActionBtn(PriceMatrix_Click, "Ürün x Fiyat Durumu"),
+            CampaignButton = ActionBtn(Campaign_Click, "Satış Kampanyaları"));
 
-        GrpCustomer = NavGroup(out GrpCustomerItems,
-            NavCustomers = NavItem(NavCustomers_Checked),
-            NavCustomerGroups = NavItem(NavCustomerGroups_Checked));
+        GrpCustomer = NavGroup("Müşteri", out GrpCustomerItems,
+            NavCustomers = NavItem(NavCustomers_Checked, "Müşteriler"),
+            NavCustomerGroups = NavItem(NavCustomerGroups_Checked, "Müşteri Grupları"));
 
-        GrpLocation = NavGroup(out GrpLocationItems,
-            NavZones = NavItem(NavZones_Checked),
-            NavReyons = NavItem(NavReyons_Checked),
-            LayoutButton = ActionBtn(Layout_Click),
-            ReyonRouteButton = ActionBtn(ReyonRoute_Click));
+        GrpLocation = NavGroup("Lokasyon", out GrpLocationItems,
+            NavZones = NavItem(NavZones_Checked, "Lokasyonlar"),
+            NavReyons = NavItem(NavReyons_Checked, "Reyonlar (Mutfak)"),
+            LayoutButton = ActionBtn(Layout_Click, "Yerleşim Planı"),
+            ReyonRouteButton = ActionBtn(ReyonRoute_Click, "Reyon Yönlendirme"));
 
-        GrpFinance = NavGroup(out GrpFinanceItems,
-            NavBanks = NavItem(NavBanks_Checked),
-            NavBankAccounts = NavItem(NavBankAccounts_Checked),
-            NavPos = NavItem(NavPos_Checked),
-            NavCashRegisters = NavItem(NavCashRegisters_Checked),
-            NavKiosks = NavItem(NavKiosks_Checked),
-            NavMealVouchers = NavItem(NavMealVouchers_Checked),
-            NavMealVoucherAccounts = NavItem(NavMealVoucherAccounts_Checked),
-            ActionBtn(KasaGirisDekont_Click),
-            ActionBtn(KasaCikisDekont_Click),
-            ActionBtn(Kasa_Click),
-            CashExtractButton = ActionBtn(CashExtract_Click),
+        GrpFinance = NavGroup("Finans", out GrpFinanceItems,
+            NavBanks = NavItem(NavBanks_Checked, "Bankalar"),
+            NavBankAccounts = NavItem(NavBankAccounts_Checked, "Banka Hesapları"),
+            NavPos = NavItem(NavPos_Checked, "Kredi Kartı POS"),
+            NavCashRegisters = NavItem(NavCashRegisters_Checked, "Nakit Kasalar"),
+            NavKiosks = NavItem(NavKiosks_Checked, "KIOSK'lar"),
+            NavMealVouchers = NavItem(NavMealVouchers_Checked, "Yemek Çekleri"),
+            NavMealVoucherAccounts = NavItem(NavMealVoucherAccounts_Checked, "Yemek Çek Hesapları"),
+            ActionBtn(KasaGirisDekont_Click, "Kasa Giriş Dekontu"),
+            ActionBtn(KasaCikisDekont_Click, "Kasa Çıkış Dekontu"),
+            ActionBtn(Kasa_Click, "Kasa"),
+            CashExtractButton = ActionBtn(CashExtract_Click, "Nakit Kasa Ekstresi"),
             FinBankSection = Stack(
-                ActionBtn(BankaGirisDekont_Click),
-                ActionBtn(BankaCikisDekont_Click),
-                BankaButton = ActionBtn(Banka_Click),
-                BankaBakiyeButton = ActionBtn(BankaBakiye_Click),
-                BankExtractButton = ActionBtn(BankExtract_Click)),
+                ActionBtn(BankaGirisDekont_Click, "Banka Giriş Dekontu"),
+                ActionBtn(BankaCikisDekont_Click, "Banka Çıkış Dekontu"),
+                BankaButton = ActionBtn(Banka_Click, "Banka Hareketleri"),
+                BankaBakiyeButton = ActionBtn(BankaBakiye_Click, "Banka Hesap Bakiyeleri"),
+                BankExtractButton = ActionBtn(BankExtract_Click, "Banka Hesap Ekstresi")),
             FinCardSection = Stack(
-                ActionBtn(KartTahsilatDekont_Click),
-                ActionBtn(KartOdemeDekont_Click),
-                PosHareketButton = ActionBtn(PosHareket_Click),
-                PosBakiyeButton = ActionBtn(PosBakiye_Click),
-                PosExtractButton = ActionBtn(PosExtract_Click)),
+                ActionBtn(KartTahsilatDekont_Click, "Kredi Kartı Tahsilat Evrağı"),
+                ActionBtn(KartOdemeDekont_Click, "Kredi Kartı Ödeme Evrağı"),
+                PosHareketButton = ActionBtn(PosHareket_Click, "POS / Kredi Kartı Hareketleri"),
+                PosBakiyeButton = ActionBtn(PosBakiye_Click, "POS / Kredi Kartı Bakiyeleri"),
+                PosExtractButton = ActionBtn(PosExtract_Click, "POS Hareket Ekstresi")),
             FinCheckSection = Stack(
-                CekSenetButton = ActionBtn(CekSenet_Click),
-                CekVadeButton = ActionBtn(CekVade_Click),
-                CekVadeYakinButton = ActionBtn(CekVadeYakin_Click),
-                CekSenetRaporButton = ActionBtn(CekSenetRapor_Click)),
+                CekSenetButton = ActionBtn(CekSenet_Click, "Çek / Senet Portföyü"),
+                CekVadeButton = ActionBtn(CekVade_Click, "Çek / Senet Vade Takibi"),
+                CekVadeYakinButton = ActionBtn(CekVadeYakin_Click, "Vadesi Yaklaşan Çek/Senet"),
+                CekSenetRaporButton = ActionBtn(CekSenetRapor_Click, "Çek / Senet Raporu")),
             FinVoucherSection = Stack(
-                YemekCekiCikisButton = ActionBtn(YemekCekiCikis_Click),
-                VoucherExtractButton = ActionBtn(VoucherExtract_Click)),
+                YemekCekiCikisButton = ActionBtn(YemekCekiCikis_Click, "Yemek Çeki Çıkışı"),
+                VoucherExtractButton = ActionBtn(VoucherExtract_Click, "Yemek Çeki Ekstresi")),
             FinLoyaltySection = Stack(
-                GiftCardButton = ActionBtn(GiftCard_Click),
-                LoyaltySettingsButton = ActionBtn(LoyaltySettings_Click)));
+                GiftCardButton = ActionBtn(GiftCard_Click, "Hediye Çekleri"),
+                LoyaltySettingsButton = ActionBtn(LoyaltySettings_Click, "Sadakat Ayarları")));
 
-        GrpReservation = NavGroup(out GrpReservationItems,
-            NavResTags = NavItem(NavResTags_Checked),
-            ReservationButton = ActionBtn(Reservation_Click));
+        GrpReservation = NavGroup("Rezervasyon", out GrpReservationItems,
+            NavResTags = NavItem(NavResTags_Checked, "Rezervasyon Etiketleri"),
+            ReservationButton = ActionBtn(Reservation_Click, "Rezervasyonlar"));
 
-        GrpPaket = NavGroup(out GrpPaketItems,
-            NavCouriers = NavItem(NavCouriers_Checked),
-            DeliverySettingsButton = ActionBtn(DeliverySettings_Click));
+        GrpPaket = NavGroup("Paket Servis", out GrpPaketItems,
+            NavCouriers = NavItem(NavCouriers_Checked, "Kuryeler"),
+            DeliverySettingsButton = ActionBtn(DeliverySettings_Click, "Teslimat Ayarları"));
 
-        GrpCompany = NavGroup(out GrpCompanyItems,
-            NavCompanies = NavItem(NavCompanies_Checked),
-            NavBranches = NavItem(NavBranches_Checked));
+        GrpCompany = NavGroup("Şirket", out GrpCompanyItems,
+            NavCompanies = NavItem(NavCompanies_Checked, "Şirket Bilgileri"),
+            NavBranches = NavItem(NavBranches_Checked, "Şubeler"));
 
-        GrpErp = NavGroup(out GrpErpItems,
-            NavProjects = NavItem(NavProjects_Checked),
-            NavPersonnel = NavItem(NavPersonnel_Checked),
-            NavExpenseTypes = NavItem(NavExpenseTypes_Checked));
+        GrpErp = NavGroup("ERP", out GrpErpItems,
+            NavProjects = NavItem(NavProjects_Checked, "Projeler"),
+            NavPersonnel = NavItem(NavPersonnel_Checked, "Personel"),
+            NavExpenseTypes = NavItem(NavExpenseTypes_Checked, "Gider Tipleri"));
 
-        GrpAccounting = NavGroup(out GrpAccountingItems,
-            NavCariHareket = NavItem(NavCariHareket_Checked),
-            CariEkstreButton = ActionBtn(CariEkstre_Click),
-            CariBakiyeButton = ActionBtn(CariBakiye_Click));
+        GrpAccounting = NavGroup("Cari Hesaplar", out GrpAccountingItems,
+            NavCariHareket = NavItem(NavCariHareket_Checked, "Cari Hareketler"),
+            CariEkstreButton = ActionBtn(CariEkstre_Click, "Cari Hesap Ekstresi"),
+            CariBakiyeButton = ActionBtn(CariBakiye_Click, "Cari Bakiye Listesi"));
 
-        GrpOrders = NavGroup(out GrpOrdersItems,
-            SalesOrderButton = ActionBtn(SalesOrder_Click),
-            PurchaseOrderButton = ActionBtn(PurchaseOrder_Click));
+        GrpOrders = NavGroup("Siparişler", out GrpOrdersItems,
+            SalesOrderButton = ActionBtn(SalesOrder_Click, "Satış Siparişleri"),
+            PurchaseOrderButton = ActionBtn(PurchaseOrder_Click, "Alış Siparişleri"));
 
-        GrpWaybills = NavGroup(out GrpWaybillsItems,
-            SalesWaybillButton = ActionBtn(SalesWaybill_Click),
-            PurchaseWaybillButton = ActionBtn(PurchaseWaybill_Click),
-            UnbilledButton = ActionBtn(Unbilled_Click));
+        GrpWaybills = NavGroup("İrsaliyeler", out GrpWaybillsItems,
+            SalesWaybillButton = ActionBtn(SalesWaybill_Click, "Satış İrsaliyeleri"),
+            PurchaseWaybillButton = ActionBtn(PurchaseWaybill_Click, "Alış İrsaliyeleri"),
+            UnbilledButton = ActionBtn(Unbilled_Click, "Faturalanmamış İrsaliyeler"));
 
-        GrpDepot = NavGroup(out GrpDepotItems,
-            TransferButton = ActionBtn(Transfer_Click2),
-            CountButton = ActionBtn(Count_Click),
-            FireButton = ActionBtn(Fire_Click),
-            GiderButton = ActionBtn(Gider_Click));
+        GrpDepot = NavGroup("Depo", out GrpDepotItems,
+            TransferButton = ActionBtn(Transfer_Click2, "Depo Transferi"),
+            CountButton = ActionBtn(Count_Click, "Sayım"),
+            FireButton = ActionBtn(Fire_Click, "Fire"),
+            GiderButton = ActionBtn(Gider_Click, "Giderler"));
 
-        GrpInvoices = NavGroup(out GrpInvoicesItems,
-            SalesInvoiceButton = ActionBtn(SalesInvoice_Click),
-            PurchaseInvoiceButton = ActionBtn(PurchaseInvoice_Click),
-            SalesReturnButton = ActionBtn(SalesReturn_Click),
-            PurchaseReturnButton = ActionBtn(PurchaseReturn_Click));
+        GrpInvoices = NavGroup("Faturalar", out GrpInvoicesItems,
+            SalesInvoiceButton = ActionBtn(SalesInvoice_Click, "Satış Faturaları"),
+            PurchaseInvoiceButton = ActionBtn(PurchaseInvoice_Click, "Alış Faturaları"),
+            SalesReturnButton = ActionBtn(SalesReturn_Click, "Satış İade Faturaları"),
+            PurchaseReturnButton = ActionBtn(PurchaseReturn_Click, "Alış İade Faturaları"));
 
-        GrpReports = NavGroup(out GrpReportsItems,
-            StockQtyButton = ActionBtn(StockQty_Click),
-            StockMoveButton = ActionBtn(StockMove_Click),
-            ExpenseReportButton = ActionBtn(ExpenseReport_Click),
-            FicheReportButton = ActionBtn(FicheReport_Click),
-            ZReportListButton = ActionBtn(ZReportList_Click),
-            MasaRaporButton = ActionBtn(MasaRapor_Click),
-            KioskDashboardButton = ActionBtn(KioskDashboard_Click));
+        GrpReports = NavGroup("Raporlar", out GrpReportsItems,
+            StockQtyButton = ActionBtn(StockQty_Click, "Stok Miktar Raporu"),
+            StockMoveButton = ActionBtn(StockMove_Click, "Stok Hareket Raporu"),
+            ExpenseReportButton = ActionBtn(ExpenseReport_Click, "Gider Raporu"),
+            FicheReportButton = ActionBtn(FicheReport_Click, "Fiş / Adisyon Raporu"),
+            ZReportListButton = ActionBtn(ZReportList_Click, "Z Raporları Listesi"),
+            MasaRaporButton = ActionBtn(MasaRapor_Click, "Masa Raporları"),
+            KioskDashboardButton = ActionBtn(KioskDashboard_Click, "KIOSK Kasa Paneli"));
 
-        GrpUsers = NavGroup(out GrpUsersItems,
-            NavUsers = NavItem(NavUsers_Checked),
-            NavRoles = NavItem(NavRoles_Checked),
-            SysDefButton = ActionBtn(SystemDefs_Click),
-            EInvoiceButton = ActionBtn(EInvoice_Click),
-            UiVersionButton = ActionBtn(UiVersion_Click));
+        GrpUsers = NavGroup("Kullanıcılar", out GrpUsersItems,
+            NavUsers = NavItem(NavUsers_Checked, "Kullanıcılar"),
+            NavRoles = NavItem(NavRoles_Checked, "Roller"),
+            SysDefButton = ActionBtn(SystemDefs_Click, "Sistem Tanımları"),
+            EInvoiceButton = ActionBtn(EInvoice_Click, "E-Fatura Ayarları"),
+            UiVersionButton = ActionBtn(UiVersion_Click, "Ekran Sürümü (V1/V2)"));
 
-        ThemeCombo = new ComboBox();
+        ThemeCombo = new ComboBox { SelectedValuePath = "Value" };
         ThemeCombo.SelectionChanged += Theme_Changed;
         var userPanel = Stack(
             AvatarInitial = new TextBlock(),
             UserNameText = new TextBlock(),
             UserRoleText = new TextBlock(),
-            ActionBtn(Logout_Click),
+            ActionBtn(Logout_Click, "Çıkış"),
             ThemeCombo);
 
         var sidebar = new DockPanel();
@@ -292,11 +292,11 @@ public partial class MainWindow : Window
         ListSearchBox = new TextBox();
         ListSearchBox.TextChanged += ListSearch_Changed;
 
-        ExportButton = ActionBtn(Export_Click);
+        ExportButton = ActionBtn(Export_Click, "Dışa Aktar");
         var exportMenu = new ContextMenu();
-        exportMenu.Items.Add(MenuEntry(ExportExcel_Click));
-        exportMenu.Items.Add(MenuEntry(ExportCsv_Click));
-        exportMenu.Items.Add(MenuEntry(ExportPdf_Click));
+        exportMenu.Items.Add(MenuEntry(ExportExcel_Click, "Excel"));
+        exportMenu.Items.Add(MenuEntry(ExportCsv_Click, "CSV"));
+        exportMenu.Items.Add(MenuEntry(ExportPdf_Click, "PDF"));
         ExportButton.ContextMenu = exportMenu;
 
         var topBar = Stack(
@@ -305,10 +305,10 @@ public partial class MainWindow : Window
             TopUserRole = new TextBlock(),
             PageTitle = new TextBlock(),
             PageSubtitle = new TextBlock(),
-            AiHubButton = ActionBtn(AiHub_Click),
+            AiHubButton = ActionBtn(AiHub_Click, "🧠 AI Hub"),
             ListSearchBox,
             ExportButton,
-            DeleteButton = ActionBtn(DeleteButton_Click),
+            DeleteButton = ActionBtn(DeleteButton_Click, "Sil / Geri Al"),
             ActionButton2 = ActionBtn(ActionButton2_Click),
             ActionButton = ActionBtn(ActionButton_Click));
 
@@ -366,12 +366,12 @@ public partial class MainWindow : Window
     /// the order they are created, always after the top-level buttons added earlier. NavRoot must
     /// already exist when this is called.
     /// </summary>
-    private ToggleButton NavGroup(out StackPanel items, params UIElement[] children)
+    private ToggleButton NavGroup(string caption, out StackPanel items, params UIElement[] children)
     {
-        var toggle = new ToggleButton();
+        var toggle = new ToggleButton { Content = caption, IsChecked = true };
         toggle.Click += Group_Click;
-        // The item panel starts with default visibility; Group_Click decides whether it is shown,
-        // so a group is expanded until that handler collapses it.
+        // The item panel starts visible and the toggle checked; Group_Click then follows the
+        // toggle, so the first click collapses the group.
         items = Stack(children);
         NavRoot.Children.Add(toggle);
         NavRoot.Children.Add(items);
@@ -379,32 +379,32 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Only wires the click handler; captions and styles are not set here. Passing the same handler
+    /// Wires the click handler and sets the caption; no style is set here. Passing the same handler
     /// twice, as with Kasa_Click in the main list and the finance group, gives two buttons with one
     /// action.
     /// </summary>
-    private static Button ActionBtn(RoutedEventHandler click)
+    private static Button ActionBtn(RoutedEventHandler click, string? caption = null)
     {
-        var button = new Button();
+        var button = new Button { Content = caption };
         button.Click += click;
         return button;
     }
 
     /// <summary>
     /// The handler runs on Checked only, so selecting an item that is already checked raises
-    /// nothing. All menu items share NavRoot's container tree, and WPF groups radio buttons without
-    /// a GroupName by parent panel, so items in different groups can be checked at the same time.
+    /// nothing. All menu items share the GroupName "Nav", so only one page is checked at a time and
+    /// FindRadios lists them for the menu search.
     /// </summary>
-    private static RadioButton NavItem(RoutedEventHandler check)
+    private static RadioButton NavItem(RoutedEventHandler check, string caption)
     {
-        var radio = new RadioButton();
+        var radio = new RadioButton { Content = caption, GroupName = "Nav" };
         radio.Checked += check;
         return radio;
     }
 
-    private static MenuItem MenuEntry(RoutedEventHandler click)
+    private static MenuItem MenuEntry(RoutedEventHandler click, string caption)
     {
-        var item = new MenuItem();
+        var item = new MenuItem { Header = caption };
         item.Click += click;
         return item;
     }

@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     private void LoadBranches()
     {
         // Only active branches of the current company are listed.
-        Safe(() => BranchesGrid.ItemsSource = _branchService.GetByCompany(CompanyId, activeOnly: true), "Şubeler");
+        Safe(() => BranchesGrid.ItemsSource = _branchService.GetByCompany(CompanyId, includeDeleted: false), "Şubeler");
     }
 
     private void EditBranch(CompanyBranch? existing)
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
 
     private void LoadUsers()
     {
-        Safe(() => UsersGrid.ItemsSource = _userService.GetForCompany(CompanyId, activeOnly: true), "Kullanıcılar");
+        Safe(() => UsersGrid.ItemsSource = _userService.GetForCompany(CompanyId, includeDeleted: false), "Kullanıcılar");
     }
 
     private void EditUser(User? existing)
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
 
     private void LoadTaxGroups()
     {
-        Safe(() => TaxGroupsGrid.ItemsSource = _taxService.GetAll(activeOnly: true), "Vergi grupları");
+        Safe(() => TaxGroupsGrid.ItemsSource = _taxService.GetAll(includeDeleted: false), "Vergi grupları");
     }
 
     private void EditTaxGroup(TaxGroup? existing)
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
     {
         // Categories are listed including inactive ones, unlike most other lists here, so
         // deactivated categories can still be opened and edited.
-        Safe(() => CategoriesGrid.ItemsSource = _categoryService.GetAll(activeOnly: false), "Kategoriler");
+        Safe(() => CategoriesGrid.ItemsSource = _categoryService.GetAll(includeDeleted: true), "Kategoriler");
     }
 
     private void EditCategory(ProductCategory? existing)
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         Safe(() =>
         {
             // Inactive products are included as well.
-            var products = _productService.GetAll(activeOnly: false);
+            var products = _productService.GetAll(includeDeleted: true);
             // Products with no category get a placeholder label before grouping, so they fall into
             // one group with a visible header. The group and the sort both key on this same value.
             foreach (var p in products)
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
 
     private void LoadWarehouses()
     {
-        Safe(() => WarehousesGrid.ItemsSource = _warehouseService.GetAll(activeOnly: true), "Depolar");
+        Safe(() => WarehousesGrid.ItemsSource = _warehouseService.GetAll(includeDeleted: false), "Depolar");
     }
 
     private void EditWarehouse(Warehouse? existing)
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
     /// <summary>Müşteriler listesi.</summary>
     private void LoadCustomers()
     {
-        Safe(() => CustomersGrid.ItemsSource = _customerService.GetAll(activeOnly: true), "Müşteriler");
+        Safe(() => CustomersGrid.ItemsSource = _customerService.GetAll(includeDeleted: false), "Müşteriler");
     }
 
     /// <summary>Tek müşteri düzenleme.</summary>
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
 
     private void LoadCustomerGroups()
     {
-        Safe(() => CustomerGroupsGrid.ItemsSource = _customerGroupService.GetAll(activeOnly: true), "Müşteri grupları");
+        Safe(() => CustomerGroupsGrid.ItemsSource = _customerGroupService.GetAll(includeDeleted: false), "Müşteri grupları");
     }
 
     private void AddCustomerGroup()
@@ -207,7 +207,7 @@ public partial class MainWindow : Window
 
     private void LoadPriceLists()
     {
-        Safe(() => PriceListsGrid.ItemsSource = _priceListService.GetAll(activeOnly: true), "Fiyat listeleri");
+        Safe(() => PriceListsGrid.ItemsSource = _priceListService.GetAll(includeDeleted: false), "Fiyat listeleri");
     }
 
     private void AddPriceList()
@@ -219,7 +219,7 @@ public partial class MainWindow : Window
 
     private void LoadZones()
     {
-        Safe(() => ZonesGrid.ItemsSource = _zoneService.GetAll(activeOnly: true), "Lokasyonlar");
+        Safe(() => ZonesGrid.ItemsSource = _zoneService.GetAll(includeDeleted: false), "Lokasyonlar");
     }
 
     private void EditZone(Zone? existing)
@@ -235,7 +235,7 @@ public partial class MainWindow : Window
 
     private void LoadReyons()
     {
-        Safe(() => ReyonsGrid.ItemsSource = _reyonService.GetAll(activeOnly: true), "Reyonlar");
+        Safe(() => ReyonsGrid.ItemsSource = _reyonService.GetAll(includeDeleted: false), "Reyonlar");
     }
 
     private void EditReyon(Reyon? existing)
@@ -251,7 +251,7 @@ public partial class MainWindow : Window
 
     private void LoadBanks()
     {
-        Safe(() => BanksGrid.ItemsSource = _bankService.GetAll(activeOnly: true), "Bankalar");
+        Safe(() => BanksGrid.ItemsSource = _bankService.GetAll(includeDeleted: false), "Bankalar");
     }
 
     private void EditBank(Bank? existing)
@@ -267,7 +267,7 @@ public partial class MainWindow : Window
 
     private void LoadBankAccounts()
     {
-        Safe(() => BankAccountsGrid.ItemsSource = _bankAccountService.GetAll(activeOnly: true), "Banka hesapları");
+        Safe(() => BankAccountsGrid.ItemsSource = _bankAccountService.GetAll(includeDeleted: false), "Banka hesapları");
     }
 
     private void EditBankAccount(BankAccount? existing)
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
 
     private void LoadPos()
     {
-        Safe(() => PosGrid.ItemsSource = _posService.GetAll(activeOnly: true), "POS cihazları");
+        Safe(() => PosGrid.ItemsSource = _posService.GetAll(includeDeleted: false), "POS cihazları");
     }
 
     private void EditPos(CreditCardPos? existing)
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
 
     private void LoadCashRegisters()
     {
-        Safe(() => CashRegistersGrid.ItemsSource = _cashRegisterService.GetAll(activeOnly: true), "Nakit kasalar");
+        Safe(() => CashRegistersGrid.ItemsSource = _cashRegisterService.GetAll(includeDeleted: false), "Nakit kasalar");
     }
 
     private void EditCashRegister(CashRegister? existing)
@@ -315,7 +315,7 @@ public partial class MainWindow : Window
 
     private void LoadKiosks()
     {
-        Safe(() => KiosksGrid.ItemsSource = _kioskService.GetAll(activeOnly: true), "KIOSK'lar");
+        Safe(() => KiosksGrid.ItemsSource = _kioskService.GetAll(includeDeleted: false), "KIOSK'lar");
     }
 
     private void EditKiosk(Kiosk? existing)
@@ -331,7 +331,7 @@ public partial class MainWindow : Window
 
     private void LoadMealVouchers()
     {
-        Safe(() => MealVouchersGrid.ItemsSource = _mealVoucherService.GetAll(activeOnly: true), "Yemek çekleri");
+        Safe(() => MealVouchersGrid.ItemsSource = _mealVoucherService.GetAll(includeDeleted: false), "Yemek çekleri");
     }
 
     /// <summary>Yemek çeki ekleme/düzenleme penceresini açar; kayıt yapılırsa listeyi yeniler.</summary>
@@ -348,7 +348,7 @@ public partial class MainWindow : Window
 
     private void LoadMealVoucherAccounts()
     {
-        Safe(() => MealVoucherAccountsGrid.ItemsSource = _mealVoucherAccountService.GetAll(activeOnly: true), "Yemek çek hesapları");
+        Safe(() => MealVoucherAccountsGrid.ItemsSource = _mealVoucherAccountService.GetAll(includeDeleted: false), "Yemek çek hesapları");
     }
 
     /// <summary>Yemek çek cari hesabı ekleme/düzenleme penceresini açar; kayıt yapılırsa listeyi yeniler.</summary>
@@ -365,7 +365,7 @@ public partial class MainWindow : Window
 
     private void LoadCouriers()
     {
-        Safe(() => CouriersGrid.ItemsSource = _courierService.GetAll(activeOnly: true), "Kuryeler");
+        Safe(() => CouriersGrid.ItemsSource = _courierService.GetAll(includeDeleted: false), "Kuryeler");
     }
 
     private void EditCourier(Courier? existing)
@@ -382,7 +382,7 @@ public partial class MainWindow : Window
     /// <summary>Projeler listesi.</summary>
     private void LoadProjects()
     {
-        Safe(() => ProjectsGrid.ItemsSource = _projectService.GetAll(activeOnly: true), "Projeler");
+        Safe(() => ProjectsGrid.ItemsSource = _projectService.GetAll(includeDeleted: false), "Projeler");
     }
 
     private void EditProject(Project? existing)
@@ -399,7 +399,7 @@ public partial class MainWindow : Window
     /// <summary>Personel listesi.</summary>
     private void LoadPersonnel()
     {
-        Safe(() => PersonnelGrid.ItemsSource = _personnelService.GetAll(activeOnly: true), "Personel");
+        Safe(() => PersonnelGrid.ItemsSource = _personnelService.GetAll(includeDeleted: false), "Personel");
     }
 
     /// <summary>Personel düzenleme: seçili kayda göre personel penceresini açar.</summary>
@@ -416,7 +416,7 @@ public partial class MainWindow : Window
 
     private void LoadExpenseTypes()
     {
-        Safe(() => ExpenseTypesGrid.ItemsSource = _expenseTypeService.GetAll(activeOnly: true), "Gider tipleri");
+        Safe(() => ExpenseTypesGrid.ItemsSource = _expenseTypeService.GetAll(includeDeleted: false), "Gider tipleri");
     }
 
     private void EditExpenseType(ExpenseType? existing)
@@ -451,7 +451,7 @@ public partial class MainWindow : Window
     /// <summary>Rezervasyon etiketlerini listeler.</summary>
     private void LoadResTags()
     {
-        Safe(() => ResTagsGrid.ItemsSource = _resTagService.GetAll(activeOnly: true), "Rezervasyon etiketleri");
+        Safe(() => ResTagsGrid.ItemsSource = _resTagService.GetAll(includeDeleted: false), "Rezervasyon etiketleri");
     }
 
     private void EditResTag(ReservationTag? existing)
@@ -467,7 +467,7 @@ public partial class MainWindow : Window
 
     private void LoadCodeSeries()
     {
-        Safe(() => CodeSeriesGrid.ItemsSource = _codeSeriesService.GetAll(activeOnly: true), "Kod serileri");
+        Safe(() => CodeSeriesGrid.ItemsSource = _codeSeriesService.GetAll(includeDeleted: false), "Kod serileri");
     }
 
     private void EditCodeSeries(CodeSeries? existing)

@@ -226,6 +226,18 @@ namespace SellaNor
             SetGate(FinBankSection, fin); SetGate(FinCardSection, fin); SetGate(FinCheckSection, fin); SetGate(FinVoucherSection, fin);
         }
 
+        private static void SetGate(UIElement element, bool on)
+            => element.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+
+        private static void SetGroup(System.Windows.Controls.Primitives.ToggleButton toggle, StackPanel items, bool on)
+            => toggle.Visibility = items.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
+
+        /// <summary>Same rule as ApplyLicense: with no licence loaded, no feature is gated.</summary>
+        private static bool HasFeature(Feature f) => Session.CurrentLicense is not { } lic || lic.Features.Contains(f);
+
+        /// <summary>Reyon routing is for system admins with the kitchen feature, as in the Lokasyon menu.</summary>
+        private static bool CanEditReyon() => Session.IsSysAdmin && HasFeature(Feature.Kitchen);
+
         /// <summary>
         /// This does nothing when no company is selected, because the licence status is looked up
         /// by company code and hardware id.

@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SellaNor.Models;
 using SellaNor.Services;
+using Table = System.Windows.Documents.Table;
 
 namespace SellaNor.Helpers
 {

@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using Excel = ClosedXML.Excel;
+using Table = System.Windows.Documents.Table;
 
 namespace SellaNor.Helpers;
 

@@ -17,10 +17,10 @@ public static class MobileServer
     public const int Port = 5000;
     private const string ExeName = "SellaNor.Api.exe";
 
-    // Hazır API kurulum paketi
-    public const string DownloadUrl = "https://downloads.example/SellaNor/API.rar";
-    /// <summary>Hazır PWA paketi (garson/mutfak tarayıcı istemcisi).</summary>
-    public const string PwaDownloadUrl = "https://downloads.example/SellaNor/PWA.rar";
+    // Hazır API kurulum paketi (appsettings.json "Downloads":{"ApiUrl"} ile değiştirilebilir)
+    public static string DownloadUrl => AppConfig.ApiDownloadUrl ?? "https://downloads.example/SellaNor/API.rar";
+    /// <summary>Hazır PWA paketi (garson/mutfak tarayıcı istemcisi); "Downloads":{"PwaUrl"} ile değiştirilebilir.</summary>
+    public static string PwaDownloadUrl => AppConfig.PwaDownloadUrl ?? "https://downloads.example/SellaNor/PWA.rar";
 
     // Windows Hizmeti olarak kurulacak hizmetin adı.
     public const string ServiceName = "SellaNorApi";

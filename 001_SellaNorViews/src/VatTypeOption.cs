@@ -1,9 +1,7 @@
 using ClosedXML.Excel;
-using SellaNor.Core;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
-using Column = SellaNor.Core.Column;
 using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 using File = System.IO.File;

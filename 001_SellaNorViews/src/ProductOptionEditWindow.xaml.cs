@@ -14,6 +14,10 @@ public class CategoryCheckItem
 
 public record ComboItem(int Value, string Text)
 {
+    // The combo boxes' XAML reads the value as Id and the caption as Name or Display.
+    public int Id => Value;
+    public string Name => Text;
+    public string Display => Text;
     public override string ToString() => Text;
 }
 
