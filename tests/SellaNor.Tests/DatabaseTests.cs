@@ -37,18 +37,14 @@ public class DatabaseTests
     public void A_rolled_back_transaction_leaves_nothing_behind()
     {
         TestDb.NewCompany("TX");
-        using (var c = Database.OpenCompany())
-        using (var tx = c.BeginTransaction())
-        {
-            using var cmd = c.CreateCommand();
-            cmd.Transaction = tx;
-            cmd.CommandText = "INSERT INTO dbo.Banks (Code, Name) VALUES (@c, @n);";
-            cmd.Parameters.AddWithValue("@c", "RB");
-            cmd.Parameters.AddWithValue("@n", "Geri alınan");
-            Assert.Equal(1, cmd.ExecuteNonQuery());
-            tx.Rollback();
-        }
-        Assert.DoesNotContain(new BankService().GetAll(true), b => b.Code == "RB");
+        // UserService.Create writes the user, then its role links, in one transaction: a role that
+        // does not exist fails the second insert, and the user row goes with it.
+        var garson = new RoleService().GetAll(false).First(r => r.Name == "Garson");
+        var username = "tx" + Guid.NewGuid().ToString("N")[..8];
+        var ex = Assert.Throws<SqlException>(() =>
+            new UserService().Create(username, "Geri alınan", new[] { garson.Id, -1 }, true, "1234", Session.CurrentUserId));
+        Assert.Equal(547, ex.Number); // foreign key violation
+        Assert.False(new UserService().UsernameExists(username));
     }
 
     [Fact]
