@@ -44,8 +44,13 @@ public static class BackOfficeSetup
     public static BankAccount BankAccount(string code, int bankId) =>
         new BankAccountService().Save(new BankAccount { Code = code, Name = "Hesap " + code, BankId = bankId, CurrencyId = DefaultCurrency, IsActive = true }, UserId);
 
+    /// <summary>PosEditWindow: the currency is picked from the active ones DefinitionService lists.</summary>
     public static CreditCardPos Pos(string code, int bankId) =>
-        new PosService().Save(new CreditCardPos { Code = code, Name = "POS " + code, BranchId = Branch, BankId = bankId, CurrencyId = DefaultCurrency, IsActive = true }, UserId);
+        new PosService().Save(new CreditCardPos
+        {
+            Code = code, Name = "POS " + code, BranchId = Branch, BankId = bankId, IsActive = true,
+            CurrencyId = new DefinitionService().GetActive<Currency>().Single(c => c.Id == DefaultCurrency).Id
+        }, UserId);
 
     public static Zone Zone(string code) =>
         new ZoneService().Save(new Zone { Code = code, Name = "Salon " + code, BranchId = Branch, IsActive = true }, UserId);
