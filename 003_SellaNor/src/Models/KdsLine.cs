@@ -55,5 +55,7 @@ public class KdsLine
             _ => "Masa"
         };
     public string QtyText => $"{Qty:0.##}x";
+    /// <summary>Same as Qty (the KDS ticket template binds Quantity).</summary>
+    public decimal Quantity => Qty;
     public string StatusText => LineStatus.ToTr();
 }

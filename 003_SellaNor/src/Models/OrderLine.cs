@@ -27,6 +27,8 @@ public class OrderLine
     public bool IsComponent => ParentLineId.HasValue;
     /// <summary>Qty × UnitPrice − DiscountAmount; treats and components count 0, as in the order totals.</summary>
     public decimal LineTotal => IsTreat || IsComponent ? 0m : Qty * UnitPrice - DiscountAmount;
+    /// <summary>Same as Qty (the customer display binds Quantity).</summary>
+    public decimal Quantity => Qty;
     /// <summary>Quantity that can still be refunded.</summary>
     public decimal RefundableQty => Qty - RefundedQty;
     /// <summary>Seat group label; seat 0 (or less) is the shared "Ortak" group.</summary>
