@@ -33,6 +33,8 @@ public static class AppConfig
     private static string? _currencyRatesUrl;
     private static string? _apiDownloadUrl;
     private static string? _pwaDownloadUrl;
+    private static string? _siteApiUrl;
+    private static string? _updateUrl;
 
     public static string FilePath => Path.Combine(AppContext.BaseDirectory, "appsettings.json");
 
@@ -74,6 +76,11 @@ public static class AppConfig
         get { EnsureLoaded(); return _pwaDownloadUrl; }
         set { EnsureLoaded(); _pwaDownloadUrl = value; }
     }
+
+    /// <summary>Masaüstünün site sunucusu ("Site" {"ApiUrl"}) ve güncelleme bilgisi ("Update" {"Url"}) adresleri; boşsa null.</summary>
+    public static string? SiteApiUrl { get { EnsureLoaded(); return _siteApiUrl; } }
+
+    public static string? UpdateUrl { get { EnsureLoaded(); return _updateUrl; } }
 
     /// <summary>Merkez veritabanının adı (şirketler, kullanıcılar, para birimleri, lisanslar).</summary>
     public static string DatabaseName => Settings.DatabaseName;
@@ -122,12 +129,12 @@ public static class AppConfig
         if (root.TryGetProperty("Kiosk", out var k) && k.ValueKind == JsonValueKind.Object
             && k.TryGetProperty("No", out var no) && no.TryGetInt32(out var n))
             _kioskNo = n;
-        if (root.TryGetProperty("Licence", out var l) && l.ValueKind == JsonValueKind.Object
-            && l.TryGetProperty("ApiUrl", out var u) && u.ValueKind == JsonValueKind.String)
-            _licenceApiUrl = string.IsNullOrWhiteSpace(u.GetString()) ? null : u.GetString()!.TrimEnd('/');
+        _licenceApiUrl = ReadUrl(root, "Licence", "ApiUrl")?.TrimEnd('/');
         _currencyRatesUrl = ReadUrl(root, "CurrencyRates", "Url")?.TrimEnd('/');
         _apiDownloadUrl = ReadUrl(root, "Downloads", "ApiUrl");
         _pwaDownloadUrl = ReadUrl(root, "Downloads", "PwaUrl");
+        _siteApiUrl = ReadUrl(root, "Site", "ApiUrl");
+        _updateUrl = ReadUrl(root, "Update", "Url");
     }
 
     private static string? ReadUrl(JsonElement root, string section, string key) =>
