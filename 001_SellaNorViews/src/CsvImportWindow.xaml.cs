@@ -57,7 +57,7 @@ public partial class CsvImportWindow
         DefaultPurchaseTaxId = Val(SalesTaxCombo),
         DefaultReturnTaxId = Val(SalesTaxCombo),
         DefaultCurrencyId = Val(CurrencyCombo),
-        TargetBranchId = Val(ScopeCombo) ?? 0,
+        TargetBranchId = Val(ScopeCombo),
         UpdateExisting = UpdateExistingCheck.IsChecked == true
     };
     /// <summary>

@@ -7,6 +7,6 @@ public class CsvImportOptions
     public int? DefaultReturnTaxId { get; set; }
     public int? DefaultSalesTaxId { get; set; }
     public int? DefaultUnitId { get; set; }
-    public int TargetBranchId { get; set; }
+    public int? TargetBranchId { get; set; }
     public bool UpdateExisting { get; set; }
 }

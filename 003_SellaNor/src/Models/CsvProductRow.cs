@@ -4,7 +4,7 @@ public class CsvProductRow
 {
     public string? Barcode { get; set; }
     public string? BranchCode { get; set; }
-    public int BranchId { get; set; }
+    public int? BranchId { get; set; }
     public string? CategoryCodes { get; set; }
     public string Code { get; set; } = "";
     public string? CurrencyCode { get; set; }
@@ -14,7 +14,7 @@ public class CsvProductRow
     public bool ExistsInDb { get; set; }
     public bool IsValid { get; set; }
     public string Name { get; set; } = "";
-    public decimal Price { get; set; }
+    public decimal? Price { get; set; }
     public string? PriceRaw { get; set; }
     public string? PurchaseTaxCode { get; set; }
     public int? PurchaseTaxId { get; set; }

@@ -10,8 +10,8 @@ public class ProductPrice
     public int? CustomerGroupId { get; set; }
     public int? CustomerId { get; set; }
     public DateTime? EndDateTime { get; set; }
-    public bool IsActive { get; set; }
-    public bool IsTaxIncluded { get; set; }
+    public bool IsActive { get; set; } = true;
+    public bool IsTaxIncluded { get; set; } = true;
     public decimal? ListPrice { get; set; }
     public decimal Price { get; set; }
     public int? PriceListId { get; set; }

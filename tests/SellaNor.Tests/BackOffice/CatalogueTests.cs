@@ -165,7 +165,8 @@ public class CatalogueTests
         foreach (var c in new[] { "ANAYEMEK", "ICECEK", "SOGUK" })
             cats.Save(new ProductCategory { Code = c, Name = c, IsActive = true }, UserId);
         var svc = new CsvImportService();
-        var opts = new CsvImportOptions { DefaultUnitId = Unit(), DefaultCurrencyId = DefaultCurrency, TargetBranchId = Branch };
+        // Scope "Genel (tüm şubeler)": the window's Val gives no target branch.
+        var opts = new CsvImportOptions { DefaultUnitId = Unit(), DefaultCurrencyId = DefaultCurrency, TargetBranchId = null };
 
         // CsvImportWindow: the sample file as saved, plus a row with an unknown unit and a bad price.
         var file = Path.GetTempFileName();
@@ -188,16 +189,22 @@ public class CatalogueTests
             var products = new ProductService();
             var hmb = products.GetAll().Single(x => x.Code == "HMB001");
             Assert.Equal("8690000000001", Assert.Single(products.GetBarcodes(hmb.Id)).Barcode);
-            Assert.Equal(120m, Assert.Single(products.GetPrices(hmb.Id)).Price);
-            Assert.Equal(Branch, Assert.Single(products.GetPrices(hmb.Id)).BranchId);
+            var general = Assert.Single(products.GetPrices(hmb.Id));
+            Assert.Equal((120m, (int?)null, true, true), (general.Price, general.BranchId, general.IsActive, general.IsTaxIncluded));
+            // The sales screens sell both at their CSV prices: the general one, and CLA001's for MERKEZ.
+            static decimal Sold(string code) => new PosCatalogService().GetProducts(Branch).Single(x => x.Code == code).Price;
+            Assert.Equal((120m, 35.5m), (Sold("HMB001"), Sold("CLA001")));
 
             // Second run: existing codes are refused unless updating is on.
             Assert.All(svc.ParseAndValidate(file, opts).Where(r => r.Code is "HMB001" or "CLA001"), r => Assert.False(r.IsValid));
             opts.UpdateExisting = true;
+            opts.TargetBranchId = Branch;
             var again = svc.ParseAndValidate(file, opts);
             Assert.True(again.Single(r => r.Code == "HMB001").ExistsInDb);
             Assert.Equal((0, 2), (svc.Import(again, UserId).Created, svc.Import(again, UserId).Updated));
             Assert.Single(products.GetAll(), x => x.Code == "HMB001");
+            Assert.Equal(Branch, Assert.Single(products.GetPrices(hmb.Id)).BranchId);
+            Assert.Equal(120m, Sold("HMB001"));
         }
         finally { File.Delete(file); }
     }
