@@ -10,7 +10,7 @@ namespace SellaNor.Views;
 
 /// <summary>
 /// Giriş: şirket → şube → kullanıcı + parola (LoginService). Başarılı girişte oturum (Session)
-/// doldurulur, lisans denetlenir ve ana pencere açılır. Son seçimler LoginPreferences'a yazılır.
+/// doldurulur, lisans denetlenir, gerekirse parola değiştirilir ve ana pencere açılır. Son seçimler LoginPreferences'a yazılır.
 /// </summary>
 public partial class LoginWindow : Window
 {
@@ -140,6 +140,8 @@ public partial class LoginWindow : Window
         Session.CurrentCompany = company;
         Session.CurrentBranch = o.Branch;
         Session.CurrentRoles = new UserRoleService().GetRoleNames(o.User!.Id);
+        // Online lisansın canlılık kontrolü arka planda; girişi bekletmez.
+        Task.Run(() => new LicenseService().OnlineHeartbeatAsync(company.Code, HardwareId.Current));
 
         var lic = new LicenseService().GetStatus(company.Code, HardwareId.Current);
         if (!lic.IsUsable)
@@ -149,6 +151,12 @@ public partial class LoginWindow : Window
             lic = win.Status;
         }
         Session.CurrentLicense = lic;
+
+        // İlk girişte (MustChangePassword) yeni parola istenir; vazgeçilirse giriş durur.
+        if (o.User.MustChangePassword && new ChangePasswordWindow(o.User.Id) { Owner = this }.ShowDialog() != true)
+        {
+            Session.Clear(); ShowError("Parola değiştirilmeden giriş yapılamaz."); return;
+        }
 
         // Bu makinenin KIOSK numarası şubede tanımlıysa ödeme araçları ona göre süzülür.
         if (o.Branch != null)

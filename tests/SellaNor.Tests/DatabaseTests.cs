@@ -34,6 +34,27 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void A_seeded_user_must_change_the_password_and_then_logs_in_with_the_new_one()
+    {
+        var o = TestDb.NewCompany("PWD");
+        // UserEditWindow: the seeded cashier is given this company's branches.
+        var users = new UserService();
+        var kasiyer = users.GetAll().Single(u => u.Username == "kasiyer1");
+        new UserAccessService().SetBranchAccess(kasiyer.Id, o.Company!.Id, true, [], Session.CurrentUserId);
+        var first = new LoginService().Login(o.Company.Code, o.Branch!.Id, "kasiyer1", "User123!");
+        Assert.Equal(LoginStatus.Success, first.Status);
+        Assert.True(first.User!.MustChangePassword);
+
+        // LoginWindow: the new password is saved before the main window opens.
+        Assert.Throws<ArgumentException>(() => users.SetPassword(kasiyer.Id, "", kasiyer.Id));
+        users.SetPassword(kasiyer.Id, "Kasa2026!", kasiyer.Id);
+        Assert.Equal(LoginStatus.InvalidCredentials, new LoginService().Login(o.Company.Code, o.Branch.Id, "kasiyer1", "User123!").Status);
+        var again = new LoginService().Login(o.Company.Code, o.Branch.Id, "kasiyer1", "Kasa2026!");
+        Assert.Equal(LoginStatus.Success, again.Status);
+        Assert.False(again.User!.MustChangePassword);
+    }
+
+    [Fact]
     public void A_rolled_back_transaction_leaves_nothing_behind()
     {
         TestDb.NewCompany("TX");
