@@ -23,7 +23,7 @@ public partial class OrderListWindow : Window
         // -1 means no status filter; the other ids are compared to the order status cast to int.
         StatusCombo.ItemsSource = new List<ComboItem>
         {
-            new(-1, "Tümü"), new(0, "Açık"), new(1, "Kapandı"), new(9, "İptal"),
+            new(-1, "Tümü"), new(0, "Açık"), new(1, "Kapandı"), new(2, "İptal"),
         };
         StatusCombo.SelectedIndex = 0;
         // The default range is the last seven days, today included.

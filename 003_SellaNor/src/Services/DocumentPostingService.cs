@@ -194,7 +194,7 @@ public class DocumentPostingService
                 if (piece > 0)
                 {
                     InsertStock(conn, tx, documentId, lineId, productId, to, piece,
-                                StockMovementType.Transfer, doc.BranchId, DateTime.Now, userId);
+                                StockMovementType.Transfer, doc.TargetBranchId ?? doc.BranchId, DateTime.Now, userId);
                     UpdateReceived(conn, tx, lineId, already + piece);
                     already += piece;
                 }
@@ -293,7 +293,7 @@ WHERE lk.DocumentId=@d AND s.DocType IN (@i1,@i2) AND s.Status=@onay;";
     {
         using var cmd = c.CreateCommand();
         cmd.Transaction = tx;
-        cmd.CommandText = "SELECT DocType, FisNo, DocDate, BranchId, WarehouseId, ProjectId, CustomerId, CurrencyId, GrandTotal, Status, TargetWarehouseId FROM dbo.Documents WHERE Id=@id;";
+        cmd.CommandText = "SELECT DocType, FisNo, DocDate, BranchId, WarehouseId, ProjectId, CustomerId, CurrencyId, GrandTotal, Status, TargetWarehouseId, TargetBranchId FROM dbo.Documents WHERE Id=@id;";
         cmd.Parameters.AddWithValue("@id", id);
         using var r = cmd.ExecuteReader();
         if (!r.Read()) return null;
@@ -304,7 +304,8 @@ WHERE lk.DocumentId=@d AND s.DocType IN (@i1,@i2) AND s.Status=@onay;";
             ProjectId = r.IsDBNull(5) ? null : r.GetInt32(5),
             CustomerId = r.IsDBNull(6) ? null : r.GetInt32(6),
             CurrencyId = r.GetInt32(7), GrandTotal = r.GetDecimal(8), Status = (DocStatus)r.GetInt32(9),
-            TargetWarehouseId = r.IsDBNull(10) ? null : r.GetInt32(10)
+            TargetWarehouseId = r.IsDBNull(10) ? null : r.GetInt32(10),
+            TargetBranchId = r.IsDBNull(11) ? null : r.GetInt32(11)
         };
     }
 

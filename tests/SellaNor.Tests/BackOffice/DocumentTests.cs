@@ -1,3 +1,4 @@
+using SellaNor.Helpers;
 using SellaNor.Models;
 using SellaNor.Services;
 using static SellaNor.Tests.BackOffice.BackOfficeSetup;
@@ -117,19 +118,25 @@ public class DocumentTests
     public void Transfer_receive_count_and_waste_move_stock_between_warehouses()
     {
         TestDb.NewCompany("DEPO");
+        // A second branch for B: the licence allows one active branch, so the first is closed first.
+        var branches = new BranchService();
+        var main = branches.GetById(Branch)!;
+        main.IsActive = false;
+        branches.Update(main, UserId);
+        var second = branches.Create(new CompanyBranch { CompanyId = Session.CurrentCompany!.Id, Code = "SUBE2", Name = "İkinci Şube", IsActive = true }, UserId);
         var a = Warehouse("A");
-        var b = Warehouse("B");
+        var b = Warehouse("B", second.Id);
         var supplier = Customer("T1", CustomerType.Tedarikci);
         var p = Product("ET");
         var docs = new DocumentService();
         var posting = new DocumentPostingService();
         posting.Post(Draft(DocType.AlisIrsaliye, a.Id, supplier.Id, Line(p, 10m, 1m)).Id, UserId);
 
-        // Transfer 6 from A to B; B receives 4, then too much (refused), then the last 2.
+        // Transfer 6 from A to B in SUBE2; B receives 4, then too much (refused), then the last 2.
         var tr = new DocumentService().Save(new Document
         {
             DocType = DocType.DepoTransfer, DocDate = DateTime.Now, BranchId = Branch, WarehouseId = a.Id,
-            TargetBranchId = Branch, TargetWarehouseId = b.Id, CurrencyId = DefaultCurrency
+            TargetBranchId = second.Id, TargetWarehouseId = b.Id, CurrencyId = DefaultCurrency
         }, [Line(p, 6m, 0m)], UserId);
         posting.PostTransfer(tr.Id, UserId);
         Assert.Equal((4m, 0m), (Stock(p.Id, a.Id), Stock(p.Id, b.Id)));
@@ -141,6 +148,10 @@ public class DocumentTests
         posting.ReceiveTransfer(tr.Id, new Dictionary<int, decimal> { [lineId] = 2m }, UserId);
         Assert.Equal(DocStatus.Kapandi, docs.GetById(tr.Id)!.Status);
         Assert.Equal((4m, 6m), (Stock(p.Id, a.Id), Stock(p.Id, b.Id)));
+        // The receipts belong to the target branch.
+        static decimal BranchStock(int productId, int branchId) =>
+            new StockService().GetBalances(branchId: branchId).Where(x => x.ProductId == productId).Sum(x => x.Qty);
+        Assert.Equal((4m, 6m), (BranchStock(p.Id, Branch), BranchStock(p.Id, second.Id)));
 
         // Count A at 3 (system 4) and write off 1 as waste.
         posting.PostCount(Draft(DocType.Sayim, a.Id, null, Line(p, 3m, 0m)).Id, UserId);
