@@ -52,6 +52,16 @@ public static class BackOfficeSetup
             CurrencyId = new DefinitionService().GetActive<Currency>().Single(c => c.Id == DefaultCurrency).Id
         }, UserId);
 
+    /// <summary>BranchEditWindow: a second branch SUBE2; the licence allows one active branch, so the first is closed first.</summary>
+    public static CompanyBranch SecondBranch()
+    {
+        var branches = new BranchService();
+        var main = branches.GetById(Branch)!;
+        main.IsActive = false;
+        branches.Update(main, UserId);
+        return branches.Create(new CompanyBranch { CompanyId = Session.CurrentCompany!.Id, Code = "SUBE2", Name = "İkinci Şube", IsActive = true }, UserId);
+    }
+
     public static Zone Zone(string code) =>
         new ZoneService().Save(new Zone { Code = code, Name = "Salon " + code, BranchId = Branch, IsActive = true }, UserId);
 }

@@ -131,12 +131,8 @@ public class CatalogueTests
         svc.UpdatePriceById(branchPrice.Id, 32m, false, UserId);
         Assert.Equal(32m, svc.GetPrices(p.Id).Single(x => x.BranchId == Branch).Price);
 
-        // Price transfer to a second branch: the licence allows one active branch, so the first is closed first.
-        var branches = new BranchService();
-        var main = branches.GetById(Branch);
-        main.IsActive = false;
-        branches.Update(main, UserId);
-        var second = branches.Create(new CompanyBranch { CompanyId = Session.CurrentCompany!.Id, Code = "SUBE2", Name = "İkinci Şube", IsActive = true }, UserId);
+        // Price transfer to a second branch.
+        var second = SecondBranch();
         var transfer = new PriceTransferService();
         Assert.Equal(1, transfer.Transfer(Branch, second.Id, UserId));
         Assert.Equal(1, transfer.Transfer(Branch, second.Id, UserId));

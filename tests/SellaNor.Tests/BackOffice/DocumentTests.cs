@@ -1,4 +1,3 @@
-using SellaNor.Helpers;
 using SellaNor.Models;
 using SellaNor.Services;
 using static SellaNor.Tests.BackOffice.BackOfficeSetup;
@@ -118,12 +117,7 @@ public class DocumentTests
     public void Transfer_receive_count_and_waste_move_stock_between_warehouses()
     {
         TestDb.NewCompany("DEPO");
-        // A second branch for B: the licence allows one active branch, so the first is closed first.
-        var branches = new BranchService();
-        var main = branches.GetById(Branch)!;
-        main.IsActive = false;
-        branches.Update(main, UserId);
-        var second = branches.Create(new CompanyBranch { CompanyId = Session.CurrentCompany!.Id, Code = "SUBE2", Name = "İkinci Şube", IsActive = true }, UserId);
+        var second = SecondBranch();
         var a = Warehouse("A");
         var b = Warehouse("B", second.Id);
         var supplier = Customer("T1", CustomerType.Tedarikci);
