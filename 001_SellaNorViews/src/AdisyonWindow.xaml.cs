@@ -196,9 +196,10 @@ public partial class AdisyonWindow : Window
             Dialog.Warn("'" + string.Join(", ", noLonger.Select(v => v.Camp.Name)) +
                 "' kampanya(sı) artık kriterleri karşılamıyor. Uygulanan kampanya(lar) kaldırıldı.", "Kampanya");
             // RemoveCampaign takes only the order id, so all applied campaigns are dropped, not
-            // just the ineligible ones. Failures are swallowed, and the lines are reloaded either
-            // way.
-            try { _orders.RemoveCampaign(_order.Id, Session.CurrentUserId); } catch { /* sessiz */ }
+            // just the ineligible ones. On failure the error is shown and the lines are not
+            // reloaded.
+            try { _orders.RemoveCampaign(_order.Id, Session.CurrentUserId); }
+            catch (Exception ex) { Dialog.Error(ex.Message, "Kampanya"); return; }
             // ReloadLines calls back into RefreshCampaigns. That nested call recomputes the cards,
             // so returning here skips the now-stale card update below.
             ReloadLines();   // iskonto kalktı, toplam yeniden hesaplanır
