@@ -22,12 +22,12 @@ namespace SellaNor.Views
             InitializeComponent();
             // Loaded can fire again each time the view is re-attached to the tree; _ready makes
             // setup and the first refresh run only once.
-            Loaded += (_, _) => { if (!_ready) { Init(); _ready = true; Refresh(); } };
+            Loaded += (_, _) => { if (!_ready) { Init(); _ready = true; Refresh(); } else ApplyAutoRefresh(); };
             // Ticks are ignored while the view is hidden, so a dashboard left off-screen does not
             // keep querying the service.
             _autoTimer.Tick += (_, _) => { if (IsVisible) Refresh(); };
-            // Stopping on Unloaded leaves the timer stopped if the view is loaded again, because
-            // Init is skipped; it starts again only when the interval combo changes.
+            // The timer stops on Unloaded; when the view is loaded again it is restarted from the
+            // interval combo's current selection.
             Unloaded += (_, _) => _autoTimer.Stop();
         }
 
