@@ -104,11 +104,15 @@ public partial class CsvImportWindow
             // invalid, and 7 splits into new plus existing.
             var invalid = _rows.Count - valid;
             SummaryText.Text = $"Toplam {_rows.Count} · {newCount} eklenecek · {exist} güncellenecek · {invalid} hatalı";
-            // Import stays disabled unless at least one row is valid. A parse exception leaves the
-            // previous state in place.
+            // Import stays disabled unless at least one row is valid. A parse exception clears the
+            // previous rows and disables Import.
             ImportButton.IsEnabled = valid > 0;
         }
-        catch (Exception ex) { Dialog.Error("CSV okunamadı: " + ex.Message, "Hata"); }
+        catch (Exception ex)
+        {
+            _rows = new(); PreviewGrid.ItemsSource = null; SummaryText.Text = string.Empty; ImportButton.IsEnabled = false;
+            Dialog.Error("CSV okunamadı: " + ex.Message, "Hata");
+        }
     }
 
     private void Import_Click(object sender, System.Windows.RoutedEventArgs e)
