@@ -31,8 +31,8 @@ namespace SellaNor.Views
         private void Save_Click(object sender, RoutedEventArgs e)
         {
             HideError();
-            // The code must still be non-empty after normalising; the raw text is what gets
-            // stored.
+            // The code must still be non-empty after normalising; the box text is handed on as
+            // typed and ExpenseTypeService.Save stores its normalised form.
             if (CodeHelper.Normalize(CodeBox.Text).Length == 0) { ShowError("Geçerli bir kod giriniz."); return; }
             if (string.IsNullOrWhiteSpace(NameBox.Text)) { ShowError("Gider tipi adını giriniz."); return; }
 
