@@ -138,7 +138,10 @@ public partial class KdsWindowV2 : Window
             var allActive = lines.Where(l => l.LineStatus == OrderLineStatus.MutfagaGonderildi
                                           || l.LineStatus == OrderLineStatus.Hazirlaniyor
                                           || l.LineStatus == OrderLineStatus.Hazir).ToList();
-            BuildTabs(allActive);
+            // With a station tab selected, the tab counters come from an unfiltered fetch of the
+            // open lines, so the other tabs keep their own counts.
+            var tabActive = filterReyon > 0 ? _kds.GetTickets(_branchId) : allActive;
+            BuildTabs(tabActive);
             StatActive.Text = allActive.Count.ToString();
             var critical = allActive.Where(l => l.IsCritical).ToList();
             StatLate.Text = critical.Count.ToString();
