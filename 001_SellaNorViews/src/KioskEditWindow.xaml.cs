@@ -51,8 +51,8 @@ namespace SellaNor.Views
         private void Save_Click(object sender, RoutedEventArgs e)
         {
             HideError();
-            // An empty code is rejected after normalising. The text stored at save time is still
-            // the raw box text.
+            // An empty code is rejected after normalising. The box text is handed on as typed and
+            // KioskService.Save stores its normalised form.
             if (CodeHelper.Normalize(CodeBox.Text).Length == 0) { ShowError("Geçerli bir kod giriniz."); return; }
             if (string.IsNullOrWhiteSpace(NameBox.Text)) { ShowError("KIOSK adını giriniz."); return; }
             // Without a selected branch, SelectedValue is not an int and saving stops here.
