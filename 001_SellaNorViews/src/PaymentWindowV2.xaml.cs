@@ -440,8 +440,10 @@ public partial class PaymentWindowV2 : Window
             { Dialog.Info("Puan/sadakat için müşteri seçin (PA olamaz).", "Ödeme"); return; }
             if (_loyaltyMaxAmount <= 0) { Dialog.Warn("Bu müşterinin harcanabilir puanı yok.", "Puan/Sadakat"); return; }
             // Loyalty payments are capped at the spendable point value computed when the customer
-            // was picked.
-            if (amount > _loyaltyMaxAmount + epsilon) amount = _loyaltyMaxAmount;
+            // was picked, less what loyalty rows already in the list use.
+            decimal loyaltyLeft = _loyaltyMaxAmount - _payments.Where(p => p.Kind == PaymentKind.PuanSadakat).Sum(p => p.Amount);
+            if (loyaltyLeft <= epsilon) { Dialog.Warn("Bu müşterinin harcanabilir puanı yok.", "Puan/Sadakat"); return; }
+            if (amount > loyaltyLeft + epsilon) amount = loyaltyLeft;
             _overrideCustomer = c;
         }
         else if (_kind == PaymentKind.HediyeCeki)
@@ -449,7 +451,9 @@ public partial class PaymentWindowV2 : Window
             if (_giftCard is null) { Dialog.Info("Önce hediye çeki kodunu 'Sorgula' ile doğrulayın.", "Hediye Çeki"); return; }
             // The card is the one cached at query time; its balance is not re-read here.
             if (_giftCard.Status != GiftCardStatus.Aktif || _giftCard.Balance <= 0) { Dialog.Warn("Hediye çeki aktif değil ya da bakiyesi yok.", "Hediye Çeki"); return; }
-            if (amount > _giftCard.Balance + epsilon) amount = _giftCard.Balance;
+            decimal giftLeft = _giftCard.Balance - _payments.Where(p => p.Kind == PaymentKind.HediyeCeki && p.InstrumentId == _giftCard.Id).Sum(p => p.Amount);
+            if (giftLeft <= epsilon) { Dialog.Warn("Hediye çeki aktif değil ya da bakiyesi yok.", "Hediye Çeki"); return; }
+            if (amount > giftLeft + epsilon) amount = giftLeft;
             instrument = _giftCard.Id;
         }
         else if (_kind == PaymentKind.Nakit || _kind.IsCardType() || _kind == PaymentKind.YemekCeki || _kind == PaymentKind.HavaleEft)
@@ -475,6 +479,7 @@ public partial class PaymentWindowV2 : Window
     private void AddPayment_Click(object sender, RoutedEventArgs e)
     {
         if (_order is null) { Dialog.Info("Önce masa seçin.", "Ödeme"); return; }
+        if (!Permissions.Payment) { Dialog.Warn("Ödeme alma yetkiniz yok.", "Uyarı"); return; }
         AddPayment_Internal();
     }
 
