@@ -59,7 +59,12 @@ public partial class PosEditWindow : Window
     private void LoadKiosks()
     {
         if (BranchPicker.SelectedValue is int bid)
+        {
+            var keep = KioskCombo.SelectedValue ?? _pos.KioskId;
             KioskCombo.ItemsSource = new KioskService().GetByBranch(bid).Select(k => new ComboItem(k.Id, k.Name)).ToList();
+            KioskCombo.SelectedValue = keep;
+            if (KioskCombo.SelectedItem == null) KioskCombo.SelectedValue = null;
+        }
         else
             KioskCombo.ItemsSource = null;
     }
