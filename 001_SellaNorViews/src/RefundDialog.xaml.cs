@@ -24,10 +24,10 @@ public partial class RefundDialog : Window
         _maxQty = line.RefundableQty;
 
         TitleText.Text = "İade · " + line.ProductName;
-        SubText.Text = $"İade edilebilir: {_maxQty:0.##} adet · birim {line.UnitPrice:N2} ₺";
+        SubText.Text = $"İade edilebilir: {_maxQty:0.###} adet · birim {line.UnitPrice:N2} ₺";
         // Written with the invariant culture so Ok_Click, which parses with the same culture,
         // reads the default back exactly.
-        QtyBox.Text = _maxQty.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+        QtyBox.Text = _maxQty.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 
         KindCombo.ItemsSource = new List<ComboItem>
         {
@@ -82,7 +82,7 @@ public partial class RefundDialog : Window
                 System.Globalization.CultureInfo.InvariantCulture, out var qty) || qty <= 0)
         { Err("Geçerli bir miktar girin."); return; }
         // The refund can never exceed the line's refundable quantity captured at construction.
-        if (qty > _maxQty) { Err($"En fazla {_maxQty:0.##} iade edilebilir."); return; }
+        if (qty > _maxQty) { Err($"En fazla {_maxQty:0.###} iade edilebilir."); return; }
         if (InstrumentCombo.SelectedValue is not int inst) { Err("İade aracı (kasa/POS/hesap) seçin."); return; }
 
         RefundQty = qty;
