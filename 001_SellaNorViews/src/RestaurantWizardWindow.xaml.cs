@@ -574,9 +574,9 @@ public partial class RestaurantWizardWindow : Window
                 // Skips the "Ör:" example header placed in the box by default. It also skips any
                 // product whose name starts with "Ör".
                 if (t.Length == 0 || t.StartsWith("Ör")) continue;
-                // A comma also splits here, so "Kola;45,5" gives the parts "Kola", "45" and "5",
-                // and the price comes out as 45. A decimal price must be written with a dot.
-                var parts = t.Split(';', ',');
+                // Only the semicolon splits here, so "Kola;45,5" gives the parts "Kola" and "45,5",
+                // and the price comes out as 45.5. A decimal price may use a comma or a dot.
+                var parts = t.Split(';');
                 var name = parts[0].Trim();
                 if (name.Length == 0) continue;
                 // A missing or unparsable price becomes 0. Products with a price of 0 or less get
