@@ -71,7 +71,8 @@ public partial class TaxGroupEditWindow : Window
             return;
         }
 
-        // The raw text is stored, not the normalised form used in the check above.
+        // The box text is handed on as typed; TaxGroupService.Save stores the normalised form used
+        // in the check above.
         _group.Code = CodeBox.Text;
         _group.Name = NameBox.Text.Trim();
         _group.IsActive = ActiveCheck.IsChecked == true;
