@@ -529,7 +529,8 @@ namespace SellaNor.Views
                 // The applied set and eligibility read above are stale after the removal.
                 // ReloadOrderLines runs RefreshCampaigns again with fresh data, so this pass stops
                 // here.
-                try { _orders.RemoveCampaign(_order.Id, Session.CurrentUserId); } catch { }
+                try { _orders.RemoveCampaign(_order.Id, Session.CurrentUserId); }
+                catch (Exception ex) { Dialog.Error(ex.Message, "Kampanya"); return; }
                 ReloadOrderLines();
                 return;
             }
