@@ -9,7 +9,8 @@ public class GiftCardsController : PosControllerBase
 {
     private readonly GiftCardService _svc = new();
     [HttpGet]
-    public ActionResult<IEnumerable<GiftCard>> List() => Ok(_svc.GetAll(true));
+    public ActionResult<IEnumerable<GiftCard>> List() => Ok(_svc.GetAll(true)
+        .Where(c => c.BranchId == BranchId() || User.IsInRole("SysAdmin")).ToList());
     [HttpGet("by-code/{code}")]
     public ActionResult<GiftCard> ByCode(string code)
     {
