@@ -34,8 +34,8 @@ public static class Schema
         using var connection = new SqlConnection(AppConfig.MasterConnectionString);
         connection.Open();
         // The name appears twice: as a string literal, with quotes doubled, and as a bracketed
-        // identifier, with ] doubled too.
-        Exec(connection, $"IF DB_ID(N'{databaseName.Replace("'", "''")}') IS NULL CREATE DATABASE [{databaseName.Replace("]", "]]").Replace("'", "''")}];");
+        // identifier, with only ] doubled.
+        Exec(connection, $"IF DB_ID(N'{databaseName.Replace("'", "''")}') IS NULL CREATE DATABASE [{databaseName.Replace("]", "]]")}];");
     }
 
     public static bool DatabaseExists(string databaseName)
