@@ -145,6 +145,8 @@ VALUES (@b,@k,@d,@cust,@ser,@bank,@amt,@cur,@iss,@due,@st,@note,@cari,@by);";
                     if (o == null) throw new InvalidOperationException("Banka hesabı bulunamadı.");
                     bankCur = Convert.ToInt32(o);
                 }
+                if (bankCur != n.CurrencyId)
+                    throw new InvalidOperationException("Çek/senet para birimi banka hesabının para birimiyle aynı olmalı.");
                 var alinan = n.Direction == CheckDirection.Alinan;
                 // A received note is posted as Tahsilat and an issued note as Odeme, both for the
                 // full note amount. No customer account entry is written here.
