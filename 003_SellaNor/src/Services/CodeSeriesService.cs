@@ -152,8 +152,8 @@ WHERE (@inc=1 OR s.IsDeleted=0) ORDER BY s.EntityType, s.BranchId;";
     {
 
         // Fallback order: the branch's own active series, then the active company-wide series,
-        // then a newly created company-wide default; EnsureDefault always returns null so the new
-        // row is found as branch NULL.
+        // then the company-wide row, created as a default only if none exists; EnsureDefault always
+        // returns null so that row is found as branch NULL.
         int? seriesBranch = SeriesExists(c, tx, type, branchId) ? branchId
 
             : SeriesExists(c, tx, type, null) ? null
@@ -181,8 +181,8 @@ WHERE (@inc=1 OR s.IsDeleted=0) ORDER BY s.EntityType, s.BranchId;";
 
         {
 
-            // IsActive is not checked here, but SeriesExists already required it, so a row found
-            // here is one of the fallback choices.
+            // IsActive is not checked here: an inactive company-wide row is reused rather than
+            // duplicated, so a row found here is one of the fallback choices.
             if (!r.Read()) throw new InvalidOperationException("Seri bulunamadı.");
 
             prefix = r.IsDBNull(0) ? null : r.GetString(0);
@@ -254,6 +254,8 @@ WHERE (@inc=1 OR s.IsDeleted=0) ORDER BY s.EntityType, s.BranchId;";
             cmd.Transaction = tx;
 
             cmd.CommandText = @"
+
+IF NOT EXISTS (SELECT 1 FROM dbo.CodeSeries WITH (UPDLOCK, HOLDLOCK) WHERE EntityType=@t AND BranchId IS NULL AND IsDeleted=0)
 
 INSERT INTO dbo.CodeSeries (EntityType, BranchId, Prefix, Padding, NextNumber, IsActive, CreatedBy)
 
