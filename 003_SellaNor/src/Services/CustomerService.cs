@@ -1,3 +1,4 @@
+using System.Transactions;
 using Microsoft.Data.SqlClient;
 using SellaNor.Data;
 using SellaNor.Helpers;
@@ -80,6 +81,8 @@ FROM dbo.CustomerAddresses WHERE CustomerId=@c AND IsDeleted=0 ORDER BY IsDefaul
         if (code.Length == 0) throw new ArgumentException("Geçerli bir cari kodu giriniz.");
         if (string.IsNullOrWhiteSpace(c.Name)) throw new ArgumentException("Cari adı boş olamaz.");
 
+        using var scope = new TransactionScope(TransactionScopeOption.Required,
+            new TransactionOptions { IsolationLevel = System.Transactions.IsolationLevel.ReadCommitted });
         using var conn = Database.OpenCompany();
 
         using (var dup = conn.CreateCommand())
@@ -88,8 +91,8 @@ FROM dbo.CustomerAddresses WHERE CustomerId=@c AND IsDeleted=0 ORDER BY IsDefaul
             dup.Parameters.AddWithValue("@c", code);
             dup.Parameters.AddWithValue("@id", c.Id);
             // The check ignores soft-deleted rows and the customer's own row, so a deleted
-            // customer's code can be reused and an update that keeps its code passes; it runs
-            // outside any transaction, so two concurrent saves can still both pass.
+            // customer's code can be reused and an update that keeps its code passes; it takes
+            // no range lock, so two concurrent saves can still both pass.
             if ((int)dup.ExecuteScalar()! > 0)
                 throw new InvalidOperationException($"'{code}' kodlu cari zaten var.");
         }
@@ -137,6 +140,7 @@ WHERE Id=@Id;";
         // The caller's object gets the normalized code, matching what was stored, not the code it
         // passed in.
         c.Code = code;
+        scope.Complete();
         return c;
     }
 
