@@ -155,19 +155,20 @@ OUTPUT INSERTED.Id VALUES (@code,@b,@amt,@amt,@cur,0,@cust,SYSUTCDATETIME(),@exp
                                       int? orderId, int? clFicheId, int? userId)
         {
             if (amount <= 0) throw new InvalidOperationException("Geçersiz hediye çeki tutarı.");
-            int branch; decimal balance; int status, curId;
+            int branch; decimal balance; int status, curId; bool expired;
             using (var cmd = c.CreateCommand())
             {
                 cmd.Transaction = tx;
                 // UPDLOCK holds the row until the caller's transaction ends, so two concurrent
                 // redemptions cannot both spend the same balance.
-                cmd.CommandText = "SELECT BranchId, Balance, Status, CurrencyId FROM dbo.GiftCards WITH (UPDLOCK, ROWLOCK) WHERE Id=@id;";
+                cmd.CommandText = "SELECT BranchId, Balance, Status, CurrencyId, CASE WHEN ExpiresUtc < SYSUTCDATETIME() THEN 1 ELSE 0 END FROM dbo.GiftCards WITH (UPDLOCK, ROWLOCK) WHERE Id=@id;";
                 cmd.Parameters.AddWithValue("@id", giftCardId);
                 using var rd = cmd.ExecuteReader();
                 if (!rd.Read()) throw new InvalidOperationException("Hediye çeki bulunamadı.");
-                branch = rd.GetInt32(0); balance = rd.GetDecimal(1); status = rd.GetInt32(2); curId = rd.GetInt32(3);
+                branch = rd.GetInt32(0); balance = rd.GetDecimal(1); status = rd.GetInt32(2); curId = rd.GetInt32(3); expired = rd.GetInt32(4) == 1;
             }
             if (status != (int)GiftCardStatus.Aktif) throw new InvalidOperationException("Hediye çeki aktif değil.");
+            if (expired) throw new InvalidOperationException("Hediye çekinin süresi dolmuş.");
             // No conversion is done; the bill has to be in the card's own currency.
             if (paymentCurrencyId != curId)
                 throw new InvalidOperationException("Hediye çeki dövizi adisyon dövizinden farklı.");
