@@ -85,8 +85,11 @@ public class LoginService
         if (isSysAdmin)
         {
             // SysAdmin: secilen sube, yoksa sirketin ilk subesi.
-            outcome.Branch = branchId.HasValue ? _branches.GetById(branchId.Value)
+            var adminBranch = branchId.HasValue ? _branches.GetById(branchId.Value)
                 : _branches.GetByCompany(company.Id).FirstOrDefault();
+            if (adminBranch != null && adminBranch.CompanyId != company.Id)
+                return Fail(outcome, LoginStatus.BranchNotFound, "Seçilen şube geçersiz.");
+            outcome.Branch = adminBranch;
         }
         else
         {
