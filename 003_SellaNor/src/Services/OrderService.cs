@@ -1476,9 +1476,11 @@ SELECT CASE WHEN EXISTS (
         EnsureNotZLockedLine(lineId);
         using var conn = Database.OpenCompany();
         using var cmd = conn.CreateCommand();
-        // Only pending lines can change. Component lines keep the quantities set when the menu was
-        // added.
-        cmd.CommandText = "UPDATE dbo.OrderLines SET Qty=@v, UpdatedBy=@by, UpdatedAt=SYSUTCDATETIME() WHERE Id=@id AND LineStatus=0;";
+        // Only pending lines can change. Pending component lines of a menu are scaled by the same
+        // ratio as the menu line.
+        cmd.CommandText = @"UPDATE l SET Qty = CASE WHEN l.Id=@id THEN @v ELSE l.Qty * @v / p.Qty END, UpdatedBy=@by, UpdatedAt=SYSUTCDATETIME()
+FROM dbo.OrderLines l JOIN dbo.OrderLines p ON p.Id=@id
+WHERE p.LineStatus=0 AND (l.Id=@id OR (l.ParentLineId=@id AND l.IsDeleted=0 AND l.LineStatus=0));";
         cmd.Parameters.AddWithValue("@v", qty);
         cmd.Parameters.AddWithValue("@by", (object?)userId ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@id", lineId);
@@ -1620,6 +1622,14 @@ ORDER BY l.ReyonId, l.ParentLineId, l.Id;";
                 // An unknown line ends quietly with no change.
                 if (res == null) { tx.Commit(); return; }
                 branchId = (int)res;
+            }
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.Transaction = tx;
+                cmd.CommandText = "SELECT COUNT(1) FROM dbo.OrderLines WHERE Id=@id AND SettledClFicheId IS NOT NULL;";
+                cmd.Parameters.AddWithValue("@id", lineId);
+                if ((int)cmd.ExecuteScalar()! > 0)
+                    throw new InvalidOperationException("Bu satırın ödemesi alınmış; iptal yerine iade kullanın.");
             }
             // hedef satır + menü ise altındaki tüm aktif satırlar
             var cancelIds = new List<(int Id, int Status)>();
@@ -2074,6 +2084,15 @@ WHERE OrderId=@o AND IsDeleted=0 AND LineStatus<>4 AND SettledClFicheId IS NULL;
         try
         {
             var branchId = GetOrderBranch(conn, tx, orderId);
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.Transaction = tx;
+                cmd.CommandText = @"SELECT CASE WHEN o.Status=1 OR EXISTS (SELECT 1 FROM dbo.OrderLines l WHERE l.OrderId=o.Id AND l.SettledClFicheId IS NOT NULL) THEN 1 ELSE 0 END
+FROM dbo.Orders o WHERE o.Id=@o;";
+                cmd.Parameters.AddWithValue("@o", orderId);
+                if ((int)cmd.ExecuteScalar()! == 1)
+                    throw new InvalidOperationException("Adisyon kapanmış veya ödemesi alınmış kalem içeriyor; iptal edilemez. İade kullanın.");
+            }
             var lines = new List<(int Id, int LineStatus)>();
             using (var cmd = conn.CreateCommand())
             {
