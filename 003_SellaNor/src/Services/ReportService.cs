@@ -77,7 +77,7 @@ WHERE cf.BranchId=@b AND cf.IsDeleted=0 AND CAST({LocalDateExpr.Replace("{0}", "
             // İkram = ikram olarak işaretlenmiş silinmemiş satırların toplamı.
             cmd.CommandText = $"""
 SELECT ISNULL(SUM(l.Qty*l.UnitPrice - l.DiscountAmount),0) FROM dbo.OrderLines l JOIN dbo.Orders o ON o.Id=l.OrderId
-WHERE o.BranchId=@b AND l.IsTreat=1 AND l.IsDeleted=0 AND CAST({LocalDateExpr.Replace("{0}", "o.ClosedAt")} AS DATE)=@d;
+WHERE o.BranchId=@b AND l.IsTreat=1 AND l.IsDeleted=0 AND l.LineStatus<>4 AND CAST({LocalDateExpr.Replace("{0}", "o.ClosedAt")} AS DATE)=@d;
 """;
             cmd.Parameters.AddWithValue("@b", branchId);
             cmd.Parameters.AddWithValue("@d", d);
