@@ -47,7 +47,7 @@ public class ShiftService
         if (tx != null) cmd.Transaction = tx;
         cmd.CommandText = @"
 INSERT INTO dbo.Shifts (BranchId, KioskNo, OpenedBy, OpenedAt, OpeningFloat, Status, CreatedBy)
-OUTPUT INSERTED.Id, BranchId, KioskNo, OpenedBy, OpenedAt, ClosedBy, ClosedAt, OpeningFloat, ClosingCounted, Status, Note
+OUTPUT INSERTED.Id, INSERTED.BranchId, INSERTED.KioskNo, INSERTED.OpenedBy, INSERTED.OpenedAt, INSERTED.ClosedBy, INSERTED.ClosedAt, INSERTED.OpeningFloat, INSERTED.ClosingCounted, INSERTED.Status, INSERTED.Note
 VALUES (@b,@k,@by,SYSUTCDATETIME(),@float,0,@by);";
         cmd.Parameters.AddWithValue("@b", branchId);
         cmd.Parameters.AddWithValue("@k", kioskNo);
