@@ -49,12 +49,14 @@ FROM dbo.Tables WHERE ZoneId=@z AND (@inc=1 OR IsDeleted=0) ORDER BY Id;";
                 throw new InvalidOperationException("Plan içinde tekrar eden masa kodu var.");
 
             using var conn = Database.OpenCompany();
+            using var tx = conn.BeginTransaction();
 
-            // Runs each statement on the shared connection without a transaction, so a failure
-            // midway leaves earlier deletes and writes in place.
+            // Runs each statement on the shared connection inside one transaction, so a failure
+            // midway leaves no earlier deletes or writes in place.
             void Exec(SqlConnection c, string sql, Action<SqlCommand> bind)
             {
                 using var cmd = c.CreateCommand();
+                cmd.Transaction = tx;
                 cmd.CommandText = sql;
                 bind(cmd);
                 cmd.ExecuteNonQuery();
@@ -70,11 +72,23 @@ FROM dbo.Tables WHERE ZoneId=@z AND (@inc=1 OR IsDeleted=0) ORDER BY Id;";
                         c.Parameters.AddWithValue("@id", id);
                     });
 
+            // Stored tables of the plan first take a unique placeholder code, so codes that move
+            // between them (a swap, or a new table taking a code another one gives up) meet
+            // neither the check below nor the (BranchId, Code) constraint.
+            foreach (var t in list.Where(x => x.Id != 0))
+                Exec(conn, "UPDATE dbo.Tables SET Code=@c WHERE Id=@id;",
+                    c =>
+                    {
+                        c.Parameters.AddWithValue("@c", Guid.NewGuid().ToString("N"));
+                        c.Parameters.AddWithValue("@id", t.Id);
+                    });
+
             foreach (var t in list)
             {
                 // Şube içinde tekil kod: aktif başka bir kayıtla çakışıyorsa engelle
                 using (var chk = conn.CreateCommand())
                 {
+                    chk.Transaction = tx;
                     chk.CommandText = "SELECT COUNT(1) FROM dbo.Tables WHERE BranchId=@b AND Code=@c AND IsDeleted=0 AND Id<>@id;";
                     chk.Parameters.AddWithValue("@b", branchId);
                     chk.Parameters.AddWithValue("@c", t.Code);
@@ -86,6 +100,7 @@ FROM dbo.Tables WHERE ZoneId=@z AND (@inc=1 OR IsDeleted=0) ORDER BY Id;";
                 }
 
                 using var cmd = conn.CreateCommand();
+                cmd.Transaction = tx;
                 // Id 0 marks a new table; any other Id updates that row, which may also move it to
                 // this zone and branch.
                 if (t.Id == 0)
@@ -115,6 +130,7 @@ UPDATE dbo.Tables SET ZoneId=@z, BranchId=@b, Code=@code, Name=@name, Shape=@sha
                 cmd.Parameters.AddWithValue("@by", (object?)userId ?? DBNull.Value);
                 cmd.ExecuteNonQuery();
             }
+            tx.Commit();
         }
 
         /// <summary>Şubede aktif "MASA{n}" kodlu masalardaki en yüksek numaranın bir üstü —
