@@ -61,9 +61,11 @@ ORDER BY VatType, StartDate;";
                 if ((int)(chk.ExecuteScalar() ?? 0) > 0) throw new InvalidOperationException($"'{code}' kodlu vergi grubu zaten var.");
             }
 
+            using var tx = conn.BeginTransaction();
             if (group.Id == 0)
             {
                 using var cmd = conn.CreateCommand();
+                cmd.Transaction = tx;
                 cmd.CommandText = @"
 INSERT INTO dbo.TaxGroups (Code, Name, IsActive, CreatedBy)
 OUTPUT INSERTED.Id VALUES (@Code, @Name, @Active, @By);";
@@ -78,6 +80,7 @@ OUTPUT INSERTED.Id VALUES (@Code, @Name, @Active, @By);";
             else
             {
                 using var cmd = conn.CreateCommand();
+                cmd.Transaction = tx;
                 cmd.CommandText = @"
 UPDATE dbo.TaxGroups SET Code=@Code, Name=@Name, IsActive=@Active, UpdatedBy=@By, UpdatedAt=SYSUTCDATETIME() WHERE Id=@Id;";
                 cmd.Parameters.AddWithValue("@Code", code);
@@ -91,6 +94,7 @@ UPDATE dbo.TaxGroups SET Code=@Code, Name=@Name, IsActive=@Active, UpdatedBy=@By
             // Oranlar: tam değişim (soft delete + yeniden ekle) — bir dokunuşta hepsi yazılıyor zaten.
             using (var del = conn.CreateCommand())
             {
+                del.Transaction = tx;
                 del.CommandText = "UPDATE dbo.TaxGroupRates SET IsDeleted=1, UpdatedBy=@By, UpdatedAt=SYSUTCDATETIME() WHERE TaxGroupId=@g AND IsDeleted=0;";
                 del.Parameters.AddWithValue("@By", (object?)userId ?? DBNull.Value);
                 del.Parameters.AddWithValue("@g", group.Id);
@@ -101,6 +105,7 @@ UPDATE dbo.TaxGroups SET Code=@Code, Name=@Name, IsActive=@Active, UpdatedBy=@By
             foreach (var rate in rates)
             {
                 using var cmd = conn.CreateCommand();
+                cmd.Transaction = tx;
                 cmd.CommandText = @"
 INSERT INTO dbo.TaxGroupRates (TaxGroupId, VatType, Rate, StartDate, EndDate, CreatedBy)
 VALUES (@g, @t, @r, @s, @e, @By);";
@@ -114,6 +119,7 @@ VALUES (@g, @t, @r, @s, @e, @By);";
                 cmd.Parameters.AddWithValue("@By", (object?)userId ?? DBNull.Value);
                 cmd.ExecuteNonQuery();
             }
+            tx.Commit();
             group.Code = code;
             return group;
         }
