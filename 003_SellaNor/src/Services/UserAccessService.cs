@@ -53,9 +53,11 @@ WHERE IsDeleted = 0 AND UserId = @UserId AND CompanyId = @CompanyId;";
         // company are soft-deleted first, then the new set is inserted. With allBranches false and
         // an empty branchIds, the user ends up with no access to the company.
         using var c = Database.OpenConnection();
+        using var tx = c.BeginTransaction();
 
         using (var del = c.CreateCommand())
         {
+            del.Transaction = tx;
             del.CommandText = @"
 UPDATE dbo.UserCompanyAccess SET IsDeleted=1, UpdatedBy=@By, UpdatedAt=SYSUTCDATETIME()
 WHERE IsDeleted=0 AND UserId=@UserId AND CompanyId=@CompanyId;";
@@ -68,6 +70,7 @@ WHERE IsDeleted=0 AND UserId=@UserId AND CompanyId=@CompanyId;";
         void Insert(int? branchId)
         {
             using var cmd = c.CreateCommand();
+            cmd.Transaction = tx;
             cmd.CommandText = @"
 INSERT INTO dbo.UserCompanyAccess (UserId, CompanyId, BranchId, CreatedBy)
 VALUES (@UserId, @CompanyId, @BranchId, @By);";
@@ -85,5 +88,6 @@ VALUES (@UserId, @CompanyId, @BranchId, @By);";
         else
             foreach (var b in branchIds.Distinct())
                 Insert(b);
+        tx.Commit();
     }
 }
