@@ -314,6 +314,7 @@ namespace SellaNor.Views
         /// </summary>
         private void AddPayment_Click(object sender, RoutedEventArgs e)
         {
+            if (!Permissions.Payment) { Dialog.Warn("Ödeme alma yetkiniz yok (yalnızca Kasiyer/Yönetici)."); return; }
             if (!decimal.TryParse(AmountBox.Text.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var amt) || amt <= 0)
             { Dialog.Info("Geçerli bir tutar girin."); return; }
 
@@ -355,9 +356,11 @@ namespace SellaNor.Views
                 { Dialog.Info("Puan/sadakat için müşteri seçin (PA olamaz)."); return; }
                 if (_loyaltyMaxAmount <= 0) { Dialog.Warn("Bu müşterinin harcanabilir puanı yok.", "Puan/Sadakat"); return; }
                 // Loyalty can never pay more than the customer's redeemable value computed in
-                // Loyalty_CustomerChanged. Because it runs after the remaining-amount clamp, the
-                // smaller of the two wins.
-                if (amt > _loyaltyMaxAmount + 0.005m) { amt = _loyaltyMaxAmount; AmountBox.Text = amt.ToString("0.##", CultureInfo.InvariantCulture); }
+                // Loyalty_CustomerChanged, less what loyalty rows already in the list use. Because
+                // it runs after the remaining-amount clamp, the smaller of the two wins.
+                decimal loyaltyLeft = _loyaltyMaxAmount - _payments.Where(p => p.Kind == PaymentKind.PuanSadakat).Sum(p => p.Amount);
+                if (loyaltyLeft <= 0.005m) { Dialog.Warn("Bu müşterinin harcanabilir puanı yok.", "Puan/Sadakat"); return; }
+                if (amt > loyaltyLeft + 0.005m) { amt = loyaltyLeft; AmountBox.Text = amt.ToString("0.##", CultureInfo.InvariantCulture); }
                 _overrideCustomer = lcid;
                 instrName = "Puan";
             }
@@ -366,9 +369,11 @@ namespace SellaNor.Views
                 if (_giftCard == null) { Dialog.Info("Önce hediye çeki kodunu 'Sorgula' ile doğrulayın.", "Hediye Çeki"); return; }
                 if (_giftCard.Status != GiftCardStatus.Aktif || _giftCard.Balance <= 0)
                 { Dialog.Warn("Hediye çeki aktif değil ya da bakiyesi yok.", "Hediye Çeki"); return; }
-                // The gift card clamp uses the balance captured when the code was queried; it is
-                // not re-read here.
-                if (amt > _giftCard.Balance + 0.005m) { amt = _giftCard.Balance; AmountBox.Text = amt.ToString("0.##", CultureInfo.InvariantCulture); }
+                // The gift card clamp uses the balance captured when the code was queried, less
+                // what rows for the same card already in the list use; it is not re-read here.
+                decimal giftLeft = _giftCard.Balance - _payments.Where(p => p.Kind == PaymentKind.HediyeCeki && p.InstrumentId == _giftCard.Id).Sum(p => p.Amount);
+                if (giftLeft <= 0.005m) { Dialog.Warn("Hediye çeki aktif değil ya da bakiyesi yok.", "Hediye Çeki"); return; }
+                if (amt > giftLeft + 0.005m) { amt = giftLeft; AmountBox.Text = amt.ToString("0.##", CultureInfo.InvariantCulture); }
                 instrId = _giftCard.Id;
                 instrName = _giftCard.Code;
             }
