@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Transactions;
 using Microsoft.Data.SqlClient;
 using SellaNor.Data;
 using SellaNor.Helpers;
@@ -72,6 +73,9 @@ LEFT JOIN dbo.Products pr ON pr.Id = c.TargetProductId";
         // Equal start and end times are allowed. Only an end before the start is rejected.
         if (m.EndDateTime < m.StartDateTime) throw new InvalidOperationException("Bitiş tarihi başlangıçtan önce olamaz.");
 
+        // The campaign row and its branch, condition and gift rows are written in one transaction,
+        // so a failed insert leaves the old sets in place.
+        using var scope = new TransactionScope();
         using var cn = Database.OpenCompany();
         using (var chk = cn.CreateCommand())
         {
@@ -185,6 +189,7 @@ UPDATE dbo.Campaigns SET Code=@code, Name=@name, Description=@desc, Type=@type, 
                 ins.ExecuteNonQuery();
             }
         }
+        scope.Complete();
         return m;
     }
 
