@@ -31,6 +31,10 @@ public class DatabaseTests
         Assert.Equal(LoginStatus.InvalidCredentials, bad.Status);
         var unknown = new LoginService().Login("NOSUCHCO", null, "admin", TestDb.AdminPassword);
         Assert.Equal(LoginStatus.CompanyNeedsSetup, unknown.Status);
+
+        // A branch of another company is refused, for the admin too.
+        var other = TestDb.NewCompany("LOGIN2");
+        Assert.Equal(LoginStatus.BranchNotFound, new LoginService().Login(o.Company.Code, other.Branch!.Id, "admin", TestDb.AdminPassword).Status);
     }
 
     [Fact]

@@ -161,6 +161,12 @@ public class MoneyTests
         var c4 = svc.Add(New(CheckNoteKind.Cek, CheckDirection.Alinan, cust.Id, 50m, 3), UserId);
         var due = ReportBuilders.VadeUyari(new ReportFilter { From = DateTime.Today.AddDays(-30), To = DateTime.Today });
         Assert.Equal(50m, (decimal)Assert.Single(due.Rows)[6]);
+
+        // A dollar cheque is not collected into the lira account.
+        var usd = New(CheckNoteKind.Cek, CheckDirection.Alinan, cust.Id, 20m, 5);
+        usd.CurrencyId = new DefinitionService().GetActive<Currency>().Single(c => c.Code == "USD").Id;
+        Assert.Throws<InvalidOperationException>(() => svc.CollectToBank(svc.Add(usd, UserId), acc.Id, UserId));
+        Assert.Equal(750m, new BankMovementService().GetBalances().Single(b => b.BankAccountId == acc.Id).Balance);
     }
 
     [Fact]
@@ -230,5 +236,11 @@ public class MoneyTests
         Assert.Equal(-1500m, new CashMovementService().GetBalances(Branch).Single().Balance);
         Assert.Equal(-700m, new BankMovementService().GetBalances().Single().Balance);
         Assert.Equal(2200m, (decimal)ReportBuilders.Giderler(new ReportFilter { From = DateTime.Today, To = DateTime.Today }).Footer![5]);
+
+        // CodeSeriesWindow: the company-wide expense series set inactive still numbers the next expense.
+        new CodeSeriesService().Save(new CodeSeries { EntityType = CodeSeriesType.Gider, Prefix = "GD", Padding = 4, NextNumber = 50, IsActive = false }, UserId);
+        var next = New(rent.Id, ExpensePayKind.Kasa, kasa.Id, 5m);
+        svc.Save(next, UserId);
+        Assert.Equal("GD0050", next.Code);
     }
 }

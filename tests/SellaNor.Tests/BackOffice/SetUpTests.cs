@@ -144,6 +144,17 @@ public class SetUpTests
         Assert.Equal(300, Assert.Single(tables.GetByZone(salon.Id)).X);
         Assert.Throws<InvalidOperationException>(() => tables.SaveLayout(salon.Id, Branch,
             [new Table { Code = "X" }, new Table { Code = "x" }], [], UserId));
+
+        // Two tables swap codes in one save; a plan that meets another table's code saves nothing.
+        tables.SaveLayout(salon.Id, Branch, [new Table { Code = "M3", Name = "Masa 3", Seats = 2, Width = 80, Height = 80, IsActive = true }], [], UserId);
+        var a = tables.GetByZone(salon.Id).Single(t => t.Code == "M1");
+        var b = tables.GetByZone(salon.Id).Single(t => t.Code == "M3");
+        (a.Code, b.Code) = ("M3", "M1");
+        tables.SaveLayout(salon.Id, Branch, [a, b], [], UserId);
+        Assert.Equal(new[] { (a.Id, "M3"), (b.Id, "M1") }.OrderBy(x => x.Id), tables.GetByZone(salon.Id).Select(t => (t.Id, t.Code)).OrderBy(x => x.Id));
+        a.X = 500;
+        Assert.Throws<InvalidOperationException>(() => tables.SaveLayout(salon.Id, Branch, [a, new Table { Code = "M1" }], [], UserId));
+        Assert.Equal(300, tables.GetByZone(salon.Id).Single(t => t.Id == a.Id).X);
     }
 
     [Fact]

@@ -51,6 +51,7 @@ public class EndOfDayTests
         var ayran = s.Add(o1, s.Ayran);
         orders.SetTreat(ayran.Id, true, s.UserId);
         var kola = s.Add(o1, s.Kola);
+        orders.SetTreat(kola.Id, true, s.UserId);
         orders.CancelLine(kola.Id, s.UserId, true, "Yanlış sipariş");
         orders.SetCoverCount(o1.Id, 3, s.UserId);
         orders.SettleLines(o1.Id, null, new[] { s.Pay(PaymentKind.Nakit, kioskCash.Id, 150m) }, null, s.UserId);

@@ -33,6 +33,8 @@ public class PaymentTests
         var f1 = orders.SettleLines(o.Id, new[] { kofte.Id }, new[] { s.Pay(PaymentKind.Nakit, s.Cash.Id, 150m) }, null, s.UserId);
         Assert.Equal((150m, 150m), (f1.Total, f1.Paid));
         Assert.Equal(OrderStatus.Acik, orders.GetById(o.Id)!.Status);
+        // A paid line is refunded, not cancelled.
+        Assert.Throws<InvalidOperationException>(() => orders.CancelLine(kofte.Id, s.UserId, true, "Vazgeçti"));
         Assert.Equal(70m, new ReceiptService().BuildAccountReceipt(orders.GetById(o.Id)!).Total);
         Assert.Equal(220m, new ReceiptService().BuildAccountReceipt(orders.GetById(o.Id)!, true).Total);
         var unpaid = Assert.Single(orders.GetUnpaidTables(s.BranchId));

@@ -76,6 +76,14 @@ public class ReservationsGiftCardsLoyaltyCampaignsTests
         Assert.Equal(new[] { GiftCardMovementType.Kullanim, GiftCardMovementType.Yukleme }, gifts.GetMovements(a.Id).Select(m => m.Type));
         Assert.Equal(o.Id, gifts.GetMovements(a.Id).First().OrderId);
         Assert.Equal((GiftCardMovementType.Iptal, 60m), (gifts.GetMovements(b.Id).First().Type, gifts.GetMovements(b.Id).First().Amount));
+
+        // A card past its expiry date pays nothing.
+        var expired = gifts.Issue(30m, null, null, DateTime.UtcNow.AddDays(-1), null, null, PaymentKind.Nakit, s.Cash.Id, s.UserId);
+        var o2 = s.OpenTable(1);
+        s.Add(o2, s.Ayran);
+        Assert.Throws<InvalidOperationException>(() => new OrderService().SettleLines(o2.Id, null,
+            new[] { s.Pay(PaymentKind.HediyeCeki, expired.Id, 25m) }, null, s.UserId));
+        Assert.Equal(30m, gifts.GetById(expired.Id)!.Balance);
     }
 
     [Fact]

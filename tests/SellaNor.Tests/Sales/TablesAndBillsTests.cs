@@ -83,6 +83,23 @@ public class TablesAndBillsTests
     }
 
     [Fact]
+    public void A_menu_line_carries_its_quantity_to_its_component_lines()
+    {
+        var s = SalesSetup.Create("MENU");
+        var orders = new OrderService();
+        var products = new ProductService();
+        var kola = products.GetById(s.Kola.Id)!;
+        var menu = new Product { Code = "MENU1", Name = "Kola Ayran Menü", MainUnitId = kola.MainUnitId, SalesTaxGroupId = kola.SalesTaxGroupId, IsActive = true };
+        products.Save(menu, [s.Drinks.Id], [], [], products.GetUnits(kola.Id), [], [],
+            [new ProductRecipe { ComponentProductId = s.Kola.Id, Quantity = 1m }, new ProductRecipe { ComponentProductId = s.Ayran.Id, Quantity = 2m }], [], s.UserId);
+
+        var o = s.OpenTable(0);
+        var line = orders.AddLine(o.Id, s.Zone.Id, menu.Id, 1m, 60m, 10m, null, userId: s.UserId);
+        orders.ChangeQty(line.Id, 2m, s.UserId);
+        Assert.Equal(new[] { 2m, 4m }, orders.GetLines(o.Id).Where(l => l.ParentLineId == line.Id).Select(l => l.Qty).Order());
+    }
+
+    [Fact]
     public void Split_move_and_merge_carry_the_unpaid_lines_between_tables()
     {
         var s = SalesSetup.Create("SPLIT");
