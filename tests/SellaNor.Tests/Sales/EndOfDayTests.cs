@@ -4,7 +4,7 @@ using SellaNor.Services;
 
 namespace SellaNor.Tests.Sales;
 
-/// <summary>D5, D20–D22: shifts (ShiftCloseWindow), X/Z (RaporWindow), the report windows and the dashboards.</summary>
+/// <summary>Shifts (ShiftCloseWindow), X/Z (RaporWindow), the report windows and the dashboards.</summary>
 public class EndOfDayTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using SellaNor.Services;
 
 namespace SellaNor.Tests.Sales;
 
-/// <summary>D11, D12: the self-order kiosk (KioskWindow.Pay_Click) and package orders (PaketWindow).</summary>
+/// <summary>The self-order kiosk (KioskWindow.Pay_Click) and package orders (PaketWindow).</summary>
 public class KioskAndPackageTests
 {
     [Fact]

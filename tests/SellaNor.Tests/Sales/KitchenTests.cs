@@ -3,7 +3,7 @@ using SellaNor.Services;
 
 namespace SellaNor.Tests.Sales;
 
-/// <summary>D7, D10: send to kitchen (AdisyonWindow.Send_Click) and the kitchen display (KdsWindow, KdsWindowV2).</summary>
+/// <summary>Send to kitchen (AdisyonWindow.Send_Click) and the kitchen display (KdsWindow, KdsWindowV2).</summary>
 public class KitchenTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using SellaNor.Services;
 
 namespace SellaNor.Tests.Sales;
 
-/// <summary>D8, D9: PaymentWindow.Complete_Click (SettleLines), its breakdown, and HesapFisiWindow's receipt.</summary>
+/// <summary>PaymentWindow.Complete_Click (SettleLines), its breakdown, and HesapFisiWindow's receipt.</summary>
 public class PaymentTests
 {
     [Fact]

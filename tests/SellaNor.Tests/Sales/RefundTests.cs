@@ -3,7 +3,7 @@ using SellaNor.Services;
 
 namespace SellaNor.Tests.Sales;
 
-/// <summary>D14: refunds of settled lines (IadeWindow, RefundDialog).</summary>
+/// <summary>Refunds of settled lines (IadeWindow, RefundDialog).</summary>
 public class RefundTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using SellaNor.Services;
 
 namespace SellaNor.Tests.Sales;
 
-/// <summary>D23–D26: ReservationWindow/ReservationEditWindow, GiftCardWindow, LoyaltySettings/ReportWindow, CampaignWindow.</summary>
+/// <summary>ReservationWindow/ReservationEditWindow, GiftCardWindow, LoyaltySettings/ReportWindow, CampaignWindow.</summary>
 public class ReservationsGiftCardsLoyaltyCampaignsTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using SellaNor.Services;
 
 namespace SellaNor.Tests.Sales;
 
-/// <summary>D6: the table board and the bill window (MasaBoardWindow, AdisyonWindow).</summary>
+/// <summary>The table board and the bill window (MasaBoardWindow, AdisyonWindow).</summary>
 public class TablesAndBillsTests
 {
     [Fact]
