@@ -91,17 +91,21 @@ public class OrdersController(PosNotifier notifier) : PosControllerBase
         // A quantity of zero or less cancels the line instead of storing it, and the stock is
         // always returned in that case. The DELETE endpoint is the one that lets the caller
         // choose.
-        if (req.Qty <= 0) _orders.CancelLine(lineId, UserId, true);
-        else _orders.ChangeQty(lineId, req.Qty, UserId);
-        return Ok();
+        try
+        {
+            if (req.Qty <= 0) _orders.CancelLine(lineId, UserId, true);
+            else _orders.ChangeQty(lineId, req.Qty, UserId);
+            return Ok();
+        }
+        catch (InvalidOperationException ex) { return BadRequest(new { error = ex.Message }); }
     }
 
     [HttpDelete("lines/{lineId:int}")]
     public IActionResult CancelLine(int lineId, [FromQuery] string reason, [FromQuery] bool returnToStock = true)
     {
         if (!OwnsLine(lineId)) return NotFound();
-        _orders.CancelLine(lineId, UserId, returnToStock, reason);
-        return Ok();
+        try { _orders.CancelLine(lineId, UserId, returnToStock, reason); return Ok(); }
+        catch (InvalidOperationException ex) { return BadRequest(new { error = ex.Message }); }
     }
 
     // Ürünsüz kalan adisyonu temizler; temizleme hatası asıl HTTP sonucunu bozmaz.
