@@ -405,6 +405,9 @@ namespace SellaNor.Views
             if ((sender as FrameworkElement)?.Tag is PaymentDisplay p)
             {
                 _payments.Remove(p);
+                // With no account or loyalty payment left, the customer chosen for it no longer
+                // receives the fiche.
+                if (!_payments.Any(x => x.Kind is PaymentKind.AcikHesap or PaymentKind.PuanSadakat)) _overrideCustomer = null;
                 Recalc();
             }
         }
