@@ -441,6 +441,13 @@ namespace SellaNor.Views
                     "Eksik Ödeme");
                 return;
             }
+            // Lines deselected after payments were added must not leave more collected than the
+            // selected lines, as AddPayment never takes more than the remaining amount.
+            if (paymentsTotal > selTotal + 0.005m)
+            {
+                Dialog.Warn($"Seçili tutar ₺{selTotal:N2}, toplanan ₺{paymentsTotal:N2}. Fazla ödeme alınamaz; ödemeleri ya da seçili satırları düzeltin.", "Fazla Ödeme");
+                return;
+            }
 
             var pls = _payments.Select(p => new PaymentLine { Kind = p.Kind, InstrumentId = p.InstrumentId, CurrencyId = _cur, Amount = p.Amount }).ToList();
             try
